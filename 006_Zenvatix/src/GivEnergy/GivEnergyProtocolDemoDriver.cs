@@ -1,0 +1,542 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json.Serialization;
+using Crestron.RAD.Common;
+using Crestron.RAD.Common.BasicDriver;
+using Crestron.RAD.Common.Enums;
+using Crestron.RAD.Common.Interfaces;
+using Crestron.RAD.Common.Interfaces.ExtensionDevice;
+using Crestron.RAD.Common.Transports;
+using Crestron.RAD.DeviceTypes.ExtensionDevice;
+using Crestron.RAD.Common.Attributes.Programming;
+using Crestron.SimplSharp;
+using Zenvatix.Oblavo.GivEnergy.Api;
+using Crestron.SimplSharp.Net.Https;
+
+
+namespace GivEnergy
+{
+    public class GivEnergy : AExtensionDevice, ICloudConnected, ISerial
+    {
+
+        public int BatteryLowBound;
+
+        bool isLowBattery;
+
+        private event Action _belowBatteryThreshold;
+        [ProgrammableEvent("^BelowThresholdEvent")]
+        public event Action BelowBatteryThreshold
+        {
+            add { _belowBatteryThreshold += value; }
+            remove { _belowBatteryThreshold -= value; }
+        }
+
+        private event Action _aboveBatteryThreshold;
+        [ProgrammableEvent("^AboveThresholdEvent")]
+        public event Action AboveBatteryThreshold
+        {
+            add { _aboveBatteryThreshold += value; }
+            remove { _aboveBatteryThreshold -= value; }
+        }
+
+        private event Action _noCurrent;
+        [ProgrammableEvent("^NoCurrentEvent")]
+        public event Action NoCurrent
+        {
+            add { _noCurrent += value; }
+            remove { _noCurrent -= value; }
+        }
+
+        public int GenerationUpperBound = 4000;
+
+        public int ConsumptionUpperBound = 4000;
+
+        public int GridUpperBound = 8000;
+
+        public Dictionary<string, IPropertyValue> _properties = new Dictionary<string, IPropertyValue>();
+
+        public GivEnergy()
+        {
+            
+
+            
+        }
+
+        /// <summary>
+        /// Every fixed property has to be added before DeviceProtocol.Initialize runs.
+        /// Dictionary.Add throws on a duplicate key, so calling this method a second time would
+        /// fail.
+        /// </summary>
+        public void Initialize()
+        {
+            GivEnergyTransport rs232 = new GivEnergyTransport()
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger,
+                EnableRxDebug = InternalEnableRxDebug,
+                EnableTxDebug = InternalEnableTxDebug
+            };
+
+            ConnectionTransport = rs232;
+
+            DeviceProtocol = new GivEnergyDriver(this, ConnectionTransport, Id);
+
+            _properties.Add("TitleIcon", CreateProperty<string>(new PropertyDefinition("TitleIcon", "TitleIcon", DevicePropertyType.String)));
+            _properties.Add("BatteryPercentage", CreateProperty<string>(new PropertyDefinition("BatteryPercentage", "BatteryPercentage", DevicePropertyType.String)));
+            _properties.Add("BatteryRadialFill", CreateProperty<int>(new PropertyDefinition("BatteryRadialFill", "BatteryRadialFill", DevicePropertyType.Int32, 0, 100, 1)));
+            _properties.Add("BatteryPower", CreateProperty<string>(new PropertyDefinition("BatteryPower", "BatteryPower", DevicePropertyType.String)));
+            _properties.Add("BatteryTemp", CreateProperty<string>(new PropertyDefinition("BatteryTemp", "BatteryTemp", DevicePropertyType.String)));
+            _properties.Add("BatteryCharging", CreateProperty<string>(new PropertyDefinition("BatteryCharging", "BatteryCharging", DevicePropertyType.String)));
+            _properties.Add("BatteryChargeToday", CreateProperty<string>(new PropertyDefinition("BatteryChargeToday", "BatteryChargeToday", DevicePropertyType.String)));
+            _properties.Add("BatteryChargeTotal", CreateProperty<string>(new PropertyDefinition("BatteryChargeTotal", "BatteryChargeTotal", DevicePropertyType.String)));
+            _properties.Add("BatteryDischargeToday", CreateProperty<string>(new PropertyDefinition("BatteryDischargeToday", "BatteryDischargeToday", DevicePropertyType.String)));
+            _properties.Add("BatteryDischargeTotal", CreateProperty<string>(new PropertyDefinition("BatteryDischargeTotal", "BatteryDischargeTotal", DevicePropertyType.String)));
+            _properties.Add("BatteryToHome", CreateProperty<string>(new PropertyDefinition("BatteryToHome", "BatteryToHome", DevicePropertyType.String)));
+            _properties.Add("BatteryToGrid", CreateProperty<string>(new PropertyDefinition("BatteryToGrid", "BatteryToGrid", DevicePropertyType.String)));
+            // The upper limits are read from the bound fields at this point. Changing
+            // GenerationUpperBound, ConsumptionUpperBound or GridUpperBound after Initialize
+            // changes clamping but not the declared range.
+            _properties.Add("SolarPower", CreateProperty<int>(new PropertyDefinition("SolarPower", "SolarPower", DevicePropertyType.Int32, 0, GenerationUpperBound, 1)));
+            _properties.Add("SolarPowerLabel", CreateProperty<string>(new PropertyDefinition("SolarPowerLabel", "SolarPowerLabel", DevicePropertyType.String)));
+            _properties.Add("SolarMeterToday", CreateProperty<string>(new PropertyDefinition("SolarMeterToday", "SolarMeterToday", DevicePropertyType.String)));
+            _properties.Add("SolarMeterTotal", CreateProperty<string>(new PropertyDefinition("SolarMeterTotal", "SolarMeterTotal", DevicePropertyType.String)));
+            _properties.Add("SolarToBattery", CreateProperty<string>(new PropertyDefinition("SolarToBattery", "SolarToBattery", DevicePropertyType.String)));
+            _properties.Add("SolarToHome", CreateProperty<string>(new PropertyDefinition("SolarToHome", "SolarToHome", DevicePropertyType.String)));
+            _properties.Add("SolarToGrid", CreateProperty<string>(new PropertyDefinition("SolarToGrid", "SolarToGrid", DevicePropertyType.String)));
+            _properties.Add("ConsumingRadialFill", CreateProperty<int>(new PropertyDefinition("ConsumingRadialFill", "ConsumingRadialFill", DevicePropertyType.Int32, 0, ConsumptionUpperBound, 1)));
+            _properties.Add("ConsumingPowerLabel", CreateProperty<string>(new PropertyDefinition("ConsumingPowerLabel", "ConsumingPowerLabel", DevicePropertyType.String)));
+            _properties.Add("ConsumingToday", CreateProperty<string>(new PropertyDefinition("ConsumingToday", "ConsumingToday", DevicePropertyType.String)));
+            _properties.Add("ConsumingTotal", CreateProperty<string>(new PropertyDefinition("ConsumingTotal", "ConsumingTotal", DevicePropertyType.String)));
+            _properties.Add("GridRadialFill", CreateProperty<int>(new PropertyDefinition("GridRadialFill", "GridRadialFill", DevicePropertyType.Int32, 0, GridUpperBound, 1)));
+            _properties.Add("GridLabel", CreateProperty<string>(new PropertyDefinition("GridLabel", "GridLabel", DevicePropertyType.String)));
+            _properties.Add("GridPowerLabel", CreateProperty<string>(new PropertyDefinition("GridPowerLabel", "GridPowerLabel", DevicePropertyType.String)));
+            _properties.Add("GridPower", CreateProperty<string>(new PropertyDefinition("GridPower", "GridPower", DevicePropertyType.String)));
+            _properties.Add("GridCurrent", CreateProperty<string>(new PropertyDefinition("GridCurrent", "GridCurrent", DevicePropertyType.String)));
+            _properties.Add("GridVoltage", CreateProperty<string>(new PropertyDefinition("GridVoltage", "GridVoltage", DevicePropertyType.String)));
+            _properties.Add("GridExportToday", CreateProperty<string>(new PropertyDefinition("GridExportToday", "GridExportToday", DevicePropertyType.String)));
+            _properties.Add("GridExportTotal", CreateProperty<string>(new PropertyDefinition("GridExportTotal", "GridExportTotal", DevicePropertyType.String)));
+            _properties.Add("GridImportToday", CreateProperty<string>(new PropertyDefinition("GridImportToday", "GridImportToday", DevicePropertyType.String)));
+            _properties.Add("GridImportTotal", CreateProperty<string>(new PropertyDefinition("GridImportTotal", "GridImportTotal", DevicePropertyType.String)));
+            _properties.Add("GridToHome", CreateProperty<string>(new PropertyDefinition("GridToHome", "GridToHome", DevicePropertyType.String)));
+            _properties.Add("GridToBattery", CreateProperty<string>(new PropertyDefinition("GridToBattery", "GridToBattery", DevicePropertyType.String)));
+            _properties.Add("GridStatus", CreateProperty<string>(new PropertyDefinition("GridStatus", "GridStatus", DevicePropertyType.String)));
+
+            DeviceProtocol.Initialize(DriverData);
+            // Connected is set directly because the transport has no socket to open. Each request
+            // is a separate HTTPS call.
+            Connected = true;
+
+        }
+
+        public override void Connect()
+        {
+            Connected = true;
+            base.Connect();
+        }
+
+        public override void Disconnect()
+        {
+            Connected = false;
+            base.Disconnect();
+        }
+
+        protected override IOperationResult DoCommand(string command, string[] parameters)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override IOperationResult SetDriverPropertyValue<T>(string objectId, string propertyKey, T value)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override IOperationResult SetDriverPropertyValue<T>(string propertyKey, T value)
+        {
+            throw new NotSupportedException();
+        }
+
+        //Refresh All data back from device
+        public void UpdateInverter(InverterData obj)
+        {
+            UpdateGenerating(obj);
+            UpdateConsuming(obj);
+            UpdateBattery(obj);
+            UpdateGrid(obj);
+            // Without this Commit, none of the values set by the four updates above would be
+            // published.
+            Commit();
+        }
+
+        public void UpdateMeter(LatestMeterData obj)
+        {
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryChargeToday", string.Format("{0} kWh", obj.Data.Today.Battery.Charge.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryDischargeToday", string.Format("{0} kWh", obj.Data.Today.Battery.Discharge.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryChargeTotal", string.Format("{0} kWh", obj.Data.Total.Battery.Charge.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryDischargeTotal", string.Format("{0} kWh", obj.Data.Total.Battery.Discharge.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "SolarMeterToday", string.Format("{0} kWh", obj.Data.Today.Solar.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "SolarMeterTotal", string.Format("{0} kWh", obj.Data.Total.Solar.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "ConsumingToday", string.Format("{0} kWh", obj.Data.Today.Consumption.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "ConsumingTotal", string.Format("{0} kWh", obj.Data.Total.Consumption.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridExportToday", string.Format("{0} kWh", obj.Data.Today.Grid.Export.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridExportTotal", string.Format("{0} kWh", obj.Data.Total.Grid.Export.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridImportToday", string.Format("{0} kWh", obj.Data.Today.Grid.Import.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridImportTotal", string.Format("{0} kWh", obj.Data.Total.Grid.Import.ToString()));
+            Commit();
+        }
+
+        public void UpdateEnergyFlow(EnergyFlow obj)
+        {
+            var values = obj.Data.Body.Values;
+
+            PropertyHelper.SafeSetProperty<string>(_properties, "SolarToBattery", string.Format("{0} kWh", values.GenerationToBattery.ToString("0.##")));
+            PropertyHelper.SafeSetProperty<string>(_properties, "SolarToGrid", string.Format("{0} kWh", values.GenerationToGrid.ToString("0.##")));
+            PropertyHelper.SafeSetProperty<string>(_properties, "SolarToHome", string.Format("{0} kWh", values.GenerationToHome.ToString("0.##")));
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryToGrid", string.Format("{0} kWh", values.BatteryToGrid.ToString("0.##")));
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryToHome", string.Format("{0} kWh", values.BatteryToHome.ToString("0.##")));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridToBattery", string.Format("{0} kWh", values.GridToBattery.ToString("0.##")));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridToHome", string.Format("{0} kWh", values.GridToHome.ToString("0.##")));
+            Commit();
+        }
+
+        //Refresh on given Data e.g. "Generating" from Inverter Data
+        public void UpdateGenerating(InverterData obj)
+        {
+            int Power = obj.Data.Solar.Power;
+            string SolarPowerLabel = FormatWattage(Power);
+
+            // The cap applies only to the radial value. The label above is built first and keeps
+            // the real figure, so 5200 W reads "5.2 kW" while the fill stops at 4000. Negative
+            // power is not clamped here.
+            if (Power > GenerationUpperBound) { Power = GenerationUpperBound; }
+
+            PropertyHelper.SafeSetProperty<int>(_properties, "SolarPower", Power);
+            PropertyHelper.SafeSetProperty<string>(_properties, "SolarPowerLabel", SolarPowerLabel);
+
+            int arrayNumber;
+            string CurrentVarName;
+            string VoltageVarName;
+            string VisibleVarName;
+
+            // All five visibility flags are cleared on every refresh before the reported arrays
+            // set theirs back to true. An array that drops out of the response then disappears
+            // instead of showing stale readings. Only five flags are reset, so a sixth or later
+            // array stays visible once shown.
+            for (arrayNumber = 1; arrayNumber <= 5; arrayNumber++)
+            {
+                VisibleVarName = string.Format("SolarArrayVisible{0}", arrayNumber);
+
+                if (!_properties.ContainsKey(VisibleVarName))
+                {
+                    _properties.Add(VisibleVarName, CreateProperty<bool>(new PropertyDefinition(VisibleVarName, VisibleVarName, DevicePropertyType.Boolean)));
+                }
+
+                PropertyHelper.SafeSetProperty<bool>(_properties, VisibleVarName, false);
+            }
+
+            int i = 0;
+
+            // The counter i follows the foreach order and is used to index Arrays again. Both must
+            // walk the same list in the same order. Array properties are created on first sight,
+            // so the dictionary only ever grows.
+            foreach (Grid input in obj.Data.Solar.Arrays)
+            {
+                CurrentVarName = string.Format("SolarArrayCurrent{0}", i + 1);
+                VoltageVarName = string.Format("SolarArrayVoltage{0}", i + 1);
+                VisibleVarName = string.Format("SolarArrayVisible{0}", i + 1);
+
+                // Each array's Voltage is read into CurrentVal and its Current into VoltageVal,
+                // and the two are then written under the "V" and "A" labels below. Any change to
+                // these reads has to keep the names, values and units matching up.
+                double CurrentVal = obj.Data.Solar.Arrays[i].Voltage;
+                double VoltageVal = obj.Data.Solar.Arrays[i].Current;
+
+                if (!_properties.ContainsKey(VoltageVarName))
+                {
+                    _properties.Add(VoltageVarName, CreateProperty<string>(new PropertyDefinition(VoltageVarName, VoltageVarName, DevicePropertyType.String)));
+                }
+
+                if (!_properties.ContainsKey(CurrentVarName))
+                {
+                    _properties.Add(CurrentVarName, CreateProperty<string>(new PropertyDefinition(CurrentVarName, CurrentVarName, DevicePropertyType.String)));
+                }
+
+                PropertyHelper.SafeSetProperty<string>(_properties, VoltageVarName, string.Format("{0} V", CurrentVal.ToString()));
+                PropertyHelper.SafeSetProperty<string>(_properties, CurrentVarName, string.Format("{0} A", VoltageVal.ToString()));
+                PropertyHelper.SafeSetProperty<bool>(_properties, VisibleVarName, true);
+
+                i++;
+            }
+
+        }
+
+        /// <summary>
+        /// Below 1000 the value is shown as whole watts, for example "850 W". From 1000 up it is
+        /// shown in kW with up to two decimals, for example 1234 gives "1.23 kW". Negative input
+        /// always takes the watts branch.
+        /// </summary>
+        private static string FormatWattage(int Wattage)
+        {
+            if (Wattage < 1000)
+            {
+                return string.Format("{0} W", Wattage);
+            }
+            else
+            {
+                double DisplayWatts = Wattage / 1000.0;
+                string DisplayString = string.Format("{0:0.##} kW", DisplayWatts);
+
+                // Strings over seven characters are shortened: one decimal below 100 kW, otherwise
+                // a rounded whole number. For example, 123456 W becomes "123.46 kW", which is too
+                // long, so it becomes "123 kW".
+                if (DisplayString.Length > 7 && DisplayWatts < 100)
+                {
+                    DisplayString = string.Format("{0:0.#} kW", DisplayWatts);
+                }
+                else if (DisplayString.Length > 7)
+                {
+                    DisplayString = string.Format("{0} kW", Convert.ToInt32(DisplayWatts));
+                }
+
+                return DisplayString;
+            }
+        }
+
+        public void UpdateConsuming(InverterData obj)
+        {
+            int Power = obj.Data.Consumption;
+            global::Log.LogDebug(Log, "GivEnergy", "UpdateConsuming", "Consuming Power = {0:0.##}", new object[] { Power });
+            string ConsumingPowerLabel = FormatWattage(Power);
+
+            // Clamps to the ConsumingRadialFill range declared in Initialize. The label was
+            // formatted from the raw value, so the text can exceed the fill.
+            if (Power > ConsumptionUpperBound) { Power = ConsumptionUpperBound; }
+
+            PropertyHelper.SafeSetProperty<int>(_properties, "ConsumingRadialFill", Power);
+            PropertyHelper.SafeSetProperty<string>(_properties, "ConsumingPowerLabel", ConsumingPowerLabel);
+        }
+
+        public void UpdateGrid(InverterData obj)
+        {
+            string GridLabel = string.Empty;
+            string GridPowerLabel = string.Empty;
+            GridLabel = string.Empty;
+
+            int Power = obj.Data.Grid.Power;
+            double current = obj.Data.Grid.Current;
+            double voltage = obj.Data.Grid.Voltage;
+
+            // A negative grid power is read as import, and zero or positive as export. The sign is
+            // dropped afterwards, so GridLabel is the only place the direction survives.
+            if (Power < 0)
+            {
+                GridLabel = "Importing";
+            }
+            else
+            {
+                GridLabel = "Exporting";
+            }
+
+            // NoCurrent has no latch and fires on every refresh where current is zero or negative.
+            // A handler will see it repeated on each poll for as long as the grid stays at zero
+            // current.
+            if (current <= 0.0 && _noCurrent != null) { _noCurrent(); }
+
+            Power = System.Math.Abs(Power);
+            GridPowerLabel = FormatWattage(Power);
+
+            // GridPower takes the absolute value before it is clamped, so this text can exceed
+            // GridUpperBound even though the radial fill cannot. For example, -9500 W shows "9500"
+            // here but fills to 8000.
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridPower", Power.ToString());
+
+            // The label is built from the unclamped value first, so the text stays accurate while
+            // the radial fill is held within the 0..GridUpperBound range declared in Initialize.
+            if (Power > GridUpperBound) { Power = GridUpperBound; }
+
+            var gridCurrent = string.Format("{0} A", current.ToString());
+            var gridVoltage = string.Format("{0} V", voltage.ToString());
+
+            PropertyHelper.SafeSetProperty<int>(_properties, "GridRadialFill", Power);
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridLabel", GridLabel);
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridPowerLabel", GridPowerLabel);
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridCurrent", gridCurrent);
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridVoltage", gridVoltage);
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridStatus", string.Format("{0}, {1}", gridCurrent, gridVoltage));
+        }
+
+        public void UpdateBattery(InverterData obj)
+        {
+
+            int BatteryPercentage = obj.Data.Battery.Percent;
+            int BatteryPower = obj.Data.Battery.Power;
+            int Temp = obj.Data.Battery.Temperature;
+            string ChargingStatus = string.Empty;
+            string BatteryChargingString = string.Empty;
+
+            // A negative battery power is read as charging, and zero or positive as discharging.
+            // Zero therefore reports "0 Discharging".
+            if (BatteryPower < 0)
+            {
+                ChargingStatus = "{0} Charging";
+                BatteryChargingString = "Charging";
+            }
+            else
+            {
+                ChargingStatus = "{0} Discharging";
+                BatteryChargingString = "Discharging";
+            }
+
+            BatteryPower = System.Math.Abs(BatteryPower);
+            // ChargingStatus holds a format string until this point, so this line must run after
+            // the Abs above or a negative number would appear in the text.
+            ChargingStatus = string.Format(ChargingStatus, BatteryPower);
+
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryCharging", BatteryChargingString);
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryPercentage", BatteryPercentage.ToString() + "%");
+            PropertyHelper.SafeSetProperty<int>(_properties, "BatteryRadialFill", BatteryPercentage);
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryPower", ChargingStatus);
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryTemp", Temp.ToString() + "°C");
+
+
+            // isLowBattery makes each event fire once per crossing, not on every poll. The flag
+            // only changes when a handler is attached, so a crossing with no subscriber is
+            // re-detected once one subscribes. A percentage equal to BatteryLowBound counts as
+            // above the threshold.
+            if (BatteryPercentage < BatteryLowBound)
+            {
+                PropertyHelper.SafeSetProperty<string>(_properties, "TitleIcon", "icBatteryLow");
+                if (!isLowBattery && _belowBatteryThreshold != null)
+                {
+                    isLowBattery = true;
+                    _belowBatteryThreshold();
+                }
+            }
+            else
+            {
+                PropertyHelper.SafeSetProperty<string>(_properties, "TitleIcon", "icSun");
+                if (isLowBattery && _aboveBatteryThreshold != null)
+                {
+                    isLowBattery = false;
+                    _aboveBatteryThreshold();
+                }
+            }
+
+        }
+
+
+        public void UpdateSettings(InverterSettings obj)
+        {
+            int i = 0;
+            foreach (var setting in obj.Data)
+            {
+                if (setting.ValidationRules[0] == "boolean")
+                {
+                    string settingID = setting.SettingsId.ToString();
+                    string settingsName = setting.SettingsName;
+                    bool val = Convert.ToBoolean(setting.value);
+                    i++;
+                }
+            }
+        }
+    }
+
+    public class GivEnergyTransport : ATransportDriver
+    {
+        public GivEnergyTransport()
+        {
+
+        }
+
+        public override void SendMethod(string message, object[] parameters)
+        {
+            // Nothing is sent, and nothing is logged, when the message is empty or the parameters
+            // are missing. Parameters are expected in the order authorization value, RequestType,
+            // then body, and the body is required only for Post.
+            if (!string.IsNullOrEmpty(message) && parameters != null)
+            {
+                try
+                {
+                    using (HttpsClient client = new HttpsClient())
+                    {
+                        HttpsClientRequest clientRequest = new HttpsClientRequest();
+                        HttpsClientResponse clientResponse;
+
+                        // The message is appended to the fixed API root, so it must be a relative
+                        // path with no leading slash.
+                        clientRequest.Url = new Crestron.SimplSharp.Net.Http.UrlParser(string.Format("{0}{1}", "https://api.givenergy.cloud/v1/", message));
+                        clientRequest.Header.SetHeaderValue("Authorization", parameters[0].ToString());
+                        clientRequest.Header.SetHeaderValue("Content-Type", "application/json");
+                        clientRequest.Header.SetHeaderValue("Accept", "application/json");
+                        clientRequest.RequestType = (RequestType)parameters[1];
+
+                        if (clientRequest.RequestType == RequestType.Post)
+                        {
+                            clientRequest.ContentString = parameters[2].ToString();
+                        }
+
+                        clientResponse = client.Dispatch(clientRequest);
+
+                        // Only 200 and 201 reach DataHandler. Other codes are only logged, so
+                        // callers get no callback on failure.
+                        if (clientResponse.Code == 200 || clientResponse.Code == 201)
+                        {
+                            DataHandler(clientResponse.ContentString);
+                        }
+                        else
+                        {
+                            global::Log.LogDebug(Log, "GivEnergy", "Send Method", "Response code = {0} ", new object[] { clientResponse.Code });
+                        }
+                    }
+
+                }
+                catch (Exception ex)
+                {
+                    ErrorLog.Warn("{0}: Failed request: {1}, {2}", new object[]
+                    {
+                        "GivEnergy",
+                        message,
+                        ex.Message
+                    });
+                }
+
+            }
+        }
+
+        /// <summary>
+        /// Start and Stop only flip the flag, since the transport holds no connection between
+        /// requests.
+        /// </summary>
+        public override void Start()
+        {
+            IsConnected = true;
+        }
+
+        public override void Stop()
+        {
+            IsConnected = false;
+        }
+    }
+
+    public class IgnoreUnexpectedArraysConverter : IgnoreUnexpectedArraysConverterBase
+    {
+        private readonly IContractResolver _contractResolver;
+        public IgnoreUnexpectedArraysConverter(IContractResolver resolver)
+        {
+            // The resolver is required because CanConvert uses it on every type check.
+            if (resolver == null)
+                throw new ArgumentNullException();
+            this._contractResolver = resolver;
+        }
+
+        /// <summary>
+        /// Primitives and strings are never handled. Only types that the resolver maps to an object
+        /// contract are taken by this converter.
+        /// </summary>
+        public override bool CanConvert(Type objectType)
+        {
+            if (objectType.IsPrimitive || objectType == typeof(string))
+                return false;
+            return _contractResolver.ResolveContract(objectType) is JsonObjectContract;
+        }
+    }
+}

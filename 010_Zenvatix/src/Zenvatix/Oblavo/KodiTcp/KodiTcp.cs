@@ -1,0 +1,76 @@
+using Crestron.RAD.Common.Attributes.ProgrammingInterface;
+using Crestron.RAD.Common.Interfaces;
+using Crestron.SimplSharp;
+using Crestron.SimplSharp.Reflection;
+using Crestron.RAD.DeviceTypes.VideoServer;
+using Crestron.RAD.Common.Enums;
+
+namespace Zenvatix.Oblavo.KodiTcp
+{
+    #region Source Code
+
+    public class KodiTcp : ABasicVideoServer, ITcp
+    {
+        private string __TempUsername;
+
+        private string __TempPassword;
+
+        #region Constructors
+
+            public KodiTcp()
+                : base()
+            {
+
+            }
+
+#endregion
+
+        #region Properties
+
+        public string TempUsername
+        {
+            get { return this.__TempUsername; }
+            set { this.__TempUsername = value; }
+        }
+
+        public string TempPassword
+        {
+            get { return this.__TempPassword; }
+            set { this.__TempPassword = value; }
+        }
+        #endregion
+
+        #region
+
+        /// <summary>
+        /// Overriding the soft key "OverrideUserneme"
+        /// </summary>
+        /// <param name="username"></param>
+        public override void OverrideUsername(string username)
+        {
+            this.TempUsername = username;
+            base.OverrideUsername(username);
+        }
+
+        #endregion
+
+        #region
+
+        /// <summary>
+        /// Overriding the soft key "OverridePassword"
+        /// </summary>
+        /// <param name="password"></param>
+        public override void OverridePassword(string password)
+        {
+            this.TempPassword = password;
+            base.OverridePassword(password);
+        }
+        #endregion
+
+        int ITcp.Port
+        {
+            get { return base.Port; }
+        }
+    } 
+    #endregion
+}

@@ -1,0 +1,501 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Crestron.RAD.Common.BasicDriver;
+using Crestron.RAD.Common.Enums;
+using Crestron.RAD.Common.Transports;
+using Crestron.RAD.DeviceTypes.Gateway;
+using Crestron.SimplSharp;
+using Newtonsoft.Json;
+using Zenvatix.Oblavo.CaldeDor;
+using Zenvatix.Oblavo.CaldeDor.API;
+using Zenvatix.Oblavo.CaldeDor.Devices;
+using RADCommon.Devices.Gateway.Interfaces;
+
+namespace midaLio
+{
+	sealed class CaldeDorGateway : AGatewayProtocol, IDisposable
+	{
+		private BridaTo m_Plugin;
+		private CCriticalSection m_Semaphore = new CCriticalSection();
+
+ 		private CTimer m_DeferredCmd;
+		private CTimer m_SendTimer;
+
+		private int m_CurrentQueue;
+		private List<QueueEntry> m_Queue;
+		private Dictionary<string, ACaldeDorPairedDevice> m_Shades;
+
+		string m_Path;
+
+		private bool m_bLicenceOK;
+		private CTimer m_TrialLicence;
+
+		public CaldeDorGateway(BridaTo inPlugin, ISerialTransport intX, byte pauseTime):base(intX, pauseTime)
+		{
+			this.m_Plugin = inPlugin;
+			this.ValidateResponse = this._AnalyzeResponse;
+
+			this.m_Shades = new Dictionary<string, ACaldeDorPairedDevice>();
+			this.m_Queue = new List<QueueEntry>();
+
+			this.m_DeferredCmd = new CTimer(_DeferredCmdTime, 2000);
+			this.m_DeferredCmd.Stop();
+
+			this.StartPolling();
+		}
+
+		private void _cmdDevice(object sender, CaldeDorDeviceEventArgs e)
+		{
+			string strCmd;
+
+			string strTarget = (e.CmdTarget == CaldeDorDeviceEventArgs.Target.device) ? "/device" : "/group";
+			string strURL = string.Format("{0}/{1}/command", strTarget, e.DeviceId);
+
+			switch (e.Cmd)
+			{
+				case CaldeDorDeviceEventArgs.Command.close:
+					{
+						strCmd = "command={\"action\":\"close\"}";
+						break;
+					}
+				case CaldeDorDeviceEventArgs.Command.stop:
+					{
+						strCmd = "command={\"action\":\"stop\"}";
+						break;
+					}
+				case CaldeDorDeviceEventArgs.Command.open:
+					{
+						strCmd = "command={\"action\":\"open\"}";
+						break;
+					}
+				case CaldeDorDeviceEventArgs.Command.move:
+					{
+						strCmd = "command={\"action\":\"move\",\"position\":" + e.Position.ToString("0.0") + "}";
+						break;
+					}
+				case CaldeDorDeviceEventArgs.Command.preset:
+					{
+						strCmd = "command={\"action\":\"move\",\"preset\":" + e.Index + "}";
+						break;
+					}
+				default:
+					{
+						strCmd = "Something is wrong";
+						break;
+					}
+			}
+
+			this.PrepareStringThenSend(new CommandSet("Cmd", strURL, CommonCommandGroupType.CssMisc, null, true,CommandPriority.Low,0)
+			{
+				Parameters = new object[]
+				{
+					strCmd,
+				},
+			});
+
+			//////////////////////////////////////////////////////////////////
+			///After a command we defer the status request, as CaldeDor may
+			///take some time to reflect the newly commanded status
+
+			if (e.CmdTarget == CaldeDorDeviceEventArgs.Target.group)
+			{
+				m_Path = string.Format("/group/{0}/status", e.DeviceId);
+				m_DeferredCmd.Reset();
+				return;
+			}
+
+			if (e.CmdTarget == CaldeDorDeviceEventArgs.Target.device)
+			{
+				m_Path = string.Format("/device/{0}/status", e.DeviceId);
+				m_DeferredCmd.Reset();
+				return;
+			}
+		}
+
+		protected override bool PrepareStringThenSend(CommandSet command)
+		{
+			if(m_bLicenceOK)
+				return base.PrepareStringThenSend(command);
+
+			ErrorLog.Warn("CaldeDor: Cannot process command as the licence has expired");
+			return true;
+		}
+
+		private void _DeferredCmdTime(object o)
+		{
+			if (m_bLicenceOK == true)
+			{
+				if (!string.IsNullOrEmpty(m_Path))
+					PrepareStringThenSend(new CommandSet("DeferredInfo", m_Path, CommonCommandGroupType.CssMisc, null, true, CommandPriority.Low, 0));
+			}
+			else
+			{
+				ErrorLog.Warn("CaldeDor: Cannot process deferred command as the licence has expired");
+			}
+		}
+
+		private ValidatedRxData _AnalyzeResponse(string response, CommonCommandGroupType inType)
+		{
+			try
+			{
+				CaldeDorResponse _response = JsonConvert.DeserializeObject<CaldeDorResponse>("{ " + response + " }");
+
+				if (_response != null)
+				{
+
+					if (_response.gateway != null)
+					{
+						string strSerial = _response.gateway.serial;
+						_ValidateGateway(strSerial);
+					}
+
+					if (_response.devicelist != null)
+					{
+						foreach (DeviceListItemResponse device in _response.devicelist)
+						{
+							if (_ShadeExists(device.id))
+							{
+								if (device.visible == 0)
+									_ShadeRemove(device.id);
+							}
+							else
+							{
+								if (device.visible > 0)
+								{
+									PrepareStringThenSend(new CommandSet("ShadeRequest", "/device/" + device.id, CommonCommandGroupType.DevCec, null, true, CommandPriority.Low, 0));
+								}
+							}
+						}
+					}
+
+					if (_response.device != null)
+					{
+						if (!_ShadeExists(_response.device.id))
+						{
+							string name = string.Format("Shade: {0}@{1} [{2}]", _response.device.SafeName, _response.device.SafeRoom, _response.device.SafeModel);
+							_ShadeAdd(_response.device.id, name);
+
+							CaldeDorShadeDevice _shade = m_Shades[_DeviceId(_response.device.id)] as CaldeDorShadeDevice;
+							if (_shade != null)
+							{
+								_shade.UpdatePresets(_response.device.presets);
+							}
+						}
+					}
+
+					if (_response.status != null)
+					{
+						CaldeDorShadeDevice _shade = m_Shades[_DeviceId(_response.status.id)] as CaldeDorShadeDevice;
+						if (_shade != null)
+						{
+							_shade.Update(_response.status.status, _response.status.position);
+						}
+					}
+
+					//////////////////////////////////////////////////////////////////////////
+					///Group stuff
+
+					if (_response.grouplist != null)
+					{
+						foreach(int nGroup in _response.grouplist)
+						{
+							if (!_GroupExists(nGroup))
+							{
+								PrepareStringThenSend(new CommandSet("GroupRequest", "/group/" + nGroup, CommonCommandGroupType.DevCec, null, true, CommandPriority.Low, 0));
+							}
+						}
+					}
+
+					if (_response.group != null)
+					{
+						if (!_GroupExists(_response.group.id))
+						{
+							string name = string.Format("Group: {0}", _response.group.name);
+							_GroupAdd(_response.group.id, name);
+						}
+					}
+
+					if (_response.groupstatus != null)
+					{
+						CaldeDorGroupDevice _group = m_Shades[_GroupId(_response.groupstatus.id)] as CaldeDorGroupDevice;
+						if (_group != null)
+						{
+							_group.Update(_response.groupstatus.status);
+						}
+					}
+				}
+				else
+				{
+					ErrorLog.Error("CaldeDor: Response parse error : " + response);
+				}
+			}
+			catch (Exception ex)
+			{
+				ErrorLog.Error("CaldeDor: Response parse exception : " + response + ", " + ex.Message);
+			}
+
+			ValidatedRxData data = new ValidatedRxData(true, "");
+			data.Ignore = true;
+			return data;
+		}
+
+		public void SetConnectionState(bool status)
+		{
+			if (IsConnected != status) IsConnected = status;
+
+			// update all paired devices
+			foreach (ACaldeDorPairedDevice device in m_Shades.Values)
+			{
+				device.UpdateConnectionStatus(status);
+			}
+		}
+
+		protected override void ConnectionChangedEvent(bool status)
+		{
+			base.ConnectionChangedEvent(status);
+		}
+
+		private static string _DeviceId(int inId)
+		{
+			return string.Format("SGShade-{0:000}", inId);
+		}
+		private static string _GroupId(int inId)
+		{
+			return string.Format("SGGroup-{0:000}", inId);
+		}
+
+		private bool _DeviceExists(string device_id)
+		{
+			return !(Devices.FirstOrDefault(item => item.Id == device_id) == null);
+		}
+		private bool _ShadeExists(int stuff)
+		{
+			return this._DeviceExists(_DeviceId(stuff));
+		}
+		private bool _GroupExists(int stuff)
+		{
+			return this._DeviceExists(_GroupId(stuff));
+		}
+
+		private void _ValidateGateway(string serial)
+		{
+			_ShadeAdd(QueueEntry.enumDiscovery.Devices, 0);
+			_ShadeAdd(QueueEntry.enumDiscovery.Groups, 0);
+		}
+
+		private void _ShadeAdd(int stuff, string name)
+		{
+			CaldeDorShadeDevice device = new CaldeDorShadeDevice(stuff);
+
+			var pairedDevice = new GatewayPairedDeviceInformation(_DeviceId(stuff), name, device.Description, device.Manufacturer, device.BaseModel, device.SgType, device.SgSubType);
+
+			this.AddPairedDevice(pairedDevice, device);
+			m_Shades.Add(_DeviceId(stuff), device);
+
+			// event thingy
+			device.Command += this._cmdDevice;
+			device.UpdateConnectionStatus(IsConnected);
+
+			_ShadeAdd(QueueEntry.enumDiscovery.Shade, stuff);
+		}
+	
+		private void _ShadeRemove(int stuff)
+		{
+			_ShadeRemove(QueueEntry.enumDiscovery.Shade, stuff);
+
+			this.RemovePairedDevice(_DeviceId(stuff));
+			m_Shades.Remove(_DeviceId(stuff));
+		}
+
+		private void _GroupAdd(int stuff, string name)
+		{
+			CaldeDorGroupDevice device = new CaldeDorGroupDevice(stuff);
+
+			var pairedDevice = new GatewayPairedDeviceInformation(_GroupId(stuff), name, device.Description, device.Manufacturer, device.BaseModel, device.SgType, device.SgSubType);
+
+			this.AddPairedDevice(pairedDevice, device);
+			m_Shades.Add(_GroupId(stuff), device);
+
+			// event thingy
+			device.Command += this._cmdDevice;
+			device.UpdateConnectionStatus(IsConnected);
+
+			_ShadeAdd(QueueEntry.enumDiscovery.Group, stuff);
+		}
+
+		private void _GroupRemove(int stuff)
+		{
+			_ShadeRemove(QueueEntry.enumDiscovery.Group, stuff);
+
+			this.RemovePairedDevice(_GroupId(stuff));
+			m_Shades.Remove(_GroupId(stuff));
+		}
+
+		public void StartPolling()
+		{
+			this.StopPolling();
+			m_SendTimer = new CTimer(_SendTimerCallback, null, 1000, 1000);
+		}
+
+		private void _ShadeAdd(QueueEntry.enumDiscovery action, int index)
+		{
+			try
+			{
+				m_Semaphore.Enter();
+				QueueEntry item = m_Queue.FirstOrDefault(e => (e.GetKind() == action) && (e.GetId() == index));
+				if (item == null)
+				{
+					QueueEntry entry = new QueueEntry();
+					entry.SetKind(action);
+					entry.SetId(index);
+					m_Queue.Add(entry);
+				}
+			}
+			finally
+			{
+				m_Semaphore.Leave();
+			}
+		}
+
+		private void _ShadeRemove(QueueEntry.enumDiscovery action, int index)
+		{
+			try
+			{
+				m_Semaphore.Enter();
+
+				QueueEntry item = m_Queue.FirstOrDefault(e => (e.GetKind() == action) && (e.GetId() == index));
+				if (item != null)
+				{
+					m_Queue.Remove(item);
+				}
+			}
+			finally
+			{
+				m_Semaphore.Leave();
+			}
+		}
+
+		private void _SendTimerCallback(object o)
+		{
+			try
+			{
+				m_Semaphore.Enter();
+
+				if (m_Queue.Count == 0)
+				{
+					this.PrepareStringThenSend(new CommandSet("Discovery", "/gateway", CommonCommandGroupType.KeypadStrings, null, true, CommandPriority.Low, 0));
+				}
+				else
+				{
+					m_CurrentQueue = ++m_CurrentQueue % m_Queue.Count;
+
+					QueueEntry item = m_Queue[m_CurrentQueue];
+					switch (item.GetKind())
+					{
+						case QueueEntry.enumDiscovery.Devices:
+							{
+								this.PrepareStringThenSend(new CommandSet("DeviceList", "/device/list", CommonCommandGroupType.CssMisc, null, true, CommandPriority.Low, 0));
+								break;
+							}
+
+						case QueueEntry.enumDiscovery.Shade:
+							{
+								this.PrepareStringThenSend(new CommandSet("ShadeInfo", string.Format("/device/{0}/status", item.GetId()), CommonCommandGroupType.CssMisc, null, true, CommandPriority.Low, 0));
+								break;
+							}
+
+						case QueueEntry.enumDiscovery.Groups:
+							{
+								this.PrepareStringThenSend(new CommandSet("GroupList", "/group/list", CommonCommandGroupType.CssMisc, null, true, CommandPriority.Low, 0));
+								break;
+							}
+
+						case QueueEntry.enumDiscovery.Group:
+							{
+								this.PrepareStringThenSend(new CommandSet("GroupInfo", string.Format("/group/{0}/status", item.GetId()), CommonCommandGroupType.CssMisc, null, true, CommandPriority.Low, 0));
+								break;
+							}
+					}
+				}
+			}
+			finally
+			{
+				m_Semaphore.Leave();
+			}
+		}
+
+		public void StopPolling()
+		{
+			if (m_SendTimer != null)
+			{
+				m_SendTimer.Stop();
+				m_SendTimer.Dispose();
+				m_SendTimer = null;
+			}
+		}
+
+		void IDisposable.Dispose()
+		{
+			this.StopPolling();
+
+			if (m_DeferredCmd != null)
+			{
+				m_DeferredCmd.Stop();
+				m_DeferredCmd.Dispose();
+				m_DeferredCmd = null;
+			}
+		}
+
+		//////////////////////////////////////////////////////////////////////////
+		#region Trial licence stuff
+		private CTimer OnTrialExpires
+		{
+			get { return m_TrialLicence; }
+			set { m_TrialLicence = value; }
+		}
+
+		internal void OnTrialExpired(object o)
+		{
+			Log("Trial mode has expired.");
+			this.m_bLicenceOK = false;
+			this.OnTrialExpires = null;
+		}
+		#endregion
+
+		public override void SetUserAttribute(string pAttribute, string pValue)
+		{
+			switch (pAttribute)
+			{
+				case "LicKey":
+					{
+						string licInput = (string.IsNullOrEmpty(pValue)) ? "" : pValue;
+
+						Log(string.Format("Validating licence key: '{0}'", licInput));
+
+						this.m_bLicenceOK = LicenceVerifier.VerifyLicence("CaldeDor", "CurtainTwitchers", licInput);
+						if (!m_bLicenceOK)
+						{
+							Log("Licence Check Failed - Falling back to trial mode");
+							this.m_bLicenceOK = true;
+							this.OnTrialExpires = new CTimer(OnTrialExpired, 3600000);
+						}
+						else
+						{
+							this.m_bLicenceOK = true;
+							if (this.OnTrialExpires != null)
+							{
+								this.OnTrialExpires.Stop();
+								if (!this.OnTrialExpires.Disposed)
+								{
+									this.OnTrialExpires.Dispose();
+								}
+								this.OnTrialExpires = null;
+							}
+						}
+						break;
+					}
+			}
+		}
+	}
+}

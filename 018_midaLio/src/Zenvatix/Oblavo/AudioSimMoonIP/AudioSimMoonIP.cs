@@ -1,0 +1,30 @@
+using System;
+using Crestron.RAD.Common.Transports;
+using Crestron.SimplSharp;
+using Crestron.RAD.Common.BasicDriver;
+using Crestron.RAD.Common.ExtensionMethods;
+using Crestron.RAD.Common.Interfaces;
+using Crestron.RAD.DeviceTypes.RADAVReceiver;
+using Crestron.RAD.Common.Helpers;
+using Crestron.RAD.Common;
+using Crestron.RAD.Common.Logging;
+using Crestron.RAD.Common.Enums;
+using Crestron.SimplSharp.Cryptography;
+
+namespace Zenvatix.Oblavo.AudioSimMoonIp
+{
+    public class AudioSimMoonIP : ABasicAVReceiver, ITcp, ISerial, IDisposable
+    {
+        public AudioSimMoonIP()
+        {
+        }
+
+        int ITcp.Port
+        {
+            get
+            {
+                return Port;
+            }
+        }
+    }
+}

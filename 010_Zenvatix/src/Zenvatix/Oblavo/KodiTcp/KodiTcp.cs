@@ -49,6 +49,7 @@ namespace Zenvatix.Oblavo.KodiTcp
         public override void OverrideUsername(string username)
         {
             this.TempUsername = username;
+            ((KodiTcpTransport)ConnectionTransport).Username = username;
             base.OverrideUsername(username);
         }
 
@@ -63,9 +64,30 @@ namespace Zenvatix.Oblavo.KodiTcp
         public override void OverridePassword(string password)
         {
             this.TempPassword = password;
+            ((KodiTcpTransport)ConnectionTransport).Password = password;
             base.OverridePassword(password);
         }
         #endregion
+
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            var transport = new KodiTcpTransport
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger,
+                EnableRxDebug = InternalEnableRxDebug,
+                EnableTxDebug = InternalEnableTxDebug
+            };
+            // Kodi serves its JSON-RPC API at /jsonrpc.
+            transport.Initialise(ipAddress, port, "jsonrpc", TempUsername, TempPassword);
+            ConnectionTransport = transport;
+
+            Protocol = new KodiTcpProtocol(ConnectionTransport, Id)
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger
+            };
+        }
 
         int ITcp.Port
         {

@@ -1,0 +1,125 @@
+// Does the processor's part: loads a driver's assembly, creates its start class, initialises it, sets its user
+// attributes, connects it, then calls its public methods on typed lines. It holds no driver logic.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Crestron.RAD.Common.BasicDriver;
+using Crestron.RAD.Common.Enums;
+using Crestron.RAD.Common.Interfaces;
+using Crestron.SimplSharp;
+
+namespace Host
+{
+    public class DriverHost
+    {
+        DriverHost(object device)
+        {
+            Device = device;
+        }
+
+        public object Device { get; private set; }
+
+        /// <summary>The class the processor creates: the public device class of the driver's assembly.</summary>
+        public static Type StartClass(string driver)
+        {
+            Type[] types = Assembly.Load(new AssemblyName(driver)).GetExportedTypes()
+                .Where(t => !t.IsAbstract && typeof(ITcp).IsAssignableFrom(t)).ToArray();
+            if (types.Length != 1)
+                throw new InvalidOperationException(string.Format("{0} has {1} start classes", driver, types.Length));
+            return types[0];
+        }
+
+        /// <summary>Creates, initialises, configures and connects the driver as the processor does.</summary>
+        public static DriverHost Start(string driver, string ip, int port, IEnumerable<string> attributes)
+        {
+            var host = new DriverHost(Activator.CreateInstance(StartClass(driver)));
+            var device = host.Device as ABaseDevice;
+            var tcp = host.Device as ITcp;
+            if (tcp != null)
+            {
+                device.Port = port;
+                tcp.Initialize(IPAddress.Parse(ip), port);
+            }
+            foreach (string attribute in attributes) host.Run(attribute);
+            device.Connect();
+            return host;
+        }
+
+        /// <summary>
+        /// One typed line: "Name=Value" sets a user attribute, "wait ms" waits, "@id Method args" calls a paired
+        /// device and "Method args" the driver. Answers what the method returns.
+        /// </summary>
+        public object Run(string line)
+        {
+            string[] words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return null;
+            if (words[0] == "wait")
+            {
+                Thread.Sleep(int.Parse(words[1]));
+                return null;
+            }
+            int equals = words[0].IndexOf('=');
+            if (words.Length == 1 && equals > 0)
+            {
+                SetAttribute(words[0].Substring(0, equals), words[0].Substring(equals + 1));
+                return null;
+            }
+            object target = Device;
+            if (words[0].StartsWith("@"))
+            {
+                if (!Processor.Devices.TryGetValue(words[0].Substring(1), out target))
+                    throw new ArgumentException("No paired device " + words[0]);
+                words = words.Skip(1).ToArray();
+            }
+            return Call(target, words[0], words.Skip(1).ToArray());
+        }
+
+        void SetAttribute(string id, string value)
+        {
+            var device = (ABaseDevice)Device;
+            UserAttribute attribute = device.UserAttributes.FirstOrDefault(a => a.Id == id);
+            UserAttributeDataType type = attribute == null ? UserAttributeDataType.String : attribute.DataType;
+            if (type == UserAttributeDataType.Boolean) device.SetUserAttribute(id, bool.Parse(value));
+            else if (type == UserAttributeDataType.Number) device.SetUserAttribute(id, ushort.Parse(value));
+            else device.SetUserAttribute(id, value);
+        }
+
+        static object Call(object target, string name, string[] args)
+        {
+            foreach (MethodInfo method in target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .Where(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase) && m.GetParameters().Length == args.Length))
+            {
+                object[] values;
+                if (TryConvert(args, method.GetParameters(), out values))
+                {
+                    try { return method.Invoke(target, values); }
+                    catch (TargetInvocationException e) { throw e.InnerException; }
+                }
+            }
+            throw new ArgumentException(string.Format("{0} has no method {1} taking {2} argument(s) like these", target.GetType().Name, name, args.Length));
+        }
+
+        static bool TryConvert(string[] args, ParameterInfo[] parameters, out object[] values)
+        {
+            values = new object[args.Length];
+            for (int i = 0; i < args.Length; i++)
+            {
+                Type type = Nullable.GetUnderlyingType(parameters[i].ParameterType) ?? parameters[i].ParameterType;
+                try
+                {
+                    if (args[i] == "null") values[i] = null;
+                    else if (type.IsEnum) values[i] = Enum.Parse(type, args[i], true);
+                    else values[i] = Convert.ChangeType(args[i], type, CultureInfo.InvariantCulture);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+    }
+}

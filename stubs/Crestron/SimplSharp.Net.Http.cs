@@ -1,0 +1,126 @@
+// Stand-in for the processor's HTTP client (Crestron.SimplSharp.Net.Http), over System.Net.Http.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+
+namespace Crestron.SimplSharp.Net
+{
+    /// <summary>
+    /// Stand-in only: sends the requests of the processor's HTTP clients. The setting CRESTRON_HOSTS
+    /// ("host=http://127.0.0.1:port,...") points a host that a driver names in its code at this machine.
+    /// </summary>
+    internal static class WebDispatcher
+    {
+        static readonly System.Net.Http.HttpClient Client = new System.Net.Http.HttpClient(new HttpClientHandler { UseCookies = false })
+        {
+            Timeout = System.Threading.Timeout.InfiniteTimeSpan
+        };
+
+        internal static string Redirect(string url)
+        {
+            var uri = new Uri(url);
+            string hosts = Environment.GetEnvironmentVariable("CRESTRON_HOSTS") ?? string.Empty;
+            foreach (string entry in hosts.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] pair = entry.Split(new[] { '=' }, 2);
+                if (pair.Length == 2 && string.Equals(pair[0].Trim(), uri.Host, StringComparison.OrdinalIgnoreCase))
+                    return pair[1].Trim().TrimEnd('/') + uri.PathAndQuery;
+            }
+            return url;
+        }
+
+        /// <summary>Sends one request and answers its status code and body; a timeout of 0 waits as long as it takes.</summary>
+        internal static KeyValuePair<int, string> Send(string method, string url, IEnumerable<KeyValuePair<string, string>> headers,
+            string content, int timeoutSeconds)
+        {
+            var request = new HttpRequestMessage(new HttpMethod(method), Redirect(url));
+            string contentType = null;
+            foreach (var header in headers)
+            {
+                if (string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase)) contentType = header.Value;
+                else request.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
+            if (content != null)
+            {
+                request.Content = new StringContent(content, Encoding.UTF8);
+                if (contentType != null) request.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
+            }
+            using (var cancel = timeoutSeconds > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)) : new CancellationTokenSource())
+            using (HttpResponseMessage response = Client.SendAsync(request, cancel.Token).GetAwaiter().GetResult())
+                return new KeyValuePair<int, string>((int)response.StatusCode, response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+        }
+    }
+}
+
+namespace Crestron.SimplSharp.Net.Http
+{
+    public enum RequestType { Get, Post, Put }
+
+    public class HttpHeader
+    {
+        public HttpHeader(string name, string value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public string Name { get; private set; }
+        public string Value { get; private set; }
+    }
+
+    public class HttpHeaders
+    {
+        internal readonly List<HttpHeader> All = new List<HttpHeader>();
+
+        public void AddHeader(HttpHeader header) { All.Add(header); }
+    }
+
+    public class UrlParser
+    {
+        readonly string url;
+
+        public UrlParser(string url) { this.url = url; }
+
+        public override string ToString() { return url; }
+    }
+
+    public class HttpClientRequest
+    {
+        public HttpClientRequest()
+        {
+            Header = new HttpHeaders();
+        }
+
+        public HttpHeaders Header { get; private set; }
+        public UrlParser Url { get; set; }
+        public RequestType RequestType { get; set; }
+        public string ContentString { get; set; }
+    }
+
+    public class HttpClientResponse
+    {
+        public int Code { get; internal set; }
+        public string ContentString { get; internal set; }
+    }
+
+    public class HttpClient : IDisposable
+    {
+        /// <summary>In seconds; it counts only while TimeoutEnabled is set.</summary>
+        public int Timeout { get; set; }
+        public bool TimeoutEnabled { get; set; }
+
+        /// <summary>Sends the request and answers the device's reply, whatever its status.</summary>
+        public HttpClientResponse Dispatch(HttpClientRequest request)
+        {
+            var headers = request.Header.All.Select(h => new KeyValuePair<string, string>(h.Name, h.Value));
+            var reply = WebDispatcher.Send(request.RequestType.ToString().ToUpperInvariant(), request.Url.ToString(), headers,
+                request.RequestType == RequestType.Get ? null : request.ContentString ?? string.Empty, TimeoutEnabled ? Timeout : 0);
+            return new HttpClientResponse { Code = reply.Key, ContentString = reply.Value };
+        }
+
+        public void Dispose() { }
+    }
+}

@@ -1,0 +1,41 @@
+// Console front of the device stand-ins: dotnet run --project stubs/Devices -- <device> <port> [options]
+using System;
+using System.Threading;
+
+namespace Devices
+{
+    public static class Program
+    {
+        const string Usage = "usage: <device> <port> [options]\n" +
+            "  kodi <port> [user] [password]      (default user kodi, password kodi)";
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine(Usage);
+                return 2;
+            }
+            int port = int.Parse(args[1]);
+            StandIn device;
+            switch (args[0].ToLowerInvariant())
+            {
+                case "kodi":
+                    device = new Kodi(port, Arg(args, 2, "kodi"), Arg(args, 3, "kodi"));
+                    break;
+                default:
+                    Console.Error.WriteLine(Usage);
+                    return 2;
+            }
+            device.Start();
+            Console.WriteLine("{0} stand-in listening on port {1}; Ctrl+C ends it.", device.Name, port);
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+
+        static string Arg(string[] args, int index, string fallback)
+        {
+            return args.Length > index ? args[index] : fallback;
+        }
+    }
+}

@@ -104,4 +104,70 @@ namespace Devices
             return header == expected;
         }
     }
+
+    /// <summary>A TCP device: each connection is served on its own thread by Converse.</summary>
+    public abstract class TcpStandIn : StandIn
+    {
+        readonly TcpListener listener;
+
+        protected TcpStandIn(string name, int port) : this(name, IPAddress.Loopback, port) { }
+
+        protected TcpStandIn(string name, IPAddress address, int port) : base(name, port)
+        {
+            listener = new TcpListener(address, port);
+        }
+
+        public override void Start()
+        {
+            listener.Start();
+            new Thread(Listen) { IsBackground = true }.Start();
+        }
+
+        public override void Dispose()
+        {
+            listener.Stop();
+        }
+
+        /// <summary>Serves one connection until either side closes it.</summary>
+        protected abstract void Converse(NetworkStream stream);
+
+        void Listen()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); }
+                catch (Exception) { return; }
+                new Thread(() =>
+                {
+                    using (client)
+                    {
+                        try { Converse(client.GetStream()); }
+                        catch (IOException) { }
+                        catch (ObjectDisposedException) { }
+                    }
+                }) { IsBackground = true }.Start();
+            }
+        }
+
+        /// <summary>The text up to the terminator (left out), or null when the connection closes first.</summary>
+        protected static string ReadUntil(NetworkStream stream, string terminator)
+        {
+            var text = new StringBuilder();
+            int b;
+            while ((b = stream.ReadByte()) >= 0)
+            {
+                text.Append((char)b);
+                if (text.Length >= terminator.Length && text.ToString(text.Length - terminator.Length, terminator.Length) == terminator)
+                    return text.ToString(0, text.Length - terminator.Length);
+            }
+            return null;
+        }
+
+        protected static void Write(NetworkStream stream, string text)
+        {
+            byte[] bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
+        }
+    }
 }

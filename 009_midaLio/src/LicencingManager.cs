@@ -586,12 +586,3 @@ namespace midaLio
 		}
 	}
 }
-namespace Zenvatix.SimplSharp
-{
-	public interface IStorageManager
-	{
-		void Set<T>(string key, T value);
-		T Get<T>(string key);
-		void Clear(string key);
-	}
-}

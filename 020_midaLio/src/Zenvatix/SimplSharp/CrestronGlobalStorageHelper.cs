@@ -450,7 +450,7 @@ namespace Zenvatix.SimplSharp
         /// <param name="value">The value</param>
         protected override void SetUlong(string key, ulong value)
         {
-            CrestronDataStore.CDS_ERROR result = CrestronDataStoreStatic.SetGlobalLongValue(key, value);
+            CrestronDataStore.CDS_ERROR result = CrestronDataStoreStatic.SetGlobalULongValue(key, value);
 
             if (result != CrestronDataStore.CDS_ERROR.CDS_SUCCESS)
             {

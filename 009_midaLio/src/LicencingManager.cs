@@ -16,7 +16,8 @@ namespace midaLio
 		InvalidProduct = 3,
 		LicenceExpired = 4,
 		LicenceRevoked = 5,
-		NoContact = 6
+		NoContact = 6,
+		NotInitialized = 7
 	}
 	internal sealed class LicenceRecord
 	{

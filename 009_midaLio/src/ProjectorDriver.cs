@@ -42,7 +42,7 @@ namespace midaLio
             {
                 if(!commandSet.CommandPrepared)
                 {
-                    commandSet.Command = commandSet.Command;
+                    commandSet.Command = System.Text.RegularExpressions.Regex.Unescape(commandSet.Command);
                     commandSet.CommandPrepared = true;
                 }
 

@@ -146,6 +146,8 @@ namespace Crestron.RAD.Common.BasicDriver
         public CommandPriority Priority { get; private set; }
         public StandardCommandsEnum StandardCommand { get; private set; }
         public object[] Parameters { get; set; }
+        /// <summary>Set by a driver once it has turned the command into what goes out.</summary>
+        public bool CommandPrepared { get; set; }
 
         public override string ToString() { return Name + ": " + Command; }
     }
@@ -168,6 +170,8 @@ namespace Crestron.RAD.Common.BasicDriver
     /// <summary>What the driver data says about the device's responses.</summary>
     public class DataValidation
     {
+        /// <summary>The polls of a device that is on.</summary>
+        public StandardCommandsEnum[] PowerOnPollingSequence { get; set; }
     }
 
     public class ResponseValidation
@@ -208,6 +212,17 @@ namespace Crestron.RAD.Common.BasicDriver
         public Dictionary<StandardCommandsEnum, string> StandardCommands { get; set; } = new Dictionary<StandardCommandsEnum, string>();
         /// <summary>The device's command text for each custom command, by name.</summary>
         public Dictionary<string, string> CustomCommands { get; set; } = new Dictionary<string, string>();
+        /// <summary>The device's command text for each input it offers, by name.</summary>
+        public Dictionary<string, string> Inputs { get; set; } = new Dictionary<string, string>();
+        /// <summary>How replies reduce to state, by state name ("Power", "Input").</summary>
+        public Dictionary<string, FeedbackValues> Feedback { get; set; } = new Dictionary<string, FeedbackValues>();
+    }
+
+    /// <summary>A reply holding Header carries the state as the character after it, named by Values.</summary>
+    public class FeedbackValues
+    {
+        public string Header { get; set; }
+        public Dictionary<string, string> Values { get; set; } = new Dictionary<string, string>();
     }
 
     public class UserAttribute

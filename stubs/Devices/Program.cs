@@ -7,7 +7,8 @@ namespace Devices
     public static class Program
     {
         const string Usage = "usage: <device> <port> [options]\n" +
-            "  kodi <port> [user] [password]      (default user kodi, password kodi)";
+            "  kodi <port> [user] [password]      (default user kodi, password kodi)\n" +
+            "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)";
 
         public static int Main(string[] args)
         {
@@ -22,6 +23,9 @@ namespace Devices
             {
                 case "kodi":
                     device = new Kodi(port, Arg(args, 2, "kodi"), Arg(args, 3, "kodi"));
+                    break;
+                case "jvc":
+                    device = new Jvc(port, Arg(args, 2, ""), int.Parse(Arg(args, 3, "0")));
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

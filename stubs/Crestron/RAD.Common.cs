@@ -191,6 +191,7 @@ namespace Crestron.RAD.Common.BasicDriver
     {
         public CrestronSerialDeviceApi CrestronSerialDeviceApi { get; set; } = new CrestronSerialDeviceApi();
         public List<UserAttribute> UserAttributes { get; set; } = new List<UserAttribute>();
+        public SwitcherApi Switcher { get; set; }
 
         internal static RootObject Load(Assembly assembly)
         {

@@ -14,6 +14,23 @@ namespace Zenvatix.Oblavo.Kramer3000Tcp
 		{
 		}
 
+		public void Initialize(IPAddress ipAddress, int port)
+		{
+			ConnectionTransport = new TcpTransport(ipAddress, port)
+			{
+				EnableLogging = InternalEnableLogging,
+				CustomLogger = InternalCustomLogger,
+				EnableRxDebug = InternalEnableRxDebug,
+				EnableTxDebug = InternalEnableTxDebug
+			};
+
+			Protocol = new Kramer3000TcpProtocol(ConnectionTransport, Id)
+			{
+				EnableLogging = InternalEnableLogging,
+				CustomLogger = InternalCustomLogger
+			};
+		}
+
 		int ITcp.Port
 		{
 			get

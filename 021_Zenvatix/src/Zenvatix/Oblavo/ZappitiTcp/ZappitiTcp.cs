@@ -53,6 +53,25 @@ namespace Zenvatix.Oblavo.ZappitiTcp
 			}
 		}
 
+		public void Initialize(IPAddress ipAddress, int port)
+		{
+			var transport = new ZappitiTcpTransport
+			{
+				EnableLogging = InternalEnableLogging,
+				CustomLogger = InternalCustomLogger,
+				EnableRxDebug = InternalEnableRxDebug,
+				EnableTxDebug = InternalEnableTxDebug
+			};
+			transport.Initialise(ipAddress, port);
+			ConnectionTransport = transport;
+
+			Protocol = new ZapittiTcpProtocol(ConnectionTransport, Id)
+			{
+				EnableLogging = InternalEnableLogging,
+				CustomLogger = InternalCustomLogger
+			};
+		}
+
 		int ITcp.Port { get { return Port; } }
 
 	}   //class zappiti

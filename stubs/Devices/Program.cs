@@ -7,7 +7,9 @@ namespace Devices
     public static class Program
     {
         const string Usage = "usage: <device> <port> [options]\n" +
-            "  kodi <port> [user] [password]      (default user kodi, password kodi)";
+            "  kodi <port> [user] [password]      (default user kodi, password kodi)\n" +
+            "  kramer <port> [inputs] [outputs]   (default 4 4)\n" +
+            "  zappiti <port>";
 
         public static int Main(string[] args)
         {
@@ -22,6 +24,12 @@ namespace Devices
             {
                 case "kodi":
                     device = new Kodi(port, Arg(args, 2, "kodi"), Arg(args, 3, "kodi"));
+                    break;
+                case "kramer":
+                    device = new Kramer(port, int.Parse(Arg(args, 2, "4")), int.Parse(Arg(args, 3, "4")));
+                    break;
+                case "zappiti":
+                    device = new Zappiti(port);
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

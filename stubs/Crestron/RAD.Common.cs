@@ -21,6 +21,7 @@ namespace Crestron.RAD.Common.Enums
         InputPoll,
         Menu, Info, Enter, Select, Back, Home,
         ArrowUp, ArrowDown, ArrowLeft, ArrowRight,
+        PageUp, PageDown, ChannelUp, ChannelDown, Guide,
         PlayPause, Stop,
         _0, _1, _2, _3, _4, _5, _6, _7, _8, _9,
         BtnPvrTvBack,

@@ -111,16 +111,48 @@ namespace Crestron.SimplSharp.Net.Http
         /// <summary>In seconds; it counts only while TimeoutEnabled is set.</summary>
         public int Timeout { get; set; }
         public bool TimeoutEnabled { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public string UserAgent { get; set; }
 
-        /// <summary>Sends the request and answers the device's reply, whatever its status.</summary>
+        /// <summary>
+        /// Sends the request and answers the device's reply. A client without UserName and Password answers the reply
+        /// whatever its status: the caller sets its own Authorization header, if any, and reads Code. A client given
+        /// UserName or Password does the authentication itself (it sends them as Basic credentials) and raises
+        /// HttpException carrying the reply when the status is 400 or more. A failed connection is an ordinary exception.
+        /// </summary>
         public HttpClientResponse Dispatch(HttpClientRequest request)
         {
-            var headers = request.Header.All.Select(h => new KeyValuePair<string, string>(h.Name, h.Value));
+            var headers = request.Header.All.Select(h => new KeyValuePair<string, string>(h.Name, h.Value)).ToList();
+            bool credentials = UserName != null || Password != null;
+            if (credentials)
+                headers.Add(new KeyValuePair<string, string>("Authorization", "Basic " +
+                    Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(UserName + ":" + Password))));
+            if (UserAgent != null) headers.Add(new KeyValuePair<string, string>("User-Agent", UserAgent));
             var reply = WebDispatcher.Send(request.RequestType.ToString().ToUpperInvariant(), request.Url.ToString(), headers,
                 request.RequestType == RequestType.Get ? null : request.ContentString ?? string.Empty, TimeoutEnabled ? Timeout : 0);
-            return new HttpClientResponse { Code = reply.Key, ContentString = reply.Value };
+            var response = new HttpClientResponse { Code = reply.Key, ContentString = reply.Value };
+            if (credentials && response.Code >= 400)
+                throw new HttpException("The server answered status " + response.Code, response);
+            return response;
         }
 
         public void Dispose() { }
+    }
+
+    /// <summary>An error status from a client that does the authentication itself; it carries the reply.</summary>
+    public class HttpException : Exception
+    {
+        internal HttpException(string message, HttpClientResponse response) : base(message)
+        {
+            Response = response;
+        }
+
+        public HttpClientResponse Response { get; private set; }
+    }
+
+    public static class HttpUtility
+    {
+        public static string UrlEncode(string text) { return System.Net.WebUtility.UrlEncode(text); }
     }
 }

@@ -22,6 +22,22 @@ namespace Zenvatix.Oblavo.Hikvision
 
 		}
 
+		public void Initialize(IPAddress ipAddress, int port) {
+			var transport = new NvrTransport {
+				EnableLogging = InternalEnableLogging,
+				CustomLogger = InternalCustomLogger,
+				EnableRxDebug = InternalEnableRxDebug,
+				EnableTxDebug = InternalEnableTxDebug
+			};
+			transport.SetAddress(ipAddress, (ushort)port);
+			ConnectionTransport = transport;
+
+			Protocol = new HikvisionCableBoxProtocol(transport, Id) {
+				EnableLogging = InternalEnableLogging,
+				CustomLogger = InternalCustomLogger
+			};
+		}
+
 		int ITcp.Port { get { return base.Port; } }
 	} 
 }

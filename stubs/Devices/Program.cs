@@ -8,6 +8,7 @@ namespace Devices
     {
         const string Usage = "usage: <device> <port> [options]\n" +
             "  kodi <port> [user] [password]      (default user kodi, password kodi)\n" +
+            "  hikvision <port> [user] [password] (default user admin, password admin)\n" +
             "  kramer <port> [inputs] [outputs]   (default 4 4)\n" +
             "  zappiti <port>";
 
@@ -24,6 +25,9 @@ namespace Devices
             {
                 case "kodi":
                     device = new Kodi(port, Arg(args, 2, "kodi"), Arg(args, 3, "kodi"));
+                    break;
+                case "hikvision":
+                    device = new Hikvision(port, Arg(args, 2, "admin"), Arg(args, 3, "admin"));
                     break;
                 case "kramer":
                     device = new Kramer(port, int.Parse(Arg(args, 2, "4")), int.Parse(Arg(args, 3, "4")));

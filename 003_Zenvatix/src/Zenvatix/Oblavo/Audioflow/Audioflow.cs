@@ -23,6 +23,25 @@ namespace Zenvatix.Oblavo.Audioflow
         {
         }
 
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            var transport = new AudioflowTransport
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger,
+                EnableRxDebug = InternalEnableRxDebug,
+                EnableTxDebug = InternalEnableTxDebug
+            };
+            transport.Initialise(ipAddress, (ushort)port);
+            ConnectionTransport = transport;
+
+            Protocol = new AudioflowProtocol(ConnectionTransport, Id)
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger
+            };
+        }
+
         /// <summary>
         /// Explicit ITcp member, so the port is seen only through the ITcp interface.
         /// </summary>

@@ -8,6 +8,10 @@ namespace Devices
     {
         const string Usage = "usage: <device> <port> [options]\n" +
             "  kodi <port> [user] [password]      (default user kodi, password kodi)\n" +
+            "  hikvision <port> [user] [password] (default user admin, password admin)\n" +
+            "  kramer <port> [inputs] [outputs]   (default 4 4)\n" +
+            "  zappiti <port>\n" +
+            "  audioflow <port> [zones]           (default 4)\n" +
             "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)";
 
         public static int Main(string[] args)
@@ -23,6 +27,18 @@ namespace Devices
             {
                 case "kodi":
                     device = new Kodi(port, Arg(args, 2, "kodi"), Arg(args, 3, "kodi"));
+                    break;
+                case "hikvision":
+                    device = new Hikvision(port, Arg(args, 2, "admin"), Arg(args, 3, "admin"));
+                    break;
+                case "kramer":
+                    device = new Kramer(port, int.Parse(Arg(args, 2, "4")), int.Parse(Arg(args, 3, "4")));
+                    break;
+                case "zappiti":
+                    device = new Zappiti(port);
+                    break;
+                case "audioflow":
+                    device = new Audioflow(port, int.Parse(Arg(args, 2, "4")));
                     break;
                 case "jvc":
                     device = new Jvc(port, Arg(args, 2, ""), int.Parse(Arg(args, 3, "0")));

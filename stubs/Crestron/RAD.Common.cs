@@ -18,6 +18,7 @@ namespace Crestron.RAD.Common.Enums
     {
         NotAStandardCommand,
         PowerOn, PowerOff, PowerPoll,
+        MuteOn, MuteOff, VolPlus, VolMinus,
         InputPoll,
         Menu, Info, Enter, Select, Back, Home,
         ArrowUp, ArrowDown, ArrowLeft, ArrowRight,
@@ -147,6 +148,7 @@ namespace Crestron.RAD.Common.BasicDriver
         public CommandPriority Priority { get; private set; }
         public StandardCommandsEnum StandardCommand { get; private set; }
         public object[] Parameters { get; set; }
+        public bool CommandPrepared { get; set; }
 
         public override string ToString() { return Name + ": " + Command; }
     }
@@ -169,6 +171,7 @@ namespace Crestron.RAD.Common.BasicDriver
     /// <summary>What the driver data says about the device's responses.</summary>
     public class DataValidation
     {
+        public StandardCommandsEnum[] PowerOnPollingSequence { get; set; }
     }
 
     public class ResponseValidation
@@ -193,6 +196,7 @@ namespace Crestron.RAD.Common.BasicDriver
         public CrestronSerialDeviceApi CrestronSerialDeviceApi { get; set; } = new CrestronSerialDeviceApi();
         public List<UserAttribute> UserAttributes { get; set; } = new List<UserAttribute>();
         public SwitcherApi Switcher { get; set; }
+        public AVReceiverApi AVReceiver { get; set; }
 
         internal static RootObject Load(Assembly assembly)
         {

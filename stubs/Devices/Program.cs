@@ -10,7 +10,8 @@ namespace Devices
             "  kodi <port> [user] [password]      (default user kodi, password kodi)\n" +
             "  hikvision <port> [user] [password] (default user admin, password admin)\n" +
             "  kramer <port> [inputs] [outputs]   (default 4 4)\n" +
-            "  zappiti <port>";
+            "  zappiti <port>\n" +
+            "  moon <port>";
 
         public static int Main(string[] args)
         {
@@ -34,6 +35,9 @@ namespace Devices
                     break;
                 case "zappiti":
                     device = new Zappiti(port);
+                    break;
+                case "moon":
+                    device = new Moon(port);
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

@@ -19,6 +19,23 @@ namespace Zenvatix.Oblavo.AudioSimMoonIp
         {
         }
 
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            ConnectionTransport = new TcpTransport(ipAddress, port)
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger,
+                EnableRxDebug = InternalEnableRxDebug,
+                EnableTxDebug = InternalEnableTxDebug
+            };
+
+            Protocol = new Zenvatix.Oblavo.AudioSimMoonIP.AudioSimMoonProtocol(ConnectionTransport, Id)
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger
+            };
+        }
+
         int ITcp.Port
         {
             get

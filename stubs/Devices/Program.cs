@@ -11,6 +11,7 @@ namespace Devices
             "  hikvision <port> [user] [password] (default user admin, password admin)\n" +
             "  kramer <port> [inputs] [outputs]   (default 4 4)\n" +
             "  zappiti <port>\n" +
+            "  audioflow <port> [zones]           (default 4)\n" +
             "  moon <port>";
 
         public static int Main(string[] args)
@@ -35,6 +36,9 @@ namespace Devices
                     break;
                 case "zappiti":
                     device = new Zappiti(port);
+                    break;
+                case "audioflow":
+                    device = new Audioflow(port, int.Parse(Arg(args, 2, "4")));
                     break;
                 case "moon":
                     device = new Moon(port);

@@ -6,6 +6,8 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Crestron.DeviceDrivers.SDK;
+using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
@@ -22,6 +24,9 @@ namespace Host
 
         public object Device { get; private set; }
 
+        // The configuration pages of a DeviceDrivers SDK driver; null for the other kinds.
+        DataDrivenConfigurationController configuration;
+
         /// <summary>The class the processor creates: the public device class of the driver's assembly.</summary>
         public static Type StartClass(string driver)
         {
@@ -35,6 +40,9 @@ namespace Host
         /// <summary>Creates, initialises, configures and connects the driver as the processor does.</summary>
         public static DriverHost Start(string driver, string ip, int port, IEnumerable<string> attributes)
         {
+            Type entryPoint = Assembly.Load(new AssemblyName(driver)).GetExportedTypes()
+                .FirstOrDefault(t => !t.IsAbstract && typeof(DriverAssemblyEntryPoint).IsAssignableFrom(t));
+            if (entryPoint != null) return StartEntryPoint(driver, entryPoint, attributes);
             var host = new DriverHost(Activator.CreateInstance(StartClass(driver)));
             var device = host.Device as ABaseDevice;
             var tcp = host.Device as ITcp;
@@ -45,6 +53,19 @@ namespace Host
             }
             foreach (string attribute in attributes) host.Run(attribute);
             device.Connect();
+            return host;
+        }
+
+        /// <summary>
+        /// A DeviceDrivers SDK driver: its entry point creates the controller, whose root entity takes the calls;
+        /// the lines given ("config Page field=value ...") then configure it. Its sub-devices register themselves.
+        /// </summary>
+        static DriverHost StartEntryPoint(string driver, Type type, IEnumerable<string> lines)
+        {
+            var entryPoint = (DriverAssemblyEntryPoint)Activator.CreateInstance(type);
+            var controller = (DispatchingDeviceController)entryPoint.CreateDriverControllerInstance(new DriverControllerCreationArgs(driver));
+            var host = new DriverHost(controller.RootEntity.Entity) { configuration = controller.RootEntity.Configuration };
+            foreach (string line in lines) host.Run(line);
             return host;
         }
 
@@ -61,6 +82,10 @@ namespace Host
                 Thread.Sleep(int.Parse(words[1]));
                 return null;
             }
+            // "config Page field=value ...": the processor validates a configuration page, then applies it.
+            if (words[0] == "config" && configuration != null)
+                return configuration.ApplyPage(words[1], words.Skip(2).Select(w => w.Split(new[] { '=' }, 2))
+                    .ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1] : string.Empty));
             int equals = words[0].IndexOf('=');
             if (words.Length == 1 && equals > 0)
             {

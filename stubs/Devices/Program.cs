@@ -7,7 +7,8 @@ namespace Devices
     public static class Program
     {
         const string Usage = "usage: <device> <port> [options]\n" +
-            "  kodi <port> [user] [password]      (default user kodi, password kodi)";
+            "  kodi <port> [user] [password]      (default user kodi, password kodi)\n" +
+            "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)";
 
         public static int Main(string[] args)
         {
@@ -22,6 +23,9 @@ namespace Devices
             {
                 case "kodi":
                     device = new Kodi(port, Arg(args, 2, "kodi"), Arg(args, 3, "kodi"));
+                    break;
+                case "octopus":
+                    device = new Octopus(port, Arg(args, 2, "sk_test_octopus"));
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

@@ -118,7 +118,6 @@ namespace Zenvatix.Oblavo.OctopusMeter
             Name = CurrentTariff.Substring(5, CurrentTariff.Length - 7);
 
 
-            NotifyMeterProperties();
             var cmd = new ExtensionDoCommandExecutor(GetCommand, logger);
             AddCommand(this, "extension:doCommand", cmd);
             var uidefprop = UiDefinitionProperty.LoadFromDirectoryIfExists(dir, logger);
@@ -136,7 +135,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
         public OctopusLogDelegate WarningLog { get => _warningLog; set => _warningLog = value; }
         public OctopusSendDelegate Send { get => _send; set => _send = value; }
 
-        private void NotifyMeterProperties()
+        internal void NotifyMeterProperties()
         {
             using (PropertyChangeTracker.StartBatchedUpdate())
             {
@@ -539,15 +538,15 @@ namespace Zenvatix.Oblavo.OctopusMeter
             // The index is reused from before the refresh, so it has to stay within the new result
             // length.
             _currentConsumption = Smets2 ? ConvertUnits(consumption.Results[_consumptionIndex].Consumption) : consumption.Results[_consumptionIndex].Consumption;
-            NotifyPropertyChanged("elecConsumption", new DriverEntityValue(CurrentConsumption));
+            NotifyPropertyChanged("currentConsumption", new DriverEntityValue(CurrentConsumption));
 
             NotifyProperties();
         }
 
         /// <summary>
         /// Totals the day, week and month around the selected reading. It needs both responses to
-        /// be present. Results are walked from newest to oldest, so the loop stops at the first
-        /// reading outside all three periods.
+        /// be present. Results are walked from newest to oldest, so readings newer than the selected
+        /// one are passed over and the loop stops at the first older reading outside all three periods.
         /// </summary>
         private void HandlePricing()
         {
@@ -604,7 +603,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
                     _monthlyPricing += valuesToAdd;
                     _monthlyConsumption += resConsumption;
                 }
-                if (!isSameMonth && !isSameWeek && !isSameDay)
+                if (!isSameMonth && !isSameWeek && !isSameDay && consumptionDate < periodFromDate)
                 {
                     break;
                 }
@@ -673,7 +672,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
                 NotifyPropertyChanged("pricingDaily", new DriverEntityValue(DailyPricingLabel));
                 NotifyPropertyChanged("pricingWeekly", new DriverEntityValue(WeeklyPricingLabel));
                 NotifyPropertyChanged("pricingMonthly", new DriverEntityValue(MonthlyPricingLabel));
-                NotifyPropertyChanged("consumption", new DriverEntityValue(CurrentConsumption));
+                NotifyPropertyChanged("currentConsumption", new DriverEntityValue(CurrentConsumption));
                 NotifyPropertyChanged("consumptionDaily", new DriverEntityValue(ConsumptionDaily));
                 NotifyPropertyChanged("consumptionWeekly", new DriverEntityValue(ConsumptionWeekly));
                 NotifyPropertyChanged("consumptionMonthly", new DriverEntityValue(ConsumptionMonthly));

@@ -3,7 +3,6 @@
 // and data-driven configuration pages. What an entity announces reaches the processor through Processor.Report.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -48,8 +47,6 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         public DriverEntityValue(double value) { Value = value; }
 
         public T GetValue<T>() { return (T)Value; }
-
-        public override string ToString() { return Convert.ToString(Value, CultureInfo.InvariantCulture); }
     }
 
     /// <summary>A change to one entry of a dictionary property.</summary>

@@ -18,7 +18,7 @@ namespace Drivers.Tests
         const string Key = "sk_test_octopus";
         const string Elec = "21E1234567", Gas = "G4P1234567";
         const string GasDays = "/v1/gas-meter-points/9012345678/meters/G4P1234567/consumption/?page_size=50&group_by=day";
-        // One API stand-in for the class; the driver's host name is pointed at it.
+        // One API stand-in for the class; the driver's host name is pointed at it, should a request pass the gate.
         static readonly Devices.Octopus Api = StartApi();
         readonly List<string> requests = new List<string>();
         readonly Captured captured = new Captured();
@@ -63,11 +63,11 @@ namespace Drivers.Tests
             typeof(OctopusEnergy).GetMethod("PollingHandler", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(driver, new object[] { null });
         }
 
-        /// <summary>The request ApiTransport sends once past its licence gate.</summary>
+        /// <summary>The request ApiTransport sends once past its licence gate (here straight to the stand-in).</summary>
         static HttpsClientResponse Get(string url)
         {
             using (var client = new HttpsClient { UserName = Key })
-                return client.Dispatch(new HttpsClientRequest { RequestType = RequestType.Get, Url = new Crestron.SimplSharp.Net.Http.UrlParser("https://api.octopus.energy" + url) });
+                return client.Dispatch(new HttpsClientRequest { RequestType = RequestType.Get, Url = new Crestron.SimplSharp.Net.Http.UrlParser("http://127.0.0.1:" + Api.Port + url) });
         }
 
         /// <summary>

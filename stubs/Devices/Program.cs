@@ -12,7 +12,8 @@ namespace Devices
             "  kramer <port> [inputs] [outputs]   (default 4 4)\n" +
             "  zappiti <port>\n" +
             "  audioflow <port> [zones]           (default 4)\n" +
-            "  moon <port>";
+            "  moon <port>\n" +
+            "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)";
 
         public static int Main(string[] args)
         {
@@ -42,6 +43,9 @@ namespace Devices
                     break;
                 case "moon":
                     device = new Moon(port);
+                    break;
+                case "octopus":
+                    device = new Octopus(port, Arg(args, 2, "sk_test_octopus"));
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

@@ -12,6 +12,8 @@ namespace Devices
             "  kramer <port> [inputs] [outputs]   (default 4 4)\n" +
             "  zappiti <port>\n" +
             "  audioflow <port> [zones]           (default 4)\n" +
+            "  moon <port>\n" +
+            "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)\n" +
             "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)";
 
         public static int Main(string[] args)
@@ -39,6 +41,12 @@ namespace Devices
                     break;
                 case "audioflow":
                     device = new Audioflow(port, int.Parse(Arg(args, 2, "4")));
+                    break;
+                case "moon":
+                    device = new Moon(port);
+                    break;
+                case "octopus":
+                    device = new Octopus(port, Arg(args, 2, "sk_test_octopus"));
                     break;
                 case "jvc":
                     device = new Jvc(port, Arg(args, 2, ""), int.Parse(Arg(args, 3, "0")));

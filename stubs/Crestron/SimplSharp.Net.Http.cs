@@ -49,8 +49,9 @@ namespace Crestron.SimplSharp.Net
                 if (contentType != null) request.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
             }
             using (var cancel = timeoutSeconds > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)) : new CancellationTokenSource())
-            using (HttpResponseMessage response = Client.SendAsync(request, cancel.Token).GetAwaiter().GetResult())
-                return new KeyValuePair<int, string>((int)response.StatusCode, response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+            using (HttpResponseMessage response = Client.Send(request, cancel.Token))
+            using (var reader = new System.IO.StreamReader(response.Content.ReadAsStream(cancel.Token)))
+                return new KeyValuePair<int, string>((int)response.StatusCode, reader.ReadToEnd());
         }
     }
 }

@@ -78,7 +78,7 @@ namespace Devices
                 HttpListenerContext context;
                 try { context = listener.GetContext(); }
                 catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Serve(context));
+                new Thread(() => Serve(context)) { IsBackground = true }.Start();
             }
         }
 

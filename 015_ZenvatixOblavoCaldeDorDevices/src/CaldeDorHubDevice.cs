@@ -1,5 +1,8 @@
 using Crestron.SimplSharp;
 using Crestron.SimplSharpPro;
+using CrestronThread = Crestron.SimplSharpPro.CrestronThread;
+using Crestron.RAD.Common.Enums;
+using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Interfaces.ExtensionDevice;
 using Crestron.RAD.DeviceTypes.ExtensionDevice;
 using Path = Crestron.SimplSharp.CrestronIO.Path;
@@ -37,7 +40,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
 					CrestronConsole.PrintLine("Refresh command received");
 					CrestronThread.ThreadCallbackFunction cb_refresh = new CrestronThread.ThreadCallbackFunction(OnHubCommand);
 					var ev_refresh = new CaldeDorDeviceEventArgs();
-					ev_refresh.Cmd = CaldeDorDeviceEventArgs.Command.HwRefresh;
+					ev_refresh.Cmd = CaldeDorDeviceEventArgs.Command.Refresh;
 					// Constructing the thread starts the callback at once, so DoCommand returns
 					// Processing before any Command handler runs; handlers must not assume they
 					// run on the caller's thread.

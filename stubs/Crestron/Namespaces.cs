@@ -22,6 +22,7 @@ namespace Crestron.RAD.DeviceTypes { public static class DeviceTypesNamespace { 
 namespace Crestron.RAD.DeviceTypes.Matrix { public static class MatrixNamespace { } }
 namespace Crestron.RAD.ProgramLibrary.AttributeHelpers { public static class AttributeHelpersNamespace { } }
 namespace Crestron.RAD.ProgramLibrary.DeviceSupport { public static class DeviceSupportNamespace { } }
+namespace Crestron.SimplSharp.Net.Https { public static class HttpsNamespace { } }
 namespace Crestron.SimplSharp.Reflection { public static class ReflectionNamespace { } }
 namespace Crestron.SimplSharp.WebScripting { public static class WebScriptingNamespace { } }
 namespace Crestron.SimplSharpPro { public static class SimplSharpProNamespace { } }

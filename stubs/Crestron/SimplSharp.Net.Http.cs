@@ -107,6 +107,8 @@ namespace Crestron.SimplSharp.Net.Http
         public string ContentString { get; internal set; }
     }
 
+    public enum HTTP_CALLBACK_ERROR { COMPLETED, UNKNOWN_ERROR }
+
     public class HttpClient : IDisposable
     {
         /// <summary>In seconds; it counts only while TimeoutEnabled is set.</summary>
@@ -136,6 +138,27 @@ namespace Crestron.SimplSharp.Net.Http
             if (credentials && response.Code >= 400)
                 throw new HttpException("The server answered status " + response.Code, response);
             return response;
+        }
+
+        readonly object dispatching = new object();
+
+        /// <summary>
+        /// Sends the request on another thread and hands the reply to the callback; one client's requests go one at
+        /// a time. Where no reply comes, the callback gets none and an error.
+        /// </summary>
+        public void DispatchAsync(HttpClientRequest request, Action<HttpClientResponse, HTTP_CALLBACK_ERROR> callback)
+        {
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                lock (dispatching)
+                {
+                    HttpClientResponse response = null;
+                    try { response = Dispatch(request); }
+                    catch (Exception) { }
+                    try { callback(response, response == null ? HTTP_CALLBACK_ERROR.UNKNOWN_ERROR : HTTP_CALLBACK_ERROR.COMPLETED); }
+                    catch (Exception e) { ErrorLog.Error("HTTP callback failed: {0}", e); }
+                }
+            });
         }
 
         public void Dispose() { }

@@ -171,6 +171,11 @@ namespace Crestron.SimplSharp
         public static void Sleep(int milliseconds) { Thread.Sleep(milliseconds); }
     }
 
+    public class ReadOnlyDictionary<TKey, TValue> : System.Collections.ObjectModel.ReadOnlyDictionary<TKey, TValue>
+    {
+        public ReadOnlyDictionary(System.Collections.Generic.IDictionary<TKey, TValue> dictionary) : base(dictionary) { }
+    }
+
     public class IPAddress : System.Net.IPAddress
     {
         public IPAddress(byte[] address) : base(address) { }

@@ -11,7 +11,7 @@ namespace midaLio
     /// <summary>
     /// Convenience method extensions for handling properties
     /// </summary>
-    internal static class SafePropertyAccess
+    internal static partial class SafePropertyAccess
     {
         /// <summary>
         /// Set value on a device property

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Zenvatix.Oblavo.CaldeDor;
 using Zenvatix.Oblavo.CaldeDor.API;
 using Zenvatix.Oblavo.CaldeDor.Devices;
-using RADCommon.Devices.Gateway.Interfaces;
 
 namespace midaLio
 {
@@ -49,32 +48,38 @@ namespace midaLio
 		{
 			string strCmd;
 
-			string strTarget = (e.CmdTarget == CaldeDorDeviceEventArgs.Target.device) ? "/device" : "/group";
+			string strTarget = (e.CmdTarget == CaldeDorDeviceEventArgs.Target.Shade) ? "/device" : "/group";
 			string strURL = string.Format("{0}/{1}/command", strTarget, e.DeviceId);
 
 			switch (e.Cmd)
 			{
-				case CaldeDorDeviceEventArgs.Command.close:
+				case CaldeDorDeviceEventArgs.Command.Refresh:
+					{
+						this.PrepareStringThenSend(new CommandSet("DeviceList", "/device/list", CommonCommandGroupType.CssMisc, null, true, CommandPriority.Low, 0));
+						this.PrepareStringThenSend(new CommandSet("GroupList", "/group/list", CommonCommandGroupType.CssMisc, null, true, CommandPriority.Low, 0));
+						return;
+					}
+				case CaldeDorDeviceEventArgs.Command.Close:
 					{
 						strCmd = "command={\"action\":\"close\"}";
 						break;
 					}
-				case CaldeDorDeviceEventArgs.Command.stop:
+				case CaldeDorDeviceEventArgs.Command.Stop:
 					{
 						strCmd = "command={\"action\":\"stop\"}";
 						break;
 					}
-				case CaldeDorDeviceEventArgs.Command.open:
+				case CaldeDorDeviceEventArgs.Command.Open:
 					{
 						strCmd = "command={\"action\":\"open\"}";
 						break;
 					}
-				case CaldeDorDeviceEventArgs.Command.move:
+				case CaldeDorDeviceEventArgs.Command.Position:
 					{
 						strCmd = "command={\"action\":\"move\",\"position\":" + e.Position.ToString("0.0") + "}";
 						break;
 					}
-				case CaldeDorDeviceEventArgs.Command.preset:
+				case CaldeDorDeviceEventArgs.Command.Preset:
 					{
 						strCmd = "command={\"action\":\"move\",\"preset\":" + e.Index + "}";
 						break;
@@ -98,14 +103,14 @@ namespace midaLio
 			///After a command we defer the status request, as CaldeDor may
 			///take some time to reflect the newly commanded status
 
-			if (e.CmdTarget == CaldeDorDeviceEventArgs.Target.group)
+			if (e.CmdTarget == CaldeDorDeviceEventArgs.Target.Group)
 			{
 				m_Path = string.Format("/group/{0}/status", e.DeviceId);
 				m_DeferredCmd.Reset();
 				return;
 			}
 
-			if (e.CmdTarget == CaldeDorDeviceEventArgs.Target.device)
+			if (e.CmdTarget == CaldeDorDeviceEventArgs.Target.Shade)
 			{
 				m_Path = string.Format("/device/{0}/status", e.DeviceId);
 				m_DeferredCmd.Reset();
@@ -264,6 +269,10 @@ namespace midaLio
 		{
 			return string.Format("SGGroup-{0:000}", inId);
 		}
+		private static string _HubId(string serial)
+		{
+			return "SGHub-" + serial;
+		}
 
 		private bool _DeviceExists(string device_id)
 		{
@@ -280,6 +289,8 @@ namespace midaLio
 
 		private void _ValidateGateway(string serial)
 		{
+			if (!_DeviceExists(_HubId(serial)))
+				_HubAdd(serial);
 			_ShadeAdd(QueueEntry.enumDiscovery.Devices, 0);
 			_ShadeAdd(QueueEntry.enumDiscovery.Groups, 0);
 		}
@@ -300,6 +311,19 @@ namespace midaLio
 			_ShadeAdd(QueueEntry.enumDiscovery.Shade, stuff);
 		}
 	
+		private void _HubAdd(string serial)
+		{
+			CaldeDorHubDevice device = new CaldeDorHubDevice();
+
+			var pairedDevice = new GatewayPairedDeviceInformation(_HubId(serial), "Hub: " + serial, device.Description, device.Manufacturer, device.BaseModel, device.SgType, device.SgSubType);
+
+			this.AddPairedDevice(pairedDevice, device);
+			m_Shades.Add(_HubId(serial), device);
+
+			device.Command += this._cmdDevice;
+			device.UpdateConnectionStatus(IsConnected);
+		}
+
 		private void _ShadeRemove(int stuff)
 		{
 			_ShadeRemove(QueueEntry.enumDiscovery.Shade, stuff);

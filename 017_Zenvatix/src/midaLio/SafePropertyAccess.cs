@@ -10,43 +10,8 @@ namespace midaLio
     /// Extension helpers that log failures to ErrorLog instead of throwing when a property key or
     /// object is missing or of the wrong type.
     /// </summary>
-    internal static class SafePropertyAccess
+    internal static partial class SafePropertyAccess
     {
-        /// <summary>
-        /// T must match the type the property was created with; a mismatch fails the cast and is
-        /// logged, not thrown.
-        /// </summary>
-        public static void SafeSetProperty<T>(this Dictionary<string, IPropertyValue> driverProperties, string propertyKey, T value)
-        {
-            if (driverProperties != null && driverProperties.ContainsKey(propertyKey))
-            {
-                try
-                {
-                    ((PropertyValue<T>)driverProperties[propertyKey]).Value = value;
-                }
-                catch (Exception ex)
-                {
-                    ErrorLog.Error("SafeSetProperty exception on propertyKey {0}, {1}", new object[]{ propertyKey, ex.Message});
-                }
-            }
-            else
-            {
-                ErrorLog.Error("SafeSetProperty called with invalid propertyKey: " + propertyKey);
-            }
-        }
-
-        /// <summary>
-        /// Unlike the setters, a wrong T here throws because there is no catch. Only a missing key
-        /// returns default(T).
-        /// </summary>
-        public static T SafeGetProperty<T>(this Dictionary<string, IPropertyValue> driverProperties, string propertyKey)
-        {
-            if (driverProperties != null && driverProperties.ContainsKey(propertyKey))
-                return ((PropertyValue<T>)driverProperties[propertyKey]).Value;
-            ErrorLog.Error("SafeGetProperty called with invalid propertyKey: " + propertyKey);
-            return default(T);
-        }
-
         /// <summary>
         /// A null object returns default(T); an unknown key or type is not caught.
         /// </summary>

@@ -7,6 +7,7 @@ using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.BasicDriver;
+using midaLio;
 
 namespace Zenvatix.Oblavo.CaldeDor {
 	/// <summary>

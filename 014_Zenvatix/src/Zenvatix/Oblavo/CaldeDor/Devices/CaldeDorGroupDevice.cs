@@ -107,8 +107,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
 			// without waiting for the event handlers.
 			ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 			CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-			data.Cmd = CaldeDorDeviceEventArgs.Command.POSITION;
-			data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+			data.Cmd = CaldeDorDeviceEventArgs.Command.Position;
+			data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 			data.DeviceId = this.SgDeviceId;
 			// The position is passed as a percentage from 0 to 100.
 			data.Position = (double )position;
@@ -126,8 +126,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
         {
 			ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 			CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-			data.Cmd = CaldeDorDeviceEventArgs.Command.PRESET;
-			data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+			data.Cmd = CaldeDorDeviceEventArgs.Command.Preset;
+			data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 			data.DeviceId = this.SgDeviceId;
 			// The preset number is passed through unchanged (1 to 8), not converted to a 0-based
 			// index.
@@ -145,8 +145,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
         {
 			ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 			CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-			data.Cmd = CaldeDorDeviceEventArgs.Command.STOP;
-			data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+			data.Cmd = CaldeDorDeviceEventArgs.Command.Stop;
+			data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 			data.DeviceId = this.SgDeviceId;
 				
 			// Creates the thread to process device update
@@ -161,8 +161,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
         {
 			ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 			CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-			data.Cmd = CaldeDorDeviceEventArgs.Command.CLOSE;
-			data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+			data.Cmd = CaldeDorDeviceEventArgs.Command.Close;
+			data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 			data.DeviceId = this.SgDeviceId;
 				
 			// Creates the thread to process device update
@@ -177,8 +177,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
         {
 			ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 			CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-			data.Cmd = CaldeDorDeviceEventArgs.Command.OPEN;
-			data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+			data.Cmd = CaldeDorDeviceEventArgs.Command.Open;
+			data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 			data.DeviceId = this.SgDeviceId;
 				
 			// Creates the thread to process device update
@@ -312,8 +312,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
 					CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
 					// The direction comes from the cached state, not from a fresh query to the
 					// curtains.
-					data.Cmd = isOpen ? CaldeDorDeviceEventArgs.Command.CLOSE : CaldeDorDeviceEventArgs.Command.OPEN;
-					data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+					data.Cmd = isOpen ? CaldeDorDeviceEventArgs.Command.Close : CaldeDorDeviceEventArgs.Command.Open;
+					data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 					data.DeviceId = this.SgDeviceId;
 				
 					// Creates the thread to process device update
@@ -327,8 +327,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
 				{
 					ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 					CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-					data.Cmd = CaldeDorDeviceEventArgs.Command.CLOSE;
-					data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+					data.Cmd = CaldeDorDeviceEventArgs.Command.Close;
+					data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 					data.DeviceId = this.SgDeviceId;
 				
 					// Creates the thread to process device update
@@ -339,8 +339,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
 				{
 					ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 					CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-					data.Cmd = CaldeDorDeviceEventArgs.Command.STOP;
-					data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+					data.Cmd = CaldeDorDeviceEventArgs.Command.Stop;
+					data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 					data.DeviceId = this.SgDeviceId;
 				
 					// Creates the thread to process device update
@@ -351,8 +351,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
 				{
 					ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 					CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-					data.Cmd = CaldeDorDeviceEventArgs.Command.OPEN;
-					data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+					data.Cmd = CaldeDorDeviceEventArgs.Command.Open;
+					data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 					data.DeviceId = this.SgDeviceId;
 				
 					// Creates the thread to process device update
@@ -368,8 +368,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                     int pid = int.Parse(parameters[0]);
 					ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 					CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-					data.Cmd = CaldeDorDeviceEventArgs.Command.PRESET;
-					data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+					data.Cmd = CaldeDorDeviceEventArgs.Command.Preset;
+					data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 					data.DeviceId = this.SgDeviceId;
 					data.Index = pid;
 				
@@ -421,8 +421,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
 				// type throws after the property has already been committed.
 				ThreadCallbackFunction cb = new ThreadCallbackFunction(SendCommand);
 				CaldeDorDeviceEventArgs data = new CaldeDorDeviceEventArgs();
-				data.Cmd = CaldeDorDeviceEventArgs.Command.POSITION;
-				data.CmdTarget = CaldeDorDeviceEventArgs.Target.DEVICE;
+				data.Cmd = CaldeDorDeviceEventArgs.Command.Position;
+				data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 				data.DeviceId = this.SgDeviceId;
 				data.Position = (double)position;
 				

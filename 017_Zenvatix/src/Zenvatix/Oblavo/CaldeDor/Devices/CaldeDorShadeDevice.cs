@@ -96,9 +96,9 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
             // argument, so the Command event is raised off the caller's thread.
             ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
             CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
-            args.Cmd = CaldeDorDeviceEventArgs.Command.MoveHold;
-            // Every command from this device uses the Square target and this device's SgDeviceId.
-            args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+            args.Cmd = CaldeDorDeviceEventArgs.Command.Position;
+            // Every command from this device uses the Shade target and this device's SgDeviceId.
+            args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
             args.DeviceId = SgDeviceId;
             args.Position = position;
             Thread shadeMove = new Thread(thread, args);
@@ -113,7 +113,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
             ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
             CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
             args.Cmd = CaldeDorDeviceEventArgs.Command.Stop;
-            args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+            args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
             args.DeviceId = SgDeviceId;
             Thread shadeMove = new Thread(thread, args);
         }
@@ -128,7 +128,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
             ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
             CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
             args.Cmd = CaldeDorDeviceEventArgs.Command.Close;
-            args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+            args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
             args.DeviceId = SgDeviceId;
             Thread shadeMove = new Thread(thread, args);
         }
@@ -142,7 +142,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
             ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
             CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
             args.Cmd = CaldeDorDeviceEventArgs.Command.Open;
-            args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+            args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
             args.DeviceId = SgDeviceId;
             Thread shadeMove = new Thread(thread, args);
         }
@@ -310,7 +310,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                         {
                             args.Cmd = CaldeDorDeviceEventArgs.Command.Close;
                         }
-                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
                         Thread shadeMove = new Thread(thread, args);
                     }
@@ -321,7 +321,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                         ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
                         CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                         args.Cmd = CaldeDorDeviceEventArgs.Command.Close;
-                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
                         Thread shadeMove = new Thread(thread, args);
                     }
@@ -331,7 +331,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                         ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
                         CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                         args.Cmd = CaldeDorDeviceEventArgs.Command.Stop;
-                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
                         Thread shadeMove = new Thread(thread, args);
                     }
@@ -341,7 +341,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                         ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
                         CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                         args.Cmd = CaldeDorDeviceEventArgs.Command.Open;
-                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
                         Thread shadeMove = new Thread(thread, args);
                     }
@@ -356,7 +356,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                         ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
                         CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                         args.Cmd = CaldeDorDeviceEventArgs.Command.Preset;
-                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+                        args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
                         args.Index = position;
                         Thread shadeMove = new Thread(thread, args);
@@ -406,8 +406,8 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                 ushort pos = (ushort)(object)value;
                 ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
                 CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
-                args.Cmd = CaldeDorDeviceEventArgs.Command.MoveHold;
-                args.CmdTarget = CaldeDorDeviceEventArgs.Target.Square;
+                args.Cmd = CaldeDorDeviceEventArgs.Command.Position;
+                args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                 args.DeviceId = SgDeviceId;
                 args.Position = pos;
                 Thread shadeMove = new Thread(thread, args);

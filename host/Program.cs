@@ -16,7 +16,7 @@ namespace Host
             }
             System.Net.IPAddress ip;
             bool tcp = args.Length >= 3 && System.Net.IPAddress.TryParse(args[1], out ip);
-            Processor.Feedback += (source, name, value) => Console.WriteLine("[{0}] {1} = {2}", source.GetType().Name, name, value);
+            Processor.Feedback += (source, name, value) => Console.WriteLine("[{0}] {1} = {2}", Label(source), name, value);
 
             DriverHost host = DriverHost.Start(args[0], tcp ? args[1] : null, tcp ? int.Parse(args[2]) : 0, args.Skip(tcp ? 3 : 1));
             Console.WriteLine("{0} started; type <Method> [args], @<id> <Method> [args], Name=Value or wait <ms>.", host.Device.GetType().FullName);
@@ -34,6 +34,12 @@ namespace Host
                 }
             }
             return 0;
+        }
+
+        /// <summary>A paired device or sub-device shows as it is called, @id; anything else by its type.</summary>
+        static string Label(object source)
+        {
+            return Processor.Devices.Where(d => d.Value == source).Select(d => "@" + d.Key).FirstOrDefault() ?? source.GetType().Name;
         }
     }
 }

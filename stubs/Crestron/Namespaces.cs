@@ -5,7 +5,6 @@ namespace Crestron.Logos.SplusObjects { public static class SplusObjectsNamespac
 namespace Crestron.Logos.SplusObjects.DigitalInputs { public static class DigitalInputsNamespace { } }
 namespace Crestron.RAD.Common { public static class CommonNamespace { } }
 namespace Crestron.RAD.Common.Attributes.Priority { public static class PriorityNamespace { } }
-namespace Crestron.RAD.Common.Attributes.Programming { public static class ProgrammingNamespace { } }
 namespace Crestron.RAD.Common.Attributes.ProgrammingInterface { public static class ProgrammingInterfaceNamespace { } }
 namespace Crestron.RAD.Common.Attributes.System { public static class SystemNamespace { } }
 namespace Crestron.RAD.Common.Config { public static class ConfigNamespace { } }
@@ -22,7 +21,6 @@ namespace Crestron.RAD.DeviceTypes { public static class DeviceTypesNamespace { 
 namespace Crestron.RAD.DeviceTypes.Matrix { public static class MatrixNamespace { } }
 namespace Crestron.RAD.ProgramLibrary.AttributeHelpers { public static class AttributeHelpersNamespace { } }
 namespace Crestron.RAD.ProgramLibrary.DeviceSupport { public static class DeviceSupportNamespace { } }
-namespace Crestron.SimplSharp.Net.Https { public static class HttpsNamespace { } }
 namespace Crestron.SimplSharp.Reflection { public static class ReflectionNamespace { } }
 namespace Crestron.SimplSharp.WebScripting { public static class WebScriptingNamespace { } }
 namespace Crestron.SimplSharpPro { public static class SimplSharpProNamespace { } }

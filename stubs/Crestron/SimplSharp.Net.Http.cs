@@ -141,24 +141,23 @@ namespace Crestron.SimplSharp.Net.Http
         }
 
         readonly object dispatching = new object();
+        System.Threading.Tasks.Task dispatched = System.Threading.Tasks.Task.CompletedTask;
 
         /// <summary>
         /// Sends the request on another thread and hands the reply to the callback; one client's requests go one at
-        /// a time. Where no reply comes, the callback gets none and an error.
+        /// a time, in order. Where no reply comes, the callback gets none and an error.
         /// </summary>
         public void DispatchAsync(HttpClientRequest request, Action<HttpClientResponse, HTTP_CALLBACK_ERROR> callback)
         {
-            ThreadPool.QueueUserWorkItem(_ =>
-            {
-                lock (dispatching)
+            lock (dispatching)
+                dispatched = dispatched.ContinueWith(_ =>
                 {
                     HttpClientResponse response = null;
                     try { response = Dispatch(request); }
                     catch (Exception) { }
                     try { callback(response, response == null ? HTTP_CALLBACK_ERROR.UNKNOWN_ERROR : HTTP_CALLBACK_ERROR.COMPLETED); }
                     catch (Exception e) { ErrorLog.Error("HTTP callback failed: {0}", e); }
-                }
-            });
+                }, System.Threading.Tasks.TaskScheduler.Default);
         }
 
         public void Dispose() { }

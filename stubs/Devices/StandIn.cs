@@ -78,7 +78,8 @@ namespace Devices
                 HttpListenerContext context;
                 try { context = listener.GetContext(); }
                 catch (Exception) { return; }
-                new Thread(() => Serve(context)) { IsBackground = true }.Start();
+                // A request still being served when the stand-in is disposed ends there.
+                new Thread(() => { try { Serve(context); } catch (Exception) when (!listener.IsListening) { } }) { IsBackground = true }.Start();
             }
         }
 

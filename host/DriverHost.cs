@@ -31,7 +31,7 @@ namespace Host
         public static Type StartClass(string driver)
         {
             Type[] types = Assembly.Load(new AssemblyName(driver)).GetExportedTypes()
-                .Where(t => !t.IsAbstract && typeof(ITcp).IsAssignableFrom(t)).ToArray();
+                .Where(t => !t.IsAbstract && (typeof(ITcp).IsAssignableFrom(t) || typeof(ICloudConnected).IsAssignableFrom(t))).ToArray();
             if (types.Length != 1)
                 throw new InvalidOperationException(string.Format("{0} has {1} start classes", driver, types.Length));
             return types[0];
@@ -51,6 +51,9 @@ namespace Host
                 device.Port = port;
                 tcp.Initialize(IPAddress.Parse(ip), port);
             }
+            // A cloud device names its own service: initialised first, its attributes then reach its protocol.
+            var cloud = host.Device as ICloudConnected;
+            if (cloud != null) cloud.Initialize();
             foreach (string attribute in attributes) host.Run(attribute);
             device.Connect();
             return host;

@@ -65,6 +65,12 @@ namespace Crestron.RAD.Common.Interfaces
     public interface ISerial
     {
     }
+
+    /// <summary>A device that talks to a cloud service its code names: it is initialised without an address.</summary>
+    public interface ICloudConnected
+    {
+        void Initialize();
+    }
 }
 
 namespace Crestron.RAD.Common.Transports

@@ -12,6 +12,7 @@ using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.SimplSharp;
 using Zenvatix.Oblavo.GivEnergy.Api;
 using Crestron.SimplSharp.Net.Https;
+using midaLio;
 
 
 namespace GivEnergy
@@ -304,7 +305,7 @@ namespace GivEnergy
         public void UpdateConsuming(InverterData obj)
         {
             int Power = obj.Data.Consumption;
-            global::Log.LogDebug(Log, "GivEnergy", "UpdateConsuming", "Consuming Power = {0:0.##}", new object[] { Power });
+            midaLio.Log.LogDebug(Log, "GivEnergy", "UpdateConsuming", "Consuming Power = {0:0.##}", new object[] { Power });
             string ConsumingPowerLabel = FormatWattage(Power);
 
             // Clamps to the ConsumingRadialFill range declared in Initialize. The label was
@@ -484,7 +485,7 @@ namespace GivEnergy
                         }
                         else
                         {
-                            global::Log.LogDebug(Log, "GivEnergy", "Send Method", "Response code = {0} ", new object[] { clientResponse.Code });
+                            midaLio.Log.LogDebug(Log, "GivEnergy", "Send Method", "Response code = {0} ", new object[] { clientResponse.Code });
                         }
                     }
 

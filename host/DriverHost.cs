@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
+using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
@@ -54,9 +55,21 @@ namespace Host
             // A cloud device names its own service: initialised first, its attributes then reach its protocol.
             var cloud = host.Device as ICloudConnected;
             if (cloud != null) cloud.Initialize();
+            ListenToEvents(host.Device);
             foreach (string attribute in attributes) host.Run(attribute);
             device.Connect();
             return host;
+        }
+
+        /// <summary>The processor listens to the driver's programmable events: each one raised shows as "Event = name".</summary>
+        static void ListenToEvents(object device)
+        {
+            foreach (EventInfo e in device.GetType().GetEvents()
+                .Where(e => e.IsDefined(typeof(ProgrammableEventAttribute), true) && e.EventHandlerType == typeof(Action)))
+            {
+                string name = e.Name;
+                e.AddEventHandler(device, (Action)(() => Processor.Report(device, "Event", name)));
+            }
         }
 
         /// <summary>

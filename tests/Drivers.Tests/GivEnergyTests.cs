@@ -108,7 +108,8 @@ namespace Drivers.Tests
         {
             Api.Now = () => DateTime.Today.AddHours(13);
             host = DriverHost.Start("GivEnergy", null, 0, new[] { "LicKey=WRONG-KEY", "ApiKey=" + Key });
-            Assert.True(Captured.Within(() => Last("GridStatus") != null, 8000));
+            // The poll's last step (today's flows) done, so no other request is under way.
+            Assert.True(Captured.Within(() => Last("BatteryToGrid") != null, 15000));
 
             JToken live = Data("system-data/latest");
             int solar = (int)live["solar"]["power"], grid = (int)live["grid"]["power"];

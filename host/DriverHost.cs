@@ -11,6 +11,7 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
+using Crestron.RAD.Common.Transports;
 using Crestron.SimplSharp;
 
 namespace Host
@@ -30,6 +31,10 @@ namespace Host
         /// <summary>The class the processor creates: the public device class of the driver's assembly.</summary>
         public static Type StartClass(string driver)
         {
+            // A device on a serial line starts from the line the processor opens.
+            Type serial = Assembly.Load(new AssemblyName(driver)).GetExportedTypes()
+                .FirstOrDefault(t => !t.IsAbstract && typeof(ISerialComport).IsAssignableFrom(t));
+            if (serial != null) return serial;
             Type[] types = Assembly.Load(new AssemblyName(driver)).GetExportedTypes()
                 .Where(t => !t.IsAbstract && typeof(ITcp).IsAssignableFrom(t)).ToArray();
             if (types.Length != 1)
@@ -45,6 +50,9 @@ namespace Host
             if (entryPoint != null) return StartEntryPoint(driver, entryPoint, attributes);
             var host = new DriverHost(Activator.CreateInstance(StartClass(driver)));
             var device = host.Device as ABaseDevice;
+            // The serial line that the device's ComSpec describes, reached through the adapter at ip and port.
+            var serialPort = host.Device as ISerialComport;
+            if (serialPort != null) serialPort.Initialize(new SimplTransport(serialPort.ComSpec, IPAddress.Parse(ip), port));
             var tcp = host.Device as ITcp;
             if (tcp != null)
             {

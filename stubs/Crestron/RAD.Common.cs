@@ -218,6 +218,8 @@ namespace Crestron.RAD.Common.BasicDriver
         public Dictionary<string, string> Inputs { get; set; } = new Dictionary<string, string>();
         /// <summary>How replies reduce to state, by state name ("Power", "Input").</summary>
         public Dictionary<string, FeedbackValues> Feedback { get; set; } = new Dictionary<string, FeedbackValues>();
+        /// <summary>The settings of the serial line, for a serial device.</summary>
+        public Interfaces.ComPortSpec ComSpec { get; set; }
     }
 
     /// <summary>A reply holding Header carries the state as the character after it, named by Values.</summary>

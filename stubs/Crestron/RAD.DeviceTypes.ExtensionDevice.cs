@@ -27,11 +27,6 @@ namespace Crestron.RAD.Common.Interfaces
         OperationResultCode Code { get; }
         string Message { get; }
     }
-
-    /// <summary>The settings of a device's serial line.</summary>
-    public class ComPortSpec
-    {
-    }
 }
 
 namespace Crestron.RAD.Common.Interfaces.ExtensionDevice
@@ -246,6 +241,9 @@ namespace Crestron.RAD.DeviceTypes.ExtensionDevice
         public string Manufacturer { get; set; }
         public string BaseModel { get; set; }
         public ComPortSpec ComSpec { get; set; }
+
+        /// <summary>A serial device's line settings come from its driver data.</summary>
+        protected AExtensionDevice() { ComSpec = DriverData.CrestronSerialDeviceApi.ComSpec; }
 
         /// <summary>The connection the processor shows for the device; a change is reported.</summary>
         public new bool Connected

@@ -15,7 +15,8 @@ namespace Devices
             "  moon <port>\n" +
             "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)\n" +
             "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)\n" +
-            "  caldedor <port>                    (then type hide <shade id> or show <shade id>)";
+            "  caldedor <port>                    (then type hide <shade id> or show <shade id>)\n" +
+            "  futureautomation <port>            (then type a key of the unit's keypad: out, in, stop, a ... f, ...)";
 
         public static int Main(string[] args)
         {
@@ -54,6 +55,9 @@ namespace Devices
                     break;
                 case "caldedor":
                     device = new CaldeDor(port).ControlledBy(Console.In);
+                    break;
+                case "futureautomation":
+                    device = new FutureAutomation(port).ControlledBy(Console.In);
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

@@ -359,6 +359,16 @@ namespace Zenvatix.Oblavo.FutureAutomation
             get { return this.ComSpec; }
         }
 
+        /// <summary>
+        /// Takes the serial line the processor opens from ComSpec.
+        /// </summary>
+        public void Initialize(SimplTransport transport)
+        {
+            _transport = transport;
+            ConnectionTransport = transport;
+            DeviceProtocol = new FutureAutomationProtocol(this, transport, Id);
+        }
+
         #endregion
     }
 }

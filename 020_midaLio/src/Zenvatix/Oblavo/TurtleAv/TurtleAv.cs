@@ -8,6 +8,7 @@ using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
 using Crestron.RAD.Common.Attributes.Programming;
 using Zenvatix.SimplSharp;
 using Newtonsoft.Json;
+using midaLio;
 
 namespace Zenvatix.Oblavo.TurtleAv
 {
@@ -16,6 +17,23 @@ namespace Zenvatix.Oblavo.TurtleAv
     /// </summary>
     public class TurtleAv : AAudioVideoSwitcher, ITcp, ISerial
     {
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            ConnectionTransport = new TcpTransport(ipAddress, port)
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger,
+                EnableRxDebug = InternalEnableRxDebug,
+                EnableTxDebug = InternalEnableTxDebug
+            };
+
+            Protocol = new TurtleAvProtocol(ConnectionTransport, Id)
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger
+            };
+        }
+
        /// <summary>
        /// The explicit interface implementation exposes the driver's Port through ITcp, so the TCP
        /// transport reads the same value the driver holds.

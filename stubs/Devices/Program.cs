@@ -14,7 +14,8 @@ namespace Devices
             "  audioflow <port> [zones]           (default 4)\n" +
             "  moon <port>\n" +
             "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)\n" +
-            "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)";
+            "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)\n" +
+            "  turtleav <port> [encoders] [decoders] (default 4 4; encoders 001.., decoders 101..)";
 
         public static int Main(string[] args)
         {
@@ -50,6 +51,9 @@ namespace Devices
                     break;
                 case "jvc":
                     device = new Jvc(port, Arg(args, 2, ""), int.Parse(Arg(args, 3, "0")));
+                    break;
+                case "turtleav":
+                    device = new TurtleAv(port, int.Parse(Arg(args, 2, "4")), int.Parse(Arg(args, 3, "4")));
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
+using DriverHost = Host.DriverHost;
+using midaLio;
 using Xunit;
 using Zenvatix.SimplSharp.Example;
 
@@ -20,8 +24,125 @@ namespace Drivers.Tests
         }
     }
 
-    public sealed class TurtleAvTests
+    public sealed class TurtleAvTests : IDisposable
     {
+        readonly Devices.TurtleAv turtle = new Devices.TurtleAv(Devices.StandIn.FreePort(), 2, 4);
+        readonly List<string> requests = new List<string>();
+        readonly Captured captured = new Captured();
+
+        public TurtleAvTests()
+        {
+            // The licence engine is one per process: each test starts with a new one, as a new program run would.
+            typeof(LicenceManager2).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            turtle.Printed += line => { lock (requests) requests.Add(line); };
+            turtle.Start();
+        }
+
+        public void Dispose()
+        {
+            captured.Dispose();
+            turtle.Dispose();
+        }
+
+        DriverHost Start(params string[] attributes)
+        {
+            return DriverHost.Start("TurtleAv", "127.0.0.1", turtle.Port, attributes);
+        }
+
+        /// <summary>The video or audio sources the host has been shown for an output.</summary>
+        List<object> Sources(DriverHost host, string output, string kind)
+        {
+            var protocol = (AAudioVideoSwitcherProtocol)((Zenvatix.Oblavo.TurtleAv.TurtleAv)host.Device).Protocol;
+            return captured.Values(protocol.GetExtenderById(output), output + " " + kind + " source");
+        }
+
+        int Requests()
+        {
+            lock (requests) return requests.Count;
+        }
+
+        [Fact]
+        public void WithoutAKeyTheTrialRunsAndAWrongKeyRestartsIt()
+        {
+            DriverHost host = Start();
+            Assert.True(captured.Logged("TurtleAv - TrialState: No licence - trial mode, 60 minutes left"));
+            host.Run("LicKey=wrong-key");
+            host.Run("RouteVideoInput encoder2 decoder1");
+
+            Assert.True(captured.Logged("Invalid offline key entered [WRONGKEY]"));
+            Assert.True(LicenceManager2.GetInstance().IsTrialActive());
+            Assert.True(Captured.Within(() => turtle.Video[0] == "002"));
+        }
+
+        [Fact]
+        public void WhenTheTrialIsOverSendsAreRefusedAndAWrongKeyDoesNotRestartIt()
+        {
+            DriverHost host = Start("LicKey=wrong-key");
+            LicenceManager2.GetInstance().TrialExpired(null);
+            host.Run("LicKey=wrong-key");
+            host.Run("RouteVideoInput encoder2 decoder1");
+
+            Assert.True(captured.Logged("TrialState: Trial mode has expired"));
+            Assert.True(captured.Logged("Unable to send command - Licence has expired"));
+            Assert.Equal("LicenceExpired", LicenceManager2.GetInstance().GetLicenceStatus().ToString());
+            Assert.False(Captured.Within(() => Requests() > 0, 300));
+        }
+
+        [Fact]
+        public void VideoAndAudioRoutesChangeTheTableAndShowOnTheHost()
+        {
+            DriverHost host = Start("LicKey=x");
+            host.Run("RouteVideoInput encoder2 decoder1");
+            host.Run("RouteAudioInput encoder1 decoder4");
+
+            Assert.True(Captured.Within(() => Sources(host, "decoder4", "audio").Count == 1));
+            Assert.Equal(new object[] { "encoder1" }, Sources(host, "decoder4", "audio"));
+            Assert.Equal(new object[] { "encoder2" }, Sources(host, "decoder1", "video"));
+            Assert.Equal(new[] { "002", "000", "000", "000" }, turtle.Video);
+            Assert.Equal(new[] { "000", "000", "000", "001" }, turtle.Audio);
+        }
+
+        [Fact]
+        public void ClearingARouteSends000AndLeavesTheShownSource()
+        {
+            DriverHost host = Start("LicKey=x");
+            host.Run("RouteVideoInput encoder2 decoder1");
+            host.Run("RouteVideoInput null decoder1");
+            host.Run("RouteAudioInput encoder1 decoder1");
+
+            // The reply names 000, which is no extender, so the driver leaves decoder1's video source as shown.
+            Assert.True(Captured.Within(() => Sources(host, "decoder1", "audio").Count == 1));
+            Assert.Equal("000", turtle.Video[0]);
+            Assert.Equal(new object[] { "encoder2" }, Sources(host, "decoder1", "video"));
+        }
+
+        [Fact]
+        public void TheDebugAttributeSwitchesLogging()
+        {
+            DriverHost host = Start("LicKey=x", "Debug=true");
+            host.Run("RouteVideoInput encoder1 decoder2");
+            Assert.True(Captured.Within(() => Sources(host, "decoder2", "video").Count == 1));
+            host.Run("Debug=false");
+            host.Run("RouteAudioInput encoder2 decoder3");
+
+            Assert.True(Captured.Within(() => Sources(host, "decoder3", "audio").Count == 1));
+            Assert.True(captured.Logged("Zenvatix Debug:TurtleAvProtocol - RouteVideoInput: Command to send: SET DEC 102 SWITCH 001 VIDEO"));
+            Assert.True(captured.Logged("Setting video input to encoder1 for output decoder2"));
+            Assert.False(captured.Logged("Command to send: SET DEC 103 SWITCH 002 AUDIO"));
+            Assert.False(captured.Logged("Setting audio input to encoder2 for output decoder3"));
+        }
+
+        [Fact]
+        public void AnErrorReplyIsLoggedAndChangesNoRoute()
+        {
+            DriverHost host = Start("LicKey=x");
+            host.Run("RouteVideoInput encoder4 decoder1");
+
+            Assert.True(Captured.Within(() => captured.Logged("Unable to complete command - error no encoder 004")));
+            Assert.Empty(Sources(host, "decoder1", "video"));
+            Assert.Equal("000", turtle.Video[0]);
+        }
+
         [Fact]
         public void StorageKeepsTypedValuesAndObjectsLocalAndGlobalAcrossRunsUntilCleared()
         {

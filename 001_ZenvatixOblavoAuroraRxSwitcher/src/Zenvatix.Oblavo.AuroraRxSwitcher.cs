@@ -22,19 +22,8 @@ using Zenvatix.SimplSharp.Logging;
 
 namespace Zenvatix.Oblavo.AuroraRxSwitcher
 {
-public class AuroraAvOverIp : AAudioVideoSwitcher, ITcp
+public partial class AuroraAvOverIp : AAudioVideoSwitcher, ITcp
 {
-    public AuroraAvOverIp() : base()
-    {
-    }
-
-    int ITcp.Port
-    {
-        get
-        {
-            return Port;
-        }
-    }
 }
 
 }
@@ -237,7 +226,7 @@ namespace midaLio {
   }
 
 
-  internal static class LicenceVerifier
+  internal static partial class LicenceVerifier
     {
         /// <summary>
         /// Compute licence code from the given input string

@@ -84,8 +84,6 @@ namespace Crestron.RAD.DeviceTypes.AudioVideoSwitcher
     {
         AAudioVideoSwitcherProtocol Switcher { get { return (AAudioVideoSwitcherProtocol)Protocol; } }
 
-        /// <summary>A transport the driver keeps; a plain slot, apart from ConnectionTransport.</summary>
-        public ATransportDriver Communication { get; set; }
         public StandardCommandsSupported StandardCommands { get; set; }
         public DriverSetup DriverSetupValues { get; set; }
         public int Revision { get; set; }

@@ -10,7 +10,7 @@ namespace midaLio
     /// Accepts a key that matches a hash of the device type, a salt, and either the processor
     /// serial number or its MAC address.
     /// </summary>
-    internal static class LicenceVerifier
+    internal static partial class LicenceVerifier
     {
         internal static string ComputeLicenceKey(string value)
         {

@@ -11,7 +11,7 @@ namespace Zenvatix.Oblavo.AuroraRxSwitcher
     /// <summary>
     /// Class that create the device instance and implement all the interfaces for this rad device type
     /// </summary>
-    public class AuroraAvOverIp : AAudioVideoSwitcher, ITcp, ISerial, IDisposable
+    public partial class AuroraAvOverIp : AAudioVideoSwitcher, ITcp, ISerial, IDisposable
     {
         /// <summary>
         /// AuroraAvOverIp constructor.
@@ -20,7 +20,7 @@ namespace Zenvatix.Oblavo.AuroraRxSwitcher
         {
             // The driver builds its own transport, which derives each receiver's address from a
             // base address, so the generic RAD transports are turned off further down.
-            Communication = new AuroraTransport();
+            ConnectionTransport = new AuroraTransport();
 
             // Set the original ID of the standard commands supported by the device
             if (StandardCommands == null)
@@ -53,6 +53,23 @@ namespace Zenvatix.Oblavo.AuroraRxSwitcher
             PowerEnable = true;
             PowerOffTriggersDisable = true;
             PowerOnTriggersEnable = true;         
+        }
+
+        /// <summary>
+        /// Starts the driver at the base address: the receiver of output M is at base address + (M - 1).
+        /// </summary>
+        public void Initialize(Crestron.SimplSharp.IPAddress ipAddress, int port)
+        {
+            var transport = (AuroraTransport)ConnectionTransport;
+            transport.EnableLogging = InternalEnableLogging;
+            transport.CustomLogger = InternalCustomLogger;
+            transport.Initialize(ipAddress, port);
+
+            Protocol = new AuroraProtocol(transport, Id)
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger
+            };
         }
 
         /// <summary>

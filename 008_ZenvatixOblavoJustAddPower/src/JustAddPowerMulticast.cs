@@ -19,6 +19,24 @@ namespace Zenvatix.Oblavo.JustAddPower
         {
         }
 
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            var transport = new midaLio.JustAddPowerTransport()
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger
+            };
+            transport.Configure(ipAddress, port);
+            ConnectionTransport = transport;
+
+            // setting the protocol hands it the driver data (RootObject)
+            Protocol = new midaLio.JustAddPowerSwitcherProtocol(transport, Id)
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger
+            };
+        }
+
         int ITcp.Port
         {
             get { return base.Port; }

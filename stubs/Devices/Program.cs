@@ -14,7 +14,9 @@ namespace Devices
             "  audioflow <port> [zones]           (default 4)\n" +
             "  moon <port>\n" +
             "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)\n" +
-            "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)";
+            "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)\n" +
+            "  aurora <port> [receivers]          (default 4; receiver M listens at 127.0.0.M)\n" +
+            "  justaddpower <port> [receivers]    (default 4; receiver M listens at 127.0.0.M)";
 
         public static int Main(string[] args)
         {
@@ -50,6 +52,12 @@ namespace Devices
                     break;
                 case "jvc":
                     device = new Jvc(port, Arg(args, 2, ""), int.Parse(Arg(args, 3, "0")));
+                    break;
+                case "aurora":
+                    device = new Aurora(port, int.Parse(Arg(args, 2, "4")));
+                    break;
+                case "justaddpower":
+                    device = new JustAddPower(port, int.Parse(Arg(args, 2, "4")));
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

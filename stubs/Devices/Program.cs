@@ -15,7 +15,9 @@ namespace Devices
             "  moon <port>\n" +
             "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)\n" +
             "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)\n" +
-            "  caldedor <port>                    (then type hide <shade id> or show <shade id>)";
+            "  caldedor <port>                    (then type hide <shade id> or show <shade id>)\n" +
+            "  aurora <port> [receivers]          (default 4; receiver M listens at 127.0.0.M)\n" +
+            "  justaddpower <port> [receivers]    (default 4; receiver M listens at 127.0.0.M)";
 
         public static int Main(string[] args)
         {
@@ -54,6 +56,12 @@ namespace Devices
                     break;
                 case "caldedor":
                     device = new CaldeDor(port).ControlledBy(Console.In);
+                    break;
+                case "aurora":
+                    device = new Aurora(port, int.Parse(Arg(args, 2, "4")));
+                    break;
+                case "justaddpower":
+                    device = new JustAddPower(port, int.Parse(Arg(args, 2, "4")));
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

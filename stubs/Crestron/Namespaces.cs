@@ -5,7 +5,6 @@ namespace Crestron.Logos.SplusObjects { public static class SplusObjectsNamespac
 namespace Crestron.Logos.SplusObjects.DigitalInputs { public static class DigitalInputsNamespace { } }
 namespace Crestron.RAD.Common { public static class CommonNamespace { } }
 namespace Crestron.RAD.Common.Attributes.Priority { public static class PriorityNamespace { } }
-namespace Crestron.RAD.Common.Attributes.Programming { public static class ProgrammingNamespace { } }
 namespace Crestron.RAD.Common.Attributes.ProgrammingInterface { public static class ProgrammingInterfaceNamespace { } }
 namespace Crestron.RAD.Common.Attributes.System { public static class SystemNamespace { } }
 namespace Crestron.RAD.Common.Config { public static class ConfigNamespace { } }

@@ -49,8 +49,9 @@ namespace Crestron.SimplSharp.Net
                 if (contentType != null) request.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
             }
             using (var cancel = timeoutSeconds > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)) : new CancellationTokenSource())
-            using (HttpResponseMessage response = Client.SendAsync(request, cancel.Token).GetAwaiter().GetResult())
-                return new KeyValuePair<int, string>((int)response.StatusCode, response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+            using (HttpResponseMessage response = Client.Send(request, cancel.Token))
+            using (var reader = new System.IO.StreamReader(response.Content.ReadAsStream(cancel.Token)))
+                return new KeyValuePair<int, string>((int)response.StatusCode, reader.ReadToEnd());
         }
     }
 }
@@ -106,6 +107,8 @@ namespace Crestron.SimplSharp.Net.Http
         public string ContentString { get; internal set; }
     }
 
+    public enum HTTP_CALLBACK_ERROR { COMPLETED, UNKNOWN_ERROR }
+
     public class HttpClient : IDisposable
     {
         /// <summary>In seconds; it counts only while TimeoutEnabled is set.</summary>
@@ -135,6 +138,26 @@ namespace Crestron.SimplSharp.Net.Http
             if (credentials && response.Code >= 400)
                 throw new HttpException("The server answered status " + response.Code, response);
             return response;
+        }
+
+        readonly object dispatching = new object();
+        System.Threading.Tasks.Task dispatched = System.Threading.Tasks.Task.CompletedTask;
+
+        /// <summary>
+        /// Sends the request on another thread and hands the reply to the callback; one client's requests go one at
+        /// a time, in order. Where no reply comes, the callback gets none and an error.
+        /// </summary>
+        public void DispatchAsync(HttpClientRequest request, Action<HttpClientResponse, HTTP_CALLBACK_ERROR> callback)
+        {
+            lock (dispatching)
+                dispatched = dispatched.ContinueWith(_ =>
+                {
+                    HttpClientResponse response = null;
+                    try { response = Dispatch(request); }
+                    catch (Exception) { }
+                    try { callback(response, response == null ? HTTP_CALLBACK_ERROR.UNKNOWN_ERROR : HTTP_CALLBACK_ERROR.COMPLETED); }
+                    catch (Exception e) { ErrorLog.Error("HTTP callback failed: {0}", e); }
+                }, System.Threading.Tasks.TaskScheduler.Default);
         }
 
         public void Dispose() { }

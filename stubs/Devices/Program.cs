@@ -15,6 +15,9 @@ namespace Devices
             "  moon <port>\n" +
             "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)\n" +
             "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)\n" +
+            "  caldedor <port>                    (then type hide <shade id> or show <shade id>)\n" +
+            "  aurora <port> [receivers]          (default 4; receiver M listens at 127.0.0.M)\n" +
+            "  justaddpower <port> [receivers]    (default 4; receiver M listens at 127.0.0.M)\n" +
             "  turtleav <port> [encoders] [decoders] (default 4 4; encoders 001.., decoders 101..)";
 
         public static int Main(string[] args)
@@ -51,6 +54,15 @@ namespace Devices
                     break;
                 case "jvc":
                     device = new Jvc(port, Arg(args, 2, ""), int.Parse(Arg(args, 3, "0")));
+                    break;
+                case "caldedor":
+                    device = new CaldeDor(port).ControlledBy(Console.In);
+                    break;
+                case "aurora":
+                    device = new Aurora(port, int.Parse(Arg(args, 2, "4")));
+                    break;
+                case "justaddpower":
+                    device = new JustAddPower(port, int.Parse(Arg(args, 2, "4")));
                     break;
                 case "turtleav":
                     device = new TurtleAv(port, int.Parse(Arg(args, 2, "4")), int.Parse(Arg(args, 3, "4")));

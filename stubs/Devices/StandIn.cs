@@ -78,7 +78,8 @@ namespace Devices
                 HttpListenerContext context;
                 try { context = listener.GetContext(); }
                 catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Serve(context));
+                // A request still being served when the stand-in is disposed ends there.
+                new Thread(() => { try { Serve(context); } catch (Exception) when (!listener.IsListening) { } }) { IsBackground = true }.Start();
             }
         }
 

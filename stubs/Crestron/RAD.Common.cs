@@ -150,6 +150,12 @@ namespace Crestron.RAD.Common.BasicDriver
         public object[] Parameters { get; set; }
         public bool CommandPrepared { get; set; }
 
+        /// <summary>A poll of the device's state: the standard poll commands.</summary>
+        public bool IsPollingCommand
+        {
+            get { return StandardCommand == StandardCommandsEnum.PowerPoll || StandardCommand == StandardCommandsEnum.InputPoll; }
+        }
+
         public override string ToString() { return Name + ": " + Command; }
     }
 

@@ -46,6 +46,10 @@ namespace Crestron.RAD.DeviceTypes.CableBox
         public void ChannelDown() { CableBox.ChannelDown(); }
 
         public void Guide() { CableBox.Guide(); }
+
+        public void Select() { CableBox.Select(); }
+
+        public void PlayPause() { CableBox.PlayPause(); }
     }
 
     public abstract class ACableBoxProtocol : ABaseDriverProtocol
@@ -114,6 +118,10 @@ namespace Crestron.RAD.DeviceTypes.CableBox
         public virtual void ChannelDown() { SendStandardCommand(StandardCommandsEnum.ChannelDown, CommonCommandGroupType.Other); }
 
         public virtual void Guide() { SendStandardCommand(StandardCommandsEnum.Guide, CommonCommandGroupType.Other); }
+
+        public virtual void Select() { SendStandardCommand(StandardCommandsEnum.Select, CommonCommandGroupType.Other); }
+
+        public virtual void PlayPause() { SendStandardCommand(StandardCommandsEnum.PlayPause, CommonCommandGroupType.Other); }
 
         /// <summary>A change of the box's state, shown by the processor under the state object's name.</summary>
         protected void FireEvent(CableBoxStateObjects stateObject, object value)

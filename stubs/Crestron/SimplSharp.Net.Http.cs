@@ -10,7 +10,8 @@ namespace Crestron.SimplSharp.Net
 {
     /// <summary>
     /// Stand-in only: sends the requests of the processor's HTTP clients. The setting CRESTRON_HOSTS
-    /// ("host=http://127.0.0.1:port,...") points a host that a driver names in its code at this machine.
+    /// ("host=http://127.0.0.1:port,...") points a host that a driver names in its code at this machine; an entry
+    /// "host:port=..." points only that port of the host (a port the code names).
     /// </summary>
     internal static class WebDispatcher
     {
@@ -26,7 +27,8 @@ namespace Crestron.SimplSharp.Net
             foreach (string entry in hosts.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] pair = entry.Split(new[] { '=' }, 2);
-                if (pair.Length == 2 && string.Equals(pair[0].Trim(), uri.Host, StringComparison.OrdinalIgnoreCase))
+                if (pair.Length == 2 && (string.Equals(pair[0].Trim(), uri.Host, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(pair[0].Trim(), uri.Authority, StringComparison.OrdinalIgnoreCase)))
                     return pair[1].Trim().TrimEnd('/') + uri.PathAndQuery;
             }
             return url;
@@ -135,6 +137,12 @@ namespace Crestron.SimplSharp.Net.Http
             if (credentials && response.Code >= 400)
                 throw new HttpException("The server answered status " + response.Code, response);
             return response;
+        }
+
+        /// <summary>Sends a GET and answers the reply's body, whatever its status. A failed connection is an ordinary exception.</summary>
+        public string Get(string url)
+        {
+            return WebDispatcher.Send("GET", url, new KeyValuePair<string, string>[0], null, TimeoutEnabled ? Timeout : 0).Value;
         }
 
         public void Dispose() { }

@@ -14,7 +14,8 @@ namespace Devices
             "  audioflow <port> [zones]           (default 4)\n" +
             "  moon <port>\n" +
             "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)\n" +
-            "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)";
+            "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)\n" +
+            "  skyq <port> [http-port] [on]       (remote port; status API on 9006 by default; starts in standby unless on)";
 
         public static int Main(string[] args)
         {
@@ -50,6 +51,9 @@ namespace Devices
                     break;
                 case "jvc":
                     device = new Jvc(port, Arg(args, 2, ""), int.Parse(Arg(args, 3, "0")));
+                    break;
+                case "skyq":
+                    device = new Sky(port, int.Parse(Arg(args, 2, "9006")), Arg(args, 3, "standby") != "on");
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

@@ -6,6 +6,7 @@ using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
 using Newtonsoft.Json;
 using Zenvatix.Oblavo.SkyQ.Http;
+using midaLio;
 
 namespace Zenvatix.Oblavo.SkyQ
 {
@@ -21,6 +22,33 @@ namespace Zenvatix.Oblavo.SkyQ
         }
 
         #endregion // Constructor
+
+        #region Initialize
+
+        /// <summary>
+        /// Creates the key-press transport for the box's address and port, and the protocol, which polls the box's
+        /// status over HTTP at the same address.
+        /// </summary>
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            var transport = new SkyQTcpTransport
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger,
+                EnableRxDebug = InternalEnableRxDebug,
+                EnableTxDebug = InternalEnableTxDebug
+            };
+            transport.SetEndpoint(ipAddress.ToString(), port);
+            ConnectionTransport = transport;
+
+            Protocol = new SkyQProtocol(transport, Id, ipAddress.ToString())
+            {
+                EnableLogging = InternalEnableLogging,
+                CustomLogger = InternalCustomLogger
+            };
+        }
+
+        #endregion // Initialize
 
         #region Properties
 

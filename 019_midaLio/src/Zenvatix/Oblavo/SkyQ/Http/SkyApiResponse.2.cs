@@ -7,7 +7,7 @@ namespace Zenvatix.Oblavo.SkyQ.Http
     /// JSON model of the as/system/information reply. Only activeStandby is read by the driver; the
     /// other fields are deserialized but not used.
     /// </summary>
-    public sealed class SkyApiResponse
+    public sealed partial class SkyApiResponse
     {
         /// <summary>
         /// When the field is missing it stays false, which the driver reports as powered on.

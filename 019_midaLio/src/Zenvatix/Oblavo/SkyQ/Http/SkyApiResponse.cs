@@ -5,7 +5,7 @@ namespace Zenvatix.Oblavo.SkyQ.Http
     /// <summary>
     /// Class for deserialising SkyQ device API responses
     /// </summary>
-    public class SkyApiResponse
+    public partial class SkyApiResponse
     {
         #region Properties
 
@@ -17,7 +17,6 @@ namespace Zenvatix.Oblavo.SkyQ.Http
         public bool DRMActivationStatus { get; set; }
         public string IPAddress { get; set; }
         public string MACAddress { get; set; }
-        public bool activeStandby { get; set; }
         public string airplayID { get; set; }
         public string BtId { get; set; }
         public string deviceID { get; set; }

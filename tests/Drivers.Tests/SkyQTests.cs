@@ -2,25 +2,40 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Enums;
+using Crestron.RAD.DeviceTypes.CableBox;
 using Host;
 using Xunit;
 using static Crestron.RAD.Common.Enums.StandardCommandsEnum;
 
 namespace Drivers.Tests
 {
+    static class SkyQPorts
+    {
+        internal static readonly int Status = Devices.StandIn.FreePort(), Gone = Devices.StandIn.FreePort();
+
+        /// <summary>
+        /// Points the status port the code names (9006) at the stand-ins' API ports, before any test runs (so no other
+        /// class's change of the setting races with it): 127.0.0.1 at the class's box, 127.0.0.2 at a box that goes away.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void PointPort9006()
+        {
+            string hosts = Environment.GetEnvironmentVariable("CRESTRON_HOSTS");
+            Environment.SetEnvironmentVariable("CRESTRON_HOSTS", (string.IsNullOrEmpty(hosts) ? string.Empty : hosts + ",") +
+                "127.0.0.1:9006=http://127.0.0.1:" + Status + ",127.0.0.2:9006=http://127.0.0.1:" + Gone);
+        }
+    }
+
     /// <summary>
     /// No key verifies here and the driver has no trial, so every job runs with LicKey set to a wrong key and stops
     /// at the licence gate; the packets past the gate are sent as PrepareStringThenSend would send them.
     /// </summary>
     public sealed class SkyQTests : IDisposable
     {
-        // A second loopback address for a box whose status API goes away.
-        const string Gone = "127.0.0.2";
-        static readonly int GonePort = Devices.StandIn.FreePort();
-        // One box for the class; the status port the code names (9006) is pointed at the boxes' API ports.
         static readonly Devices.Sky Box = StartBox();
         readonly List<string> lines = new List<string>();
         readonly List<ABaseDevice> devices = new List<ABaseDevice>();
@@ -45,12 +60,8 @@ namespace Drivers.Tests
 
         static Devices.Sky StartBox()
         {
-            int statusPort = Devices.StandIn.FreePort();
-            var box = new Devices.Sky(Devices.StandIn.FreePort(), statusPort, true);
+            var box = new Devices.Sky(Devices.StandIn.FreePort(), SkyQPorts.Status, true);
             box.Start();
-            string hosts = Environment.GetEnvironmentVariable("CRESTRON_HOSTS");
-            Environment.SetEnvironmentVariable("CRESTRON_HOSTS", (string.IsNullOrEmpty(hosts) ? string.Empty : hosts + ",") +
-                "127.0.0.1:9006=http://127.0.0.1:" + statusPort + "," + Gone + ":9006=http://127.0.0.1:" + GonePort);
             return box;
         }
 
@@ -70,9 +81,9 @@ namespace Drivers.Tests
             lock (lines) return lines.Where(l => l != "handshake done" && !l.StartsWith("GET")).ToList();
         }
 
-        DriverHost Start(string ip = "127.0.0.1", params string[] attributes)
+        DriverHost Start(string ip = "127.0.0.1")
         {
-            DriverHost host = DriverHost.Start("SkyQ", ip, Box.Port, new[] { "LicKey=WRONG-KEY" }.Concat(attributes));
+            DriverHost host = DriverHost.Start("SkyQ", ip, Box.Port, new[] { "LicKey=WRONG-KEY" });
             devices.Add((ABaseDevice)host.Device);
             return host;
         }
@@ -107,11 +118,26 @@ namespace Drivers.Tests
 
             host.Run("Guide");
             Call(host, "Poll");
-            Protocol(host).GetType().GetMethod("PowerPoll").Invoke(Protocol(host), null);
+            ((ACableBoxProtocol)Protocol(host)).PowerPoll();
 
             Assert.True(captured.Logged("Trial period has expired!"));
             Assert.Empty(Keys());
             Assert.Empty(Lines("GET"));
+        }
+
+        [Fact]
+        public void AStoredKeyIsCheckedAgainAtTheNextStartAndClearedWhenItFails()
+        {
+            var first = (ABaseDevice)Start().Device;
+            midaLio.LicenceEngine.Instance().StoreLicence("WRONG-KEY");
+            Assert.Equal("WRONG-KEY", midaLio.LicenceEngine.Instance().GetStoredLicence());
+            first.Dispose();
+
+            DriverHost host = DriverHost.Start("SkyQ", "127.0.0.1", Box.Port, new string[0]);
+            devices.Add((ABaseDevice)host.Device);
+            Assert.Null(midaLio.LicenceEngine.Instance().GetStoredLicence());
+            host.Run("Guide");
+            Assert.True(captured.Logged("Trial period has expired!"));
         }
 
         [Fact]
@@ -148,7 +174,8 @@ namespace Drivers.Tests
             Assert.Empty(Keys());
 
             Send(host, _1, _0, _6);
-            Assert.True(Captured.Within(() => Box.Channel == "106"));
+            Assert.True(Captured.Within(() => Keys().Count == 3));
+            Assert.Equal("106", Box.Channel);
             Assert.Equal(new[] { "1 [04-01-00-00-00-00-E3-01] -> entering 1", "0 [04-01-00-00-00-00-E3-00] -> entering 10",
                 "6 [04-01-00-00-00-00-E3-06] -> channel 106" }, Keys());
         }
@@ -190,9 +217,9 @@ namespace Drivers.Tests
         [Fact]
         public void ABoxWhoseStatusApiGoesAwayIsReportedOffline()
         {
-            var gone = new Devices.Sky(Devices.StandIn.FreePort(), GonePort, false);
+            var gone = new Devices.Sky(Devices.StandIn.FreePort(), SkyQPorts.Gone, false);
             gone.Start();
-            DriverHost host = Start(Gone);
+            DriverHost host = Start("127.0.0.2");
             host.Run("PowerOn");
             gone.Dispose();
             host.Run("PowerOff");

@@ -19,7 +19,8 @@ namespace Devices
             "  aurora <port> [receivers]          (default 4; receiver M listens at 127.0.0.M)\n" +
             "  justaddpower <port> [receivers]    (default 4; receiver M listens at 127.0.0.M)\n" +
             "  turtleav <port> [encoders] [decoders] (default 4 4; encoders 001.., decoders 101..)\n" +
-            "  futureautomation <port>            (then type a key of the unit's keypad: out, in, stop, a ... f, ...)";
+            "  futureautomation <port>            (then type a key of the unit's keypad: out, in, stop, a ... f, ...)\n" +
+            "  skyq <port> [http-port] [on]       (remote port; status API on 9006 by default; starts in standby unless on)";
 
         public static int Main(string[] args)
         {
@@ -70,6 +71,9 @@ namespace Devices
                     break;
                 case "futureautomation":
                     device = new FutureAutomation(port).ControlledBy(Console.In);
+                    break;
+                case "skyq":
+                    device = new Sky(port, int.Parse(Arg(args, 2, "9006")), Arg(args, 3, "standby") != "on");
                     break;
                 default:
                     Console.Error.WriteLine(Usage);

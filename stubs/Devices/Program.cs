@@ -16,6 +16,11 @@ namespace Devices
             "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)\n" +
             "  jvc <port> [password] [idle-ms]    (no network password by default; closes a link idle for idle-ms, 0 never)\n" +
             "  caldedor <port>                    (then type hide <shade id> or show <shade id>)\n" +
+            "  aurora <port> [receivers]          (default 4; receiver M listens at 127.0.0.M)\n" +
+            "  justaddpower <port> [receivers]    (default 4; receiver M listens at 127.0.0.M)\n" +
+            "  turtleav <port> [encoders] [decoders] (default 4 4; encoders 001.., decoders 101..)\n" +
+            "  futureautomation <port>            (then type a key of the unit's keypad: out, in, stop, a ... f, ...)\n" +
+            "  skyq <port> [http-port] [on]       (remote port; status API on 9006 by default; starts in standby unless on)\n" +
             "  givenergy <port> [apiKey]          (default key givenergy-test-key; then type time hh:mm or time now)";
 
         public static int Main(string[] args)
@@ -55,6 +60,21 @@ namespace Devices
                     break;
                 case "caldedor":
                     device = new CaldeDor(port).ControlledBy(Console.In);
+                    break;
+                case "aurora":
+                    device = new Aurora(port, int.Parse(Arg(args, 2, "4")));
+                    break;
+                case "justaddpower":
+                    device = new JustAddPower(port, int.Parse(Arg(args, 2, "4")));
+                    break;
+                case "turtleav":
+                    device = new TurtleAv(port, int.Parse(Arg(args, 2, "4")), int.Parse(Arg(args, 3, "4")));
+                    break;
+                case "futureautomation":
+                    device = new FutureAutomation(port).ControlledBy(Console.In);
+                    break;
+                case "skyq":
+                    device = new Sky(port, int.Parse(Arg(args, 2, "9006")), Arg(args, 3, "standby") != "on");
                     break;
                 case "givenergy":
                     device = new GivEnergyCloud(port, Arg(args, 2, "givenergy-test-key")).ControlledBy(Console.In);

@@ -25,9 +25,15 @@ namespace Drivers.Tests
             jap.Dispose();
         }
 
+        /// <summary>
+        /// Starts the driver and waits until its connect route is over: the transport keeps one client and one timer,
+        /// so a route sent within the second after another is cut off by the first one's timer.
+        /// </summary>
         DriverHost Start(params string[] attributes)
         {
-            return DriverHost.Start("JustAddPower", "127.0.0.1", jap.Port, attributes);
+            DriverHost host = DriverHost.Start("JustAddPower", "127.0.0.1", jap.Port, attributes);
+            Assert.True(Captured.Within(() => captured.Logged("Transport successful switch for: '1' to '1'")));
+            return host;
         }
 
         /// <summary>What each receiver was told, in order.</summary>
@@ -47,8 +53,9 @@ namespace Drivers.Tests
             host.Run("RouteVideoInput input4 output2");
 
             Assert.True(captured.Logged("Licence Check Failed - Falling back to trial mode"));
-            Assert.True(Captured.Within(() => jap.Channel[1] == 4));
+            Assert.True(Captured.Within(() => Requests(2).Length > 0));
             Assert.Equal(new[] { "channel 4" }, Requests(2));
+            Assert.Equal(4, jap.Channel[1]);
         }
 
         [Fact]
@@ -78,8 +85,9 @@ namespace Drivers.Tests
         {
             Start("LicKey=x").Run("RouteVideoInput input3 output2");
 
-            Assert.True(Captured.Within(() => jap.Channel[1] == 3));
+            Assert.True(Captured.Within(() => Requests(2).Length > 0));
             Assert.Equal(new[] { "channel 3" }, Requests(2));
+            Assert.Equal(3, jap.Channel[1]);
         }
 
         [Fact]
@@ -90,8 +98,9 @@ namespace Drivers.Tests
             host.Run("RouteAudioInput input2 output4");
             host.Run("RouteAudioInput input2 output3");
 
-            Assert.True(Captured.Within(() => jap.Channel[2] == 2 && jap.Channel[3] == 2));
+            Assert.True(Captured.Within(() => Requests(3).Length > 0 && Requests(4).Length > 0));
             Assert.Equal(new[] { "channel 2" }, Requests(4));
+            Assert.Equal(new[] { 2, 2 }, new[] { jap.Channel[2], jap.Channel[3] });
         }
 
         [Fact]

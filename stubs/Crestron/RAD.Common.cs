@@ -253,6 +253,8 @@ namespace Crestron.RAD.Common.BasicDriver
     public abstract class ABaseDriverProtocol : IDisposable
     {
         bool isConnected;
+        CTimer pollTimer;
+        int pollingInterval;
         string received = string.Empty;
         CommonCommandGroupType lastCommandGroup;
 
@@ -378,7 +380,29 @@ namespace Crestron.RAD.Common.BasicDriver
             IsConnected = connection;
         }
 
-        public virtual void Dispose() { }
+        /// <summary>Milliseconds between calls of Poll, from when it is set until Dispose; 0 stops polling.</summary>
+        public int PollingInterval
+        {
+            get { return pollingInterval; }
+            set
+            {
+                pollingInterval = value;
+                if (pollTimer != null) pollTimer.Dispose();
+                pollTimer = value > 0 ? new CTimer(o => Poll(), null, value, value) : null;
+            }
+        }
+
+        /// <summary>By default the driver data's PowerPoll, where it has one.</summary>
+        protected virtual void Poll()
+        {
+            if (DriverData != null && DriverData.CrestronSerialDeviceApi.StandardCommands.ContainsKey(StandardCommandsEnum.PowerPoll))
+                SendStandardCommand(StandardCommandsEnum.PowerPoll, CommonCommandGroupType.Power);
+        }
+
+        public virtual void Dispose()
+        {
+            PollingInterval = 0;
+        }
     }
 
     /// <summary>

@@ -101,31 +101,10 @@ namespace Crestron.RAD.DeviceTypes.AudioVideoSwitcher
 
     public abstract class AAudioVideoSwitcherProtocol : ABaseDriverProtocol
     {
-        CTimer pollTimer;
-        int pollingInterval;
-
         protected AAudioVideoSwitcherProtocol(ISerialTransport transport, byte id)
             : base(transport, id) { }
 
         public bool PowerIsOn { get; set; }
-
-        /// <summary>Milliseconds between power polls (the data file's PowerPoll, where it has one); 0 stops polling.</summary>
-        public int PollingInterval
-        {
-            get { return pollingInterval; }
-            set
-            {
-                pollingInterval = value;
-                if (pollTimer != null) pollTimer.Dispose();
-                pollTimer = value > 0 ? new CTimer(o => Poll(), null, value, value) : null;
-            }
-        }
-
-        void Poll()
-        {
-            if (DriverData != null && DriverData.CrestronSerialDeviceApi.StandardCommands.ContainsKey(StandardCommandsEnum.PowerPoll))
-                SendStandardCommand(StandardCommandsEnum.PowerPoll, CommonCommandGroupType.Power);
-        }
 
         /// <summary>The driver data.</summary>
         public RootObject RootObject { get { return DriverData; } }
@@ -172,12 +151,6 @@ namespace Crestron.RAD.DeviceTypes.AudioVideoSwitcher
                 else if (RouteIn(line, Api.AudioRouteReply, out input, out output)) output.AudioSourceExtenderId = input.Id;
                 else Log("No route in reply: " + line);
             }
-        }
-
-        public override void Dispose()
-        {
-            PollingInterval = 0;
-            base.Dispose();
         }
 
         bool RouteIn(string line, string reply, out AudioVideoExtender input, out AudioVideoExtender output)

@@ -54,27 +54,12 @@ namespace Crestron.RAD.DeviceTypes.CableBox
 
     public abstract class ACableBoxProtocol : ABaseDriverProtocol
     {
-        CTimer pollTimer;
-        int pollingInterval;
-
         protected ACableBoxProtocol(ISerialTransport transport, byte id)
             : base(transport, id) { }
 
         public bool PowerIsOn { get; set; }
 
-        /// <summary>Milliseconds between calls of Poll, from when it is set until Dispose; 0 stops polling.</summary>
-        public int PollingInterval
-        {
-            get { return pollingInterval; }
-            set
-            {
-                pollingInterval = value;
-                if (pollTimer != null) pollTimer.Dispose();
-                pollTimer = value > 0 ? new CTimer(o => Poll(), null, value, value) : null;
-            }
-        }
-
-        protected virtual void Poll() { PowerPoll(); }
+        protected override void Poll() { PowerPoll(); }
 
         public virtual void PowerPoll() { SendStandardCommand(StandardCommandsEnum.PowerPoll, CommonCommandGroupType.Power); }
 
@@ -132,11 +117,5 @@ namespace Crestron.RAD.DeviceTypes.CableBox
         protected override void ConnectionChangedEvent(bool connection) { ConnectionChanged(connection); }
 
         protected virtual void ConnectionChanged(bool connection) { IsConnected = connection; }
-
-        public override void Dispose()
-        {
-            PollingInterval = 0;
-            base.Dispose();
-        }
     }
 }

@@ -1,5 +1,6 @@
 // Console front of the device stand-ins: dotnet run --project stubs/Devices -- <device> <port> [options]
 using System;
+using System.Linq;
 using System.Threading;
 
 namespace Devices
@@ -10,7 +11,7 @@ namespace Devices
             "  kodi <port> [user] [password]      (default user kodi, password kodi)\n" +
             "  hikvision <port> [user] [password] (default user admin, password admin)\n" +
             "  kramer <port> [inputs] [outputs]   (default 4 4)\n" +
-            "  zappiti <port>\n" +
+            "  zappiti <port> [code ...]          (codes its firmware lacks, answered as unknown)\n" +
             "  audioflow <port> [zones]           (default 4)\n" +
             "  moon <port>\n" +
             "  octopus <port> [apiKey]            (default key sk_test_octopus; account and meters from Octopus.json)\n" +
@@ -44,7 +45,7 @@ namespace Devices
                     device = new Kramer(port, int.Parse(Arg(args, 2, "4")), int.Parse(Arg(args, 3, "4")));
                     break;
                 case "zappiti":
-                    device = new Zappiti(port);
+                    device = new Zappiti(port, args.Skip(2).ToArray());
                     break;
                 case "audioflow":
                     device = new Audioflow(port, int.Parse(Arg(args, 2, "4")));

@@ -10,8 +10,12 @@ namespace Devices
         static readonly string[] HomeMenu = { "Movies", "TV shows", "Music", "Settings" };
         const int Columns = 2, LibraryItems = 8;
 
-        public Zappiti(int port) : base("zappiti", port)
+        readonly string[] lacking;
+
+        /// <summary>A player whose firmware lacks the codes given (it answers them as unknown).</summary>
+        public Zappiti(int port, params string[] lacking) : base("zappiti", port)
         {
+            this.lacking = lacking;
             Player = "stopped";
             Screen = "home";
         }
@@ -31,7 +35,7 @@ namespace Devices
             if (request.HttpMethod != "GET" || request.Url.AbsolutePath != "/remoteCmd")
                 return Tuple.Create(404, "{\"status\":\"error\",\"message\":\"not found\"}");
             string code = request.QueryString["command"];
-            if (!Press(code))
+            if (Array.IndexOf(lacking, code) >= 0 || !Press(code))
             {
                 Print("{0} -> unknown code", code);
                 return Tuple.Create(400, "{\"status\":\"error\",\"message\":\"unknown command\"}");

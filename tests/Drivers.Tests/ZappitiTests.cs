@@ -109,13 +109,17 @@ namespace Drivers.Tests
         [Fact]
         public void AnHttpErrorAnswerIsLoggedAndTheNextKeyStillWorks()
         {
-            DriverHost host = Start("LicKey=x");
+            using (var player = new Devices.Zappiti(Devices.StandIn.FreePort(), "home"))
+            {
+                player.Start();
+                DriverHost host = DriverHost.Start("Zappiti", "127.0.0.1", player.Port, new[] { "LicKey=x" });
 
-            ((ZappitiTcp)host.Device).ConnectionTransport.SendMethod("eject", null);
-            host.Run("PlayPause");
+                host.Run("Home");
+                host.Run("PlayPause");
 
-            Assert.True(captured.Logged("remoteCmd?command=eject, Code = 400"));
-            Assert.Equal("playing", zappiti.Player);
+                Assert.True(captured.Logged("remoteCmd?command=home, Code = 400"));
+                Assert.Equal("playing", player.Player);
+            }
         }
     }
 }

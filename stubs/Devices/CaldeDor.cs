@@ -78,20 +78,12 @@ namespace Devices
             Print("shade {0} {1}", shade, visible ? "visible" : "hidden");
         }
 
-        /// <summary>Reads "hide N" and "show N" lines from the console.</summary>
-        public CaldeDor ControlledBy(TextReader input)
+        /// <summary>"hide N" and "show N" typed at the console.</summary>
+        protected override void Typed(string line)
         {
-            new Thread(() =>
-            {
-                string line;
-                while ((line = input.ReadLine()) != null)
-                {
-                    Match m = Regex.Match(line.Trim(), @"^(hide|show) (\d+)$");
-                    if (m.Success) SetVisible(int.Parse(m.Groups[2].Value), m.Groups[1].Value == "show");
-                    else Console.WriteLine("type: hide <shade id> | show <shade id>");
-                }
-            }) { IsBackground = true }.Start();
-            return this;
+            Match m = Regex.Match(line, @"^(hide|show) (\d+)$");
+            if (m.Success) SetVisible(int.Parse(m.Groups[2].Value), m.Groups[1].Value == "show");
+            else Console.WriteLine("type: hide <shade id> | show <shade id>");
         }
 
         Shade Find(int id) { return shades.FirstOrDefault(s => s.Id == id); }

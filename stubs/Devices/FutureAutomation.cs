@@ -59,15 +59,10 @@ namespace Devices
                 }
         }
 
-        /// <summary>Reads keypad keys from the console.</summary>
-        public FutureAutomation ControlledBy(TextReader input)
+        /// <summary>Keypad keys typed at the console.</summary>
+        protected override void Typed(string line)
         {
-            new Thread(() =>
-            {
-                string line;
-                while ((line = input.ReadLine()) != null) Press(line.Trim().ToLowerInvariant());
-            }) { IsBackground = true }.Start();
-            return this;
+            Press(line.ToLowerInvariant());
         }
 
         /// <summary>Moves the unit as the command says; its answer with the CR.</summary>

@@ -53,21 +53,13 @@ namespace Devices
         public Func<DateTime> Now = () => DateTime.Now;
 
         /// <summary>Lines on the console: "time hh:mm" fixes the time of day, "time now" follows the clock again.</summary>
-        public GivEnergyCloud ControlledBy(TextReader input)
+        protected override void Typed(string line)
         {
-            new Thread(() =>
-            {
-                string line;
-                while ((line = input.ReadLine()) != null)
-                {
-                    TimeSpan time;
-                    if (line.Trim() == "time now") Now = () => DateTime.Now;
-                    else if (line.StartsWith("time ") && TimeSpan.TryParse(line.Substring(5), CultureInfo.InvariantCulture, out time))
-                        Now = () => DateTime.Today + time;
-                    else Console.WriteLine("type: time hh:mm | time now");
-                }
-            }) { IsBackground = true }.Start();
-            return this;
+            TimeSpan time;
+            if (line == "time now") Now = () => DateTime.Now;
+            else if (line.StartsWith("time ") && TimeSpan.TryParse(line.Substring(5), CultureInfo.InvariantCulture, out time))
+                Now = () => DateTime.Today + time;
+            else Console.WriteLine("type: time hh:mm | time now");
         }
 
         protected override Tuple<int, string> Answer(HttpListenerRequest request, string body)

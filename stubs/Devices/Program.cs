@@ -60,7 +60,7 @@ namespace Devices
                     device = new Jvc(port, Arg(args, 2, ""), int.Parse(Arg(args, 3, "0")));
                     break;
                 case "caldedor":
-                    device = new CaldeDor(port).ControlledBy(Console.In);
+                    device = new CaldeDor(port);
                     break;
                 case "aurora":
                     device = new Aurora(port, int.Parse(Arg(args, 2, "4")));
@@ -72,19 +72,20 @@ namespace Devices
                     device = new TurtleAv(port, int.Parse(Arg(args, 2, "4")), int.Parse(Arg(args, 3, "4")));
                     break;
                 case "futureautomation":
-                    device = new FutureAutomation(port).ControlledBy(Console.In);
+                    device = new FutureAutomation(port);
                     break;
                 case "skyq":
                     device = new Sky(port, int.Parse(Arg(args, 2, "9006")), Arg(args, 3, "standby") != "on");
                     break;
                 case "givenergy":
-                    device = new GivEnergyCloud(port, Arg(args, 2, "givenergy-test-key")).ControlledBy(Console.In);
+                    device = new GivEnergyCloud(port, Arg(args, 2, "givenergy-test-key"));
                     break;
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
             }
             device.Start();
+            device.ControlledBy(Console.In);
             Console.WriteLine("{0} stand-in listening on port {1}; Ctrl+C ends it.", device.Name, port);
             Thread.Sleep(Timeout.Infinite);
             return 0;

@@ -24,6 +24,20 @@ namespace Devices
 
         public abstract void Start();
 
+        /// <summary>Reads the lines typed at the stand-in's console, on a thread of their own, and hands each to Typed.</summary>
+        public StandIn ControlledBy(TextReader input)
+        {
+            new Thread(() =>
+            {
+                string line;
+                while ((line = input.ReadLine()) != null) Typed(line.Trim());
+            }) { IsBackground = true }.Start();
+            return this;
+        }
+
+        /// <summary>A line typed at the console: what the device does when it is handled by hand.</summary>
+        protected virtual void Typed(string line) { }
+
         public abstract void Dispose();
 
         protected void Print(string format, params object[] args)

@@ -29,6 +29,22 @@ namespace Drivers.Tests
             lock (feedback) return feedback.Where(f => f.Item1 == source && f.Item2 == name).Select(f => f.Item3).ToList();
         }
 
+        static readonly object hostsGate = new object();
+
+        /// <summary>
+        /// Points a host (or host:port) that a driver's code names at a stand-in's port on this machine, through the
+        /// stand-in HTTP client's CRESTRON_HOSTS setting; test classes starting at once each add their own entry.
+        /// </summary>
+        public static void PointHost(string host, int port)
+        {
+            lock (hostsGate)
+            {
+                string hosts = Environment.GetEnvironmentVariable("CRESTRON_HOSTS");
+                Environment.SetEnvironmentVariable("CRESTRON_HOSTS",
+                    (string.IsNullOrEmpty(hosts) ? string.Empty : hosts + ",") + host + "=http://127.0.0.1:" + port);
+            }
+        }
+
         /// <summary>Waits up to a few seconds for a condition that another thread brings about.</summary>
         public static bool Within(Func<bool> condition, int milliseconds = 5000)
         {

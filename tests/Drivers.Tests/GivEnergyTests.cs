@@ -41,9 +41,7 @@ namespace Drivers.Tests
         {
             var api = new Devices.GivEnergyCloud(Devices.StandIn.FreePort(), Key);
             api.Start();
-            string hosts = Environment.GetEnvironmentVariable("CRESTRON_HOSTS");
-            Environment.SetEnvironmentVariable("CRESTRON_HOSTS",
-                (string.IsNullOrEmpty(hosts) ? string.Empty : hosts + ",") + "api.givenergy.cloud=http://127.0.0.1:" + api.Port);
+            Captured.PointHost("api.givenergy.cloud", api.Port);
             return api;
         }
 

@@ -45,9 +45,7 @@ namespace Drivers.Tests
         {
             var api = new Devices.Octopus(Devices.StandIn.FreePort(), Key);
             api.Start();
-            string hosts = Environment.GetEnvironmentVariable("CRESTRON_HOSTS");
-            Environment.SetEnvironmentVariable("CRESTRON_HOSTS",
-                (string.IsNullOrEmpty(hosts) ? string.Empty : hosts + ",") + "api.octopus.energy=http://127.0.0.1:" + api.Port);
+            Captured.PointHost("api.octopus.energy", api.Port);
             return api;
         }
 

@@ -18,15 +18,14 @@ namespace Drivers.Tests
         internal static readonly int Status = Devices.StandIn.FreePort(), Gone = Devices.StandIn.FreePort();
 
         /// <summary>
-        /// Points the status port the code names (9006) at the stand-ins' API ports, before any test runs (so no other
-        /// class's change of the setting races with it): 127.0.0.1 at the class's box, 127.0.0.2 at a box that goes away.
+        /// Points the status port the code names (9006) at the stand-ins' API ports, before any test runs: 127.0.0.1 at
+        /// the class's box, 127.0.0.2 at a box that goes away.
         /// </summary>
         [ModuleInitializer]
         internal static void PointPort9006()
         {
-            string hosts = Environment.GetEnvironmentVariable("CRESTRON_HOSTS");
-            Environment.SetEnvironmentVariable("CRESTRON_HOSTS", (string.IsNullOrEmpty(hosts) ? string.Empty : hosts + ",") +
-                "127.0.0.1:9006=http://127.0.0.1:" + Status + ",127.0.0.2:9006=http://127.0.0.1:" + Gone);
+            Captured.PointHost("127.0.0.1:9006", Status);
+            Captured.PointHost("127.0.0.2:9006", Gone);
         }
     }
 

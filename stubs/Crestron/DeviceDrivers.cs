@@ -113,10 +113,7 @@ namespace Crestron.DeviceDrivers.SDK
         public static DriverImplementationResources FromCreationArgs(DriverControllerCreationArgs args, Type entryPoint)
         {
             Assembly assembly = entryPoint.Assembly;
-            string name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".json", StringComparison.OrdinalIgnoreCase));
-            string configuration = "{}";
-            if (name != null)
-                using (var reader = new StreamReader(assembly.GetManifestResourceStream(name))) configuration = reader.ReadToEnd();
+            string configuration = Processor.DriverDataFile(assembly) ?? "{}";
             return new DriverImplementationResources
             {
                 ControllerId = args.ControllerId,

@@ -127,8 +127,7 @@ namespace Crestron.RAD.Common.Transports
         public void Log(string message)
         {
             if (!EnableLogging) return;
-            if (CustomLogger != null) CustomLogger(message);
-            else Processor.Print(message);
+            Processor.Log(CustomLogger, message);
         }
     }
 }
@@ -212,10 +211,8 @@ namespace Crestron.RAD.Common.BasicDriver
 
         internal static RootObject Load(Assembly assembly)
         {
-            string name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".json", StringComparison.OrdinalIgnoreCase));
-            if (name == null) return new RootObject();
-            using (var reader = new StreamReader(assembly.GetManifestResourceStream(name)))
-                return JsonConvert.DeserializeObject<RootObject>(reader.ReadToEnd());
+            string text = Processor.DriverDataFile(assembly);
+            return text == null ? new RootObject() : JsonConvert.DeserializeObject<RootObject>(text);
         }
     }
 
@@ -305,8 +302,7 @@ namespace Crestron.RAD.Common.BasicDriver
         public void Log(string message)
         {
             if (!EnableLogging) return;
-            if (CustomLogger != null) CustomLogger(message);
-            else Processor.Print(message);
+            Processor.Log(CustomLogger, message);
         }
 
         public virtual void SetUserAttribute(string attributeId, string attributeValue) { }

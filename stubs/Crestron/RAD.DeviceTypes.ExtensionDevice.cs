@@ -353,8 +353,7 @@ namespace Crestron.RAD.DeviceTypes.ExtensionDevice
         protected void Log(string message)
         {
             if (!InternalEnableLogging) return;
-            if (InternalCustomLogger != null) InternalCustomLogger(message);
-            else Processor.Print(message);
+            Processor.Log(InternalCustomLogger, message);
         }
     }
 }

@@ -26,6 +26,21 @@ namespace Crestron.SimplSharp
             if (output != null) output(line);
         }
 
+        /// <summary>A driver's log line: to its own logger where it has one, else to Output.</summary>
+        internal static void Log(Action<string> customLogger, string message)
+        {
+            if (customLogger != null) customLogger(message);
+            else Print(message);
+        }
+
+        /// <summary>The text of the data file embedded in a driver's assembly, or null where it has none.</summary>
+        internal static string DriverDataFile(System.Reflection.Assembly assembly)
+        {
+            string name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".json", StringComparison.OrdinalIgnoreCase));
+            if (name == null) return null;
+            using (var reader = new System.IO.StreamReader(assembly.GetManifestResourceStream(name))) return reader.ReadToEnd();
+        }
+
         public static void Report(object source, string name, object value)
         {
             var feedback = Feedback;

@@ -21,7 +21,7 @@ namespace midaLio
         /// </summary>
         public static void Write(Action<string> log, string drv, string method, string fmt, object[] args)
         {
-            log($"Zenvatix Debug:{drv} - {method}: {Format(fmt, args)}");
+            log(string.Format("Zenvatix Debug:{0} - {1}: {2}", drv, method, Format(fmt, args)));
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace midaLio
         /// </summary>
         public static void Error(string drv, string method, string fmt, object[] args)
         {
-            ErrorLog.Error($"Zenvatix:{drv} - {method}: {Format(fmt, args)}");
+            ErrorLog.Error(string.Format("Zenvatix:{0} - {1}: {2}", drv, method, Format(fmt, args)));
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace midaLio
         /// </summary>
         public static void Notice(string drv, string method, string fmt, object[] args)
         {
-            ErrorLog.Notice($"Zenvatix:{drv} - {method}: {Format(fmt, args)}");
+            ErrorLog.Notice(string.Format("Zenvatix:{0} - {1}: {2}", drv, method, Format(fmt, args)));
         }
     }
 }

@@ -42,7 +42,6 @@ namespace Crestron.RAD.DeviceTypes.Display
             : base(transport, id) { }
 
         public bool PowerIsOn { get; protected set; }
-        public string InputSource { get; protected set; }
 
         public virtual void PowerOn() { SendStandardCommand(StandardCommandsEnum.PowerOn, CommonCommandGroupType.Power); }
 
@@ -104,7 +103,6 @@ namespace Crestron.RAD.DeviceTypes.Display
         {
             string value = Value("Input", data);
             if (value == null) return;
-            InputSource = value;
             Processor.Report(this, "Input", value);
         }
 

@@ -192,18 +192,12 @@ namespace Crestron.RAD.DeviceTypes.ExtensionDevice
         public PropertyDefinition(string key, string name, DevicePropertyType type, int min, int max, int step)
             : this(key, name, type)
         {
-            Min = min;
-            Max = max;
-            Step = step;
         }
 
         public string Key { get; private set; }
         public string Name { get; private set; }
         public DevicePropertyType Type { get; private set; }
         public ClassDefinition ClassDefinition { get; private set; }
-        public int Min { get; private set; }
-        public int Max { get; private set; }
-        public int Step { get; private set; }
     }
 
     public class ClassDefinition

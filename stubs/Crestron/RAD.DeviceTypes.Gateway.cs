@@ -21,20 +21,12 @@ namespace Crestron.RAD.DeviceTypes.Gateway
         {
             Id = id;
             Name = name;
-            Description = description;
-            Manufacturer = manufacturer;
-            Model = model;
             DeviceType = deviceType;
-            DeviceSubType = deviceSubType;
         }
 
         public string Id { get; private set; }
         public string Name { get; private set; }
-        public string Description { get; private set; }
-        public string Manufacturer { get; private set; }
-        public string Model { get; private set; }
         public string DeviceType { get; private set; }
-        public string DeviceSubType { get; private set; }
     }
 
     /// <summary>A gateway's protocol: a paired device is registered with the processor under its id.</summary>

@@ -62,7 +62,6 @@ namespace Crestron.RAD.DeviceTypes.RADAVReceiver
             : base(transport, id) { }
 
         public bool PowerIsOn { get; private set; }
-        public bool MuteIsOn { get; private set; }
         public int Volume { get; private set; }
         public string Input { get; private set; }
 
@@ -115,8 +114,8 @@ namespace Crestron.RAD.DeviceTypes.RADAVReceiver
                 Log("Unknown mute value: " + mute);
                 return;
             }
-            MuteIsOn = mute == Api.MuteOn;
-            Processor.Report(this, "Mute", MuteIsOn);
+            bool muteIsOn = mute == Api.MuteOn;
+            Processor.Report(this, "Mute", muteIsOn);
         }
 
         /// <summary>A whole number within the data file's volume range sets the volume.</summary>

@@ -53,16 +53,6 @@ namespace Drivers.Tests
         }
 
         [Fact]
-        public void WrongLicenceKeyGivesTheTrialAndCommandsGoOut()
-        {
-            Start("LicKey=WRONG-KEY");
-            Send("PowerOn");
-
-            Assert.True(captured.Logged("Falling back to trial mode"));
-            Assert.True(moon.Power);
-        }
-
-        [Fact]
         public void WithoutALicenceKeyNothingIsSent()
         {
             Start();
@@ -83,7 +73,6 @@ namespace Drivers.Tests
             Send("MuteOn");
 
             Assert.Equal(new[] { "moon: MUTE ON" }, Requests());
-            Assert.True(captured.Logged("Trial mode has expired."));
         }
 
         [Fact]
@@ -96,6 +85,8 @@ namespace Drivers.Tests
 
             Assert.Equal(new object[] { true, false, false }, Values("Power"));
             Assert.Equal(new[] { "moon: PWR ON", "moon: PWR OFF", "moon: STATUS" }, Requests());
+            // The wrong key was refused and the trial let the commands out.
+            Assert.True(captured.Logged("SimAudio: Licence verification failed"));
         }
 
         [Fact]

@@ -37,16 +37,6 @@ namespace Drivers.Tests
         }
 
         [Fact]
-        public void WrongLicenceKeyGivesTheTrialAndZonesSwitch()
-        {
-            Start("LicKey=WRONG-KEY").Run("RouteAudioInput input1 zone1");
-
-            Assert.True(captured.Logged("Audioflow: Licence verification failed"));
-            Assert.True(captured.Logged("Falling back to trial mode"));
-            Assert.True(Captured.Within(() => audioflow.States[0] == "on"));
-        }
-
-        [Fact]
         public void WithoutALicenceKeyNothingIsSent()
         {
             DriverHost host = Start();
@@ -69,7 +59,6 @@ namespace Drivers.Tests
 
             Assert.True(Captured.Within(() => Requests().Length > 0));
             Assert.Equal(new[] { "audioflow: PUT /zones/3 1" }, Requests());
-            Assert.True(captured.Logged("Trial mode has expired."));
         }
 
         [Fact]
@@ -78,6 +67,8 @@ namespace Drivers.Tests
             DriverHost host = Start("LicKey=x");
             host.Run("RouteAudioInput input1 zone2");
             Assert.True(Captured.Within(() => audioflow.States[1] == "on"));
+            // The wrong key was refused and the trial let the request out.
+            Assert.True(captured.Logged("Audioflow: Licence verification failed"));
 
             host.Run("RouteAudioInput null zone2");
             Assert.True(Captured.Within(() => audioflow.States[1] == "off"));

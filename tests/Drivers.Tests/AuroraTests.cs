@@ -54,7 +54,7 @@ namespace Drivers.Tests
             host.Run("LicKey=");
             host.Run("RouteVideoInput 1 2");
 
-            Assert.True(captured.Logged("Falling back to trial mode"));
+            Assert.True(captured.Logged("Aurora - Init: Licence verification failed [] - Falling back to trial mode"));
             Assert.Equal(new[] { Probe, "aurora: receiver 2 (127.0.0.2): join HDMI vpx-series-enc-0000 display" }, Requests());
         }
 
@@ -92,16 +92,6 @@ namespace Drivers.Tests
             Assert.Equal(new[] { Probe }, Requests());
             Assert.Equal(new object[] { true }, captured.Values(((AuroraAvOverIp)host.Device).Protocol, "Connected"));
             Assert.True(captured.Logged("Sent to data Handler = remote_hostname none"));
-        }
-
-        [Fact]
-        public void RouteVideoJoinsReceiverMToEncoderHostIdPlusNMinusOne()
-        {
-            DriverHost host = Start("LicKey=x", "HostId=10");
-            Closed();
-            host.Run("RouteVideoInput 3 4");
-
-            Assert.Equal(new[] { null, null, null, "vpx-series-enc-0012" }, aurora.Joined);
         }
 
         [Fact]

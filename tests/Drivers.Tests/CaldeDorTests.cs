@@ -11,7 +11,7 @@ namespace Drivers.Tests
 {
     public sealed class CaldeDorTests : IDisposable
     {
-        const string Expired = "Cannot process command as the licence has expired";
+        const string Expired = "CaldeDor: Cannot process command as the licence has expired";
         readonly Devices.CaldeDor gateway = new Devices.CaldeDor(Devices.StandIn.FreePort());
         readonly List<string> requests = new List<string>();
         readonly Captured captured = new Captured();
@@ -85,7 +85,7 @@ namespace Drivers.Tests
         {
             Start("LicKey=");
             Assert.True(Captured.Within(() => Lines("GET /sgbms/v1/gateway").Length > 0));
-            Assert.True(captured.Logged("Falling back to trial mode"));
+            Assert.True(captured.Logged("CaldeDor: Licence verification failed []"));
 
             using (var ended = new Captured())
             {

@@ -4,7 +4,6 @@ using System.Linq;
 using Crestron.RAD.Common.Interfaces;
 using Host;
 using Xunit;
-using Zenvatix.Oblavo.FutureAutomation;
 
 namespace Drivers.Tests
 {
@@ -27,8 +26,6 @@ namespace Drivers.Tests
             captured.Dispose();
             unit.Dispose();
         }
-
-        FutureAutomationSerial Device { get { return (FutureAutomationSerial)host.Device; } }
 
         void Start(params string[] attributes)
         {
@@ -67,10 +64,13 @@ namespace Drivers.Tests
         public void TheToggleAttributeSetsTheTogglePairOrClearsIt()
         {
             Start("toggle=Left,RIGHT");
-            Assert.Equal(new[] { "left", "right" }, new[] { Device.OutCmd, Device.InCmd });
+            host.Run("SetDriverPropertyValue faStateProperty true");
+            Assert.True(Captured.Within(() => captured.Logged("FA Tx: 'fa_left'")));
 
+            // One part clears the pair: the next toggle builds nothing, where it would build fa_right.
             host.Run("toggle=out");
-            Assert.Equal(new[] { "", "" }, new[] { Device.OutCmd, Device.InCmd });
+            host.Run("SetDriverPropertyValue faStateProperty true");
+            Assert.False(Captured.Within(() => captured.Logged("FA Tx: 'fa_right'"), 300));
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace Drivers.Tests
         public void AnEmptyLicenceKeyGivesTheTrialAndNothingIsSentWhenItEnds()
         {
             DriverHost host = Start("LicKey=", "User=admin", "Pass=secret");
-            Assert.True(captured.Logged("Falling back to trial mode"));
+            Assert.True(captured.Logged("Hikvision: Licence verification failed []"));
             host.Run("ChannelUp");
             Assert.Equal(new[] { 2 }, nvr.Layouts["HDMI"]);
 

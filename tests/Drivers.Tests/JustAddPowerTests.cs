@@ -52,7 +52,7 @@ namespace Drivers.Tests
             host.Run("LicKey=");
             host.Run("RouteVideoInput input4 output2");
 
-            Assert.True(captured.Logged("Licence Check Failed - Falling back to trial mode"));
+            Assert.True(captured.Logged("JustAddPower: Licence verification failed []"));
             Assert.True(Captured.Within(() => Requests(2).Length > 0));
             Assert.Equal(new[] { "channel 4" }, Requests(2));
             Assert.Equal(4, jap.Channel[1]);

@@ -52,10 +52,10 @@ namespace Drivers.Tests
         public void WithoutAKeyTheTrialRunsAndAWrongKeyIsRefused()
         {
             DriverHost host = Start(jvc);
-            Assert.True(captured.Logged("No licence yet - trial mode for 60 minutes"));
+            Assert.True(captured.Logged("JvcDila - TrialState: No licence yet - trial mode for 60 minutes"));
 
             host.Run("LicKey=WRONG-KEY");
-            Assert.True(captured.Logged("Invalid offline key entered for MAC Address"));
+            Assert.True(captured.Logged("JvcDila - ApplyOfflineKey: Invalid offline key entered for MAC Address"));
             host.Run("PowerOn");
             Assert.Equal("warming", jvc.Power);
         }
@@ -67,7 +67,7 @@ namespace Drivers.Tests
             LicenceService.Instance().TrialExpired(null);
 
             host.Run("PowerOn");
-            Assert.True(captured.Logged("Trial mode has expired"));
+            Assert.True(captured.Logged("JvcDila - TrialState: Trial mode has expired"));
             Assert.Equal("standby", jvc.Power);
             Assert.DoesNotContain(requests, r => r.StartsWith("PW"));
         }

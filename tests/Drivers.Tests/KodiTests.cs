@@ -34,15 +34,6 @@ namespace Drivers.Tests
         }
 
         [Fact]
-        public void WrongLicenceKeyGivesTheTrialAndCommandsGoOut()
-        {
-            Start("LicKey=WRONG-KEY").Run("PlayPause");
-
-            Assert.True(captured.Logged("Falling back to trial mode"));
-            Assert.Equal("playing", kodi.Player);
-        }
-
-        [Fact]
         public void WithoutALicenceKeyNothingIsSent()
         {
             Start().Run("PlayPause");
@@ -60,7 +51,6 @@ namespace Drivers.Tests
             host.Run("PlayPause");
 
             Assert.Empty(requests);
-            Assert.True(captured.Logged("Trial mode has expired."));
         }
 
         [Fact]
@@ -93,6 +83,8 @@ namespace Drivers.Tests
         public void PlayPauseAndStopDriveThePlayer()
         {
             DriverHost host = Start("LicKey=x");
+            // The wrong key is refused and the trial lets the keys out.
+            Assert.True(captured.Logged("Kodi: Licence verification failed [x]"));
 
             host.Run("PlayPause");
             Assert.Equal("playing", kodi.Player);

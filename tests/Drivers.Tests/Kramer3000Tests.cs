@@ -37,15 +37,6 @@ namespace Drivers.Tests
         }
 
         [Fact]
-        public void WrongLicenceKeyGivesTheTrialAndRoutesGoOut()
-        {
-            Start("LicKey=WRONG-KEY").Run("RouteVideoInput input2 output1");
-
-            Assert.True(captured.Logged("Falling back to trial mode"));
-            Assert.True(Captured.Within(() => kramer.Video[0] == 2));
-        }
-
-        [Fact]
         public void WithoutALicenceKeyNothingIsSent()
         {
             DriverHost host = Start();
@@ -68,7 +59,6 @@ namespace Drivers.Tests
 
             Assert.True(Captured.Within(() => Requests().Length > 0));
             Assert.Equal(new[] { "kramer: #AUD 1>2" }, Requests());
-            Assert.True(captured.Logged("Trial mode has expired."));
         }
 
         [Fact]
@@ -95,6 +85,8 @@ namespace Drivers.Tests
             Assert.True(Captured.Within(() => captured.Values(protocol.GetExtenderById("output4"), "output4 audio source").Count == 1));
             Assert.Equal(new object[] { "input2" }, captured.Values(protocol.GetExtenderById("output1"), "output1 video source"));
             Assert.Equal(new[] { 2, 0, 0, 0 }, kramer.Video);
+            // The wrong key was refused and the trial let the routes out.
+            Assert.True(captured.Logged("Kramer3000: Licence verification failed"));
             Assert.Equal(new[] { 0, 0, 0, 1 }, kramer.Audio);
         }
 

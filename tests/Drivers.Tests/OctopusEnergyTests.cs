@@ -168,6 +168,11 @@ namespace Drivers.Tests
             Assert.Equal(Math.Min(1, now / 0.5), (double)Last(meter, "gaugeValue"), 6);
             Assert.Equal($"{daily:0.###} kWh", Last(meter, "consumptionDaily"));
             Assert.Equal(true, Last(meter, "gaugeVisibility"));
+
+            // A Ui page applied after the meters exist changes their gauge's range.
+            host.Run("config Ui elecGaugeRange=1000 gasGaugeRange=5");
+            host.Run("@" + Elec + " OnRefresh");
+            Assert.Equal(now / 1000, (double)Last(meter, "gaugeValue"), 6);
         }
 
         [Fact]

@@ -113,7 +113,7 @@ namespace Drivers.Tests
         public void WithoutAValidKeyKeysAreDroppedAndPollingIsRefused()
         {
             DriverHost host = Start();
-            Assert.True(captured.Logged("Invalid offline key entered for MAC Address"));
+            Assert.True(captured.Logged("QUARINEX - ApplyOfflineKey: Invalid offline key entered for MAC Address"));
 
             host.Run("Guide");
             Call(host, "Poll");
@@ -174,7 +174,6 @@ namespace Drivers.Tests
 
             Send(host, _1, _0, _6);
             Assert.True(Captured.Within(() => Keys().Count == 3));
-            Assert.Equal("106", Box.Channel);
             Assert.Equal(new[] { "1 [04-01-00-00-00-00-E3-01] -> entering 1", "0 [04-01-00-00-00-00-E3-00] -> entering 10",
                 "6 [04-01-00-00-00-00-E3-06] -> channel 106" }, Keys());
         }

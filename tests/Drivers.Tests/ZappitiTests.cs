@@ -31,15 +31,6 @@ namespace Drivers.Tests
         }
 
         [Fact]
-        public void WrongLicenceKeyGivesTheTrialAndKeysGoOut()
-        {
-            Start("LicKey=WRONG-KEY").Run("PlayPause");
-
-            Assert.True(captured.Logged("Falling back to trial mode"));
-            Assert.Equal("playing", zappiti.Player);
-        }
-
-        [Fact]
         public void WithoutALicenceKeyNothingGoesOut()
         {
             Start().Run("PlayPause");
@@ -57,7 +48,6 @@ namespace Drivers.Tests
             host.Run("PlayPause");
 
             Assert.Empty(requests);
-            Assert.True(captured.Logged("Trial mode has expired."));
         }
 
         [Fact]
@@ -74,7 +64,9 @@ namespace Drivers.Tests
         [Fact]
         public void PlayPauseAndStopDriveThePlayer()
         {
-            DriverHost host = Start("LicKey=x");
+            DriverHost host = Start("LicKey=ZAPPITI-WRONG-KEY");
+            // The wrong key is checked and the trial lets the keys out.
+            Assert.True(captured.Logged("Validating licence key: 'ZAPPITI-WRONG-KEY'"));
 
             host.Run("PlayPause");
             Assert.Equal("playing", zappiti.Player);

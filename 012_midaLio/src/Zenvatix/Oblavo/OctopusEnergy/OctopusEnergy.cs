@@ -209,6 +209,8 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                            null
                        );
                     }
+                    SetGaugeMaxValues(MeterType.Electric);
+                    SetGaugeMaxValues(MeterType.Gas);
                     break;
             }
             return null;

@@ -8,6 +8,7 @@ using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
 using DriverHost = Host.DriverHost;
 using midaLio;
 using Xunit;
+using Zenvatix.SimplSharp;
 using Zenvatix.SimplSharp.Example;
 
 namespace Drivers.Tests
@@ -64,6 +65,8 @@ namespace Drivers.Tests
         [Fact]
         public void WithoutAKeyTheTrialRunsAndAWrongKeyRestartsIt()
         {
+            // A value in the data store licenses nothing: the engine starts invalid, in its trial.
+            new CrestronLocalStorageHelper().Set("TurtleAv.OfflineKey", "NOT-A-KEY");
             DriverHost host = Start();
             Assert.True(captured.Logged("TurtleAv - TrialState: No licence - trial mode, 60 minutes left"));
             host.Run("LicKey=wrong-key");
@@ -82,7 +85,7 @@ namespace Drivers.Tests
             host.Run("LicKey=wrong-key");
             host.Run("RouteVideoInput encoder2 decoder1");
 
-            Assert.True(captured.Logged("TrialState: Trial mode has expired"));
+            Assert.True(captured.Logged("TurtleAv - TrialState: Trial mode has expired"));
             Assert.True(captured.Logged("Unable to send command - Licence has expired"));
             Assert.Equal("LicenceExpired", LicenceManager2.GetInstance().GetLicenceStatus().ToString());
             Assert.False(Captured.Within(() => Requests() > 0, 300));

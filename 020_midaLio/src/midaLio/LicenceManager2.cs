@@ -1,14 +1,13 @@
 using System;
 using Crestron.SimplSharp;
-using Zenvatix.SimplSharp;
 
 namespace midaLio
 {
     /// <summary>
     /// Licence engine behind LicenceManager, with only the members it calls. No licence server exists: it makes no
     /// network call and grants no server licence. A licence comes only from an offline key that LicenceManager's check
-    /// accepted, kept through the storage helpers and read back at start. Where TrialEnabled is set, a trial of one
-    /// hour starts with the engine; StartTrial resumes it within that hour and never extends it.
+    /// accepted in this run; the engine always starts invalid. Where TrialEnabled is set, a trial of one hour starts
+    /// with the engine; StartTrial resumes it within that hour and never extends it.
     /// </summary>
     internal sealed class LicenceManager2
     {
@@ -20,7 +19,6 @@ namespace midaLio
         private static string sharedSecret = string.Empty;
         private static bool limitEnforced;
 
-        private readonly IStorageManager storage = new CrestronLocalStorageHelper();
         private EventHandler<LicenceStateChangedEventArgs> licenceStateChanged;
         private EventHandler usageReset;
         private LicenceStatus status = LicenceStatus.LicenceInvalid;
@@ -32,19 +30,11 @@ namespace midaLio
         public static bool TrialEnabled { get; set; }
 
         /// <summary>
-        /// Starts licensed only with a stored offline key; otherwise invalid, with the trial where it is enabled.
+        /// Starts invalid, with the trial where it is enabled.
         /// </summary>
         private LicenceManager2()
         {
-            if(!String.IsNullOrEmpty(storage.Get<string>(StoreKey())))
-            {
-                status = LicenceStatus.Valid;
-                Logger.LogNotice(clientKey, "LicenceManager2", "Stored offline key applied");
-            }
-            else
-            {
-                StartTrial();
-            }
+            StartTrial();
         }
 
         public static void SetClientKey(string value) { clientKey = value ?? string.Empty; }
@@ -177,11 +167,10 @@ namespace midaLio
         }
 
         /// <summary>
-        /// Keeps the offline key that LicenceManager's check accepted.
+        /// Licenses this run with the offline key that LicenceManager's check accepted.
         /// </summary>
         public void NotifyOfflineKeyEntered(string key)
         {
-            storage.Set(StoreKey(), key);
             status = LicenceStatus.Valid;
             RaiseLicenceStateChanged();
         }
@@ -206,11 +195,6 @@ namespace midaLio
 
             Logger.LogNotice(clientKey, "TrialState", "Trial mode has expired");
             RaiseLicenceStateChanged();
-        }
-
-        private static string StoreKey()
-        {
-            return clientKey + ".OfflineKey";
         }
 
         private void StopTrialTimer()

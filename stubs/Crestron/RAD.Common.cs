@@ -253,6 +253,7 @@ namespace Crestron.RAD.Common.BasicDriver
         CTimer pollTimer;
         int pollingInterval;
         string received = string.Empty;
+        readonly object receiving = new object();
         CommonCommandGroupType lastCommandGroup;
 
         protected ABaseDriverProtocol(ISerialTransport transport, byte id)
@@ -353,14 +354,17 @@ namespace Crestron.RAD.Common.BasicDriver
             return true;
         }
 
-        /// <summary>Received text: validated into responses, each handed to ChooseDeconstructMethod.</summary>
+        /// <summary>Received text, one reply at a time: validated into responses, each handed to ChooseDeconstructMethod.</summary>
         public virtual void DataHandler(string rx)
         {
-            received += rx;
-            ValidatedRxData response = ValidateResponse(received, lastCommandGroup);
-            if (response == null || !response.Ready) return;
-            received = string.Empty;
-            if (!response.Ignore) ChooseDeconstructMethod(response);
+            lock (receiving)
+            {
+                received += rx;
+                ValidatedRxData response = ValidateResponse(received, lastCommandGroup);
+                if (response == null || !response.Ready) return;
+                received = string.Empty;
+                if (!response.Ignore) ChooseDeconstructMethod(response);
+            }
         }
 
         protected virtual ValidatedRxData ResponseValidator(string response, CommonCommandGroupType commandGroup)

@@ -153,6 +153,15 @@ namespace Drivers.Tests
         }
 
         [Fact]
+        public void AGridWithoutTheCapabilitiesIsLoggedAsFailed()
+        {
+            DriverHost host = Start("LicKey=x", "User=admin", "Pass=wrong", "GridList=1,2");
+            host.Run("Guide");
+
+            Assert.True(captured.Logged("The GRID command failed - the NVR reported no preview frames"));
+        }
+
+        [Fact]
         public void AGridChannelTheNvrLacksGetsTheErrorStatusLogged()
         {
             DriverHost host = StartInTrial("GridList=1,12");

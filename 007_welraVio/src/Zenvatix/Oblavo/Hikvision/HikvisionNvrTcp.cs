@@ -392,6 +392,12 @@ namespace welraVio
 				string[] split = methodName.Split(':');
 				if (split.Length > 1)
 				{
+					if (_nvrClient.PreviewFrameCount() == 0)
+					{
+						LogMessage("The GRID command failed - the NVR reported no preview frames");
+						return;
+					}
+
 					int gridPage = _nvrClient.GetPreviewFrames()[_nvrClient.GetPreviewFrames().Count - 1];
 					string[] strChannels = split[1].Split(',');
 					int[] channels = new int[strChannels.Length];

@@ -73,9 +73,15 @@ namespace welraVio
 
             if (MoveToNode(reader,path))
             {
-                // Unlike the other readers, a non-integer element body is not caught here and
-                // propagates to the caller.
-                return reader.ReadElementContentAsInt();
+                try
+                {
+                    return reader.ReadElementContentAsInt();
+                }
+                catch
+                {
+                    ErrorLog.Error("Failed to extract value from '{0}'", xml);
+                    return -1;
+                }
             }
             else
             {

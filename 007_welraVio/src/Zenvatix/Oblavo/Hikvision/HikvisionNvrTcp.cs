@@ -344,6 +344,7 @@ namespace welraVio
 		public void SelectOutput(string preferredOutput)
 		{
 			_preferredOutput = preferredOutput.ToLower();
+			_targetOutput = null;
 
 			foreach (string output in _nvrClient.GetOutputTypes())
 			{

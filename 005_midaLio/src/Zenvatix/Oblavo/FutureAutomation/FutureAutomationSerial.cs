@@ -298,9 +298,9 @@ namespace Zenvatix.Oblavo.FutureAutomation
                 case "stop":
                     fireCommand("fa_stop");
                     break;
-                // Unlike DoMove("In"), this does not set _state to false.
                 case "in":
                     fireCommand("fa_in");
+                    _state = false;
                     break;
                 case "home":
                     fireCommand("fa_home");

@@ -29,6 +29,12 @@ namespace Zenvatix.Oblavo.FutureAutomation
         private bool _state = false;
 
         /// <summary>
+        /// Held while a command thread reads or changes _state, so quick toggles go out one after
+        /// another.
+        /// </summary>
+        private readonly object _stateLock = new object();
+
+        /// <summary>
         /// Filled by the protocol from the "toggle" attribute, lower-cased and trimmed; empty when
         /// the setting has fewer than two comma-separated parts.
         /// </summary>
@@ -268,85 +274,88 @@ namespace Zenvatix.Oblavo.FutureAutomation
             CommandRequest x = commandObject as CommandRequest;
             string command = x.Command();
 
-            switch (command)
+            lock (_stateLock)
             {
-                case "toggle":
-                    // Sends InCmd when open and OutCmd when closed. _state flips only if that
-                    // command is set, so an empty toggle setting sends nothing and the tile keeps
-                    // its state.
-                    if (_state == true)
-                    {
-                        if (!string.IsNullOrEmpty(InCmd))
+                switch (command)
+                {
+                    case "toggle":
+                        // Sends InCmd when open and OutCmd when closed. _state flips only if that
+                        // command is set, so an empty toggle setting sends nothing and the tile keeps
+                        // its state.
+                        if (_state == true)
                         {
-                            fireCommand("fa_" + InCmd);
-                            _state = !_state;
+                            if (!string.IsNullOrEmpty(InCmd))
+                            {
+                                fireCommand("fa_" + InCmd);
+                                _state = !_state;
+                            }
                         }
-                    }
-                    else
-                    {
-                        if (!string.IsNullOrEmpty(OutCmd))
+                        else
                         {
-                            fireCommand("fa_" + OutCmd);
-                            _state = !_state;
+                            if (!string.IsNullOrEmpty(OutCmd))
+                            {
+                                fireCommand("fa_" + OutCmd);
+                                _state = !_state;
+                            }
                         }
-                    }
-                    break;
-                case "out":
-                    fireCommand("fa_out");
-                    _state = true;
-                    break;
-                case "stop":
-                    fireCommand("fa_stop");
-                    break;
-                case "in":
-                    fireCommand("fa_in");
-                    _state = false;
-                    break;
-                case "home":
-                    fireCommand("fa_home");
-                    _state = false;
-                    break;
-                case "left":
-                    fireCommand("fa_left");
-                    break;
-                case "right":
-                    fireCommand("fa_right");
-                    break;
-                case "preset":
-                    fireCommand("fa_preset");
-                    _state = true;
-                    break;
-                case "pa":
-                    fireCommand("fa_a");
-                    _state = true;
-                    break;
-                case "pb":
-                    fireCommand("fa_b");
-                    _state = true;
-                    break;
-                case "pc":
-                    fireCommand("fa_c");
-                    _state = true;
-                    break;
-                case "pd":
-                    fireCommand("fa_d");
-                    _state = true;
-                    break;
-                case "pe":
-                    fireCommand("fa_e");
-                    _state = true;
-                    break;
-                case "pf":
-                    fireCommand("fa_f");
-                    _state = true;
-                    break;
-                case "store":
-                    fireCommand("fa_store");
-                    // Unknown commands send nothing but still fall through to refresh the tile.
-                    break;
-            }
+                        break;
+                    case "out":
+                        fireCommand("fa_out");
+                        _state = true;
+                        break;
+                    case "stop":
+                        fireCommand("fa_stop");
+                        break;
+                    case "in":
+                        fireCommand("fa_in");
+                        _state = false;
+                        break;
+                    case "home":
+                        fireCommand("fa_home");
+                        _state = false;
+                        break;
+                    case "left":
+                        fireCommand("fa_left");
+                        break;
+                    case "right":
+                        fireCommand("fa_right");
+                        break;
+                    case "preset":
+                        fireCommand("fa_preset");
+                        _state = true;
+                        break;
+                    case "pa":
+                        fireCommand("fa_a");
+                        _state = true;
+                        break;
+                    case "pb":
+                        fireCommand("fa_b");
+                        _state = true;
+                        break;
+                    case "pc":
+                        fireCommand("fa_c");
+                        _state = true;
+                        break;
+                    case "pd":
+                        fireCommand("fa_d");
+                        _state = true;
+                        break;
+                    case "pe":
+                        fireCommand("fa_e");
+                        _state = true;
+                        break;
+                    case "pf":
+                        fireCommand("fa_f");
+                        _state = true;
+                        break;
+                    case "store":
+                        fireCommand("fa_store");
+                        // Unknown commands send nothing but still fall through to refresh the tile.
+                        break;
+                }
 
-            enableUnitAtState();
+                enableUnitAtState();
+            }
 
             return null;
         }

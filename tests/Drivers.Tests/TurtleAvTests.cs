@@ -147,6 +147,16 @@ namespace Drivers.Tests
         }
 
         [Fact]
+        public void AShortSuccessLineIsSkippedAndTheRouteAfterItCounts()
+        {
+            DriverHost host = Start("LicKey=x");
+            var transport = ((Zenvatix.Oblavo.TurtleAv.TurtleAv)host.Device).ConnectionTransport;
+            transport.DataHandler("SUCCESS\nDEC STATUS 101 VIDEO SWITCH TO 002\n");
+
+            Assert.Equal(new object[] { "encoder2" }, Sources(host, "decoder1", "video"));
+        }
+
+        [Fact]
         public void StorageKeepsTypedValuesAndObjectsLocalAndGlobalAcrossRunsUntilCleared()
         {
             string[] local = { "count:int=-5", "size:uint=7", "big:long=-9000000000", "huge:ulong=18000000000000000000",

@@ -59,7 +59,7 @@ namespace midaLio
                     string[] str = result.Split(' ');
 
                     // If correct response
-                    if (str.Length == 7 || str.Contains("success"))
+                    if (str.Length == 7 || (str.Length > 7 && str.Contains("success")))
                     {
                         // Get the extender id
                         Extender.AudioVideoExtender extender = GetExtenderByApiIdentifier(str[2]);

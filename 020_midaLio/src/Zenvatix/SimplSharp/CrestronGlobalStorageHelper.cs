@@ -226,9 +226,8 @@ namespace Zenvatix.SimplSharp
 
             else
             {
-                // Parse uses the current culture, so the text must have been written under a
-                // culture that reads it back the same way.
-                return DateTime.Parse(dt);
+                // Reads the round-trip text SetDateTime writes, keeping its Kind, under any culture.
+                return DateTime.Parse(dt, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
             }
 
         }
@@ -466,9 +465,8 @@ namespace Zenvatix.SimplSharp
         /// <param name="value">The value</param>
         protected void SetDateTime(string key, DateTime value)
         {
-            // ToString uses the current culture's general format, e.g. 2/3/2024 1:05:00 PM under
-            // en-US, and drops fractions of a second.
-            SetString(key, value.ToString());
+            // The round-trip format keeps fractions of a second and the Kind, whatever the culture.
+            SetString(key, value.ToString("o"));
         }
 
         #endregion

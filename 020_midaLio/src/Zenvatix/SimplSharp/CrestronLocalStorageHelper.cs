@@ -217,9 +217,8 @@ namespace Zenvatix.SimplSharp
 
             else
             {
-                // Parse uses the current culture, so it must match the culture that wrote the
-                // value.
-                return DateTime.Parse(dt);
+                // Reads the round-trip text SetDateTime writes, keeping its Kind, under any culture.
+                return DateTime.Parse(dt, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
             }
 
         }
@@ -457,8 +456,8 @@ namespace Zenvatix.SimplSharp
         /// <param name="value">The value</param>
         protected void SetDateTime(string key, DateTime value)
         {
-            // ToString uses the current culture's general format and drops fractions of a second.
-            SetString(key, value.ToString());
+            // The round-trip format keeps fractions of a second and the Kind, whatever the culture.
+            SetString(key, value.ToString("o"));
         }
 
         #endregion

@@ -506,6 +506,8 @@ namespace midaLio
         /// </summary>
         public override void Dispose()
         {
+            // Stops the power-on timer, so its callback cannot run on the disposed driver.
+            _delayTimer?.Dispose();
             if (_verify != null)
             {
                 // Unhooks the licence engine events so the engine no longer calls back into this

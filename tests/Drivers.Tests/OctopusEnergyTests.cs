@@ -183,16 +183,17 @@ namespace Drivers.Tests
             host.Run("@" + Gas + " OnRefresh");
             JToken days = Readings(GasDays);
             int month = ((DateTime)days[0]["interval_start"]).Month;
-            int previousMonth = days.TakeWhile(d => ((DateTime)d["interval_start"]).Month == month).Count();
+            // A week into the month before, so the newest reading is in another week as well.
+            int earlier = days.TakeWhile(d => ((DateTime)d["interval_start"]).Month == month).Count() + 7;
 
-            for (int i = 0; i < previousMonth; i++) host.Run("@" + Gas + " ScrollLeft");
-            double day = (double)days[previousMonth]["consumption"];
-            Assert.Equal($"{day:0.###}", Last(meter, "gaugeLabel"));
+            for (int i = 0; i < earlier; i++) host.Run("@" + Gas + " ScrollLeft");
+            double day = (double)days[earlier]["consumption"];
+            Assert.Equal($"{day:0.###} kWh", Last(meter, "currentConsumption"));
             Assert.Equal($"{day:0.###} kWh", Last(meter, "consumptionDaily"));
             Assert.NotEqual("0 kWh", Last(meter, "consumptionMonthly"));
 
             host.Run("@" + Gas + " ScrollRight");
-            Assert.Equal($"{(double)days[previousMonth - 1]["consumption"]:0.###}", Last(meter, "gaugeLabel"));
+            Assert.Equal($"{(double)days[earlier - 1]["consumption"]:0.###}", Last(meter, "gaugeLabel"));
             host.Run("@" + Gas + " OnRefresh");
             Assert.Equal($"{(double)days[0]["consumption"]:0.###} kWh", Last(meter, "currentConsumption"));
         }

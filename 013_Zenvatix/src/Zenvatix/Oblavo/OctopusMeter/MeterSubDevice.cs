@@ -414,6 +414,8 @@ namespace Zenvatix.Oblavo.OctopusMeter
         public void SetCalorificValue(double value)
         {
             CalorificValue = value;
+            if (Smets2 && _consumptionMetadata != null)
+                _currentConsumption = ConvertUnits(_consumptionMetadata.Results[_consumptionIndex].Consumption);
             HandlePricing();
         }
 

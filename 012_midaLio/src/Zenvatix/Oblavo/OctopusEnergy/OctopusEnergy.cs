@@ -171,9 +171,14 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     apiKey = values["apiKey"].Value.GetValue<string>();
                     accountNum = values["accountNum"].Value.GetValue<string>();
                     // The old transport is dropped before a new one is built with the new API key,
-                    // so later requests use the new credentials.
+                    // and the existing meters are handed the new one, so later requests use the new
+                    // credentials.
                     DestroyTransport();
                     transport = new ApiTransport(this, apiKey);
+                    foreach (var meter in Meters.Values)
+                    {
+                        meter.Send = transport.SendRequest;
+                    }
                     // StartPolling returns early if a timer already exists, so reapplying the Api
                     // page does not add a second poll.
                     StartPolling();

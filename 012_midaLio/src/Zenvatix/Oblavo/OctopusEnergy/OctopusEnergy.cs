@@ -314,7 +314,11 @@ namespace Zenvatix.Oblavo.OctopusEnergy
           
             var info = JsonConvert.DeserializeObject<AccountResponse>(rx);
 
-            var props = info.Properties[0];
+            var props = info.Properties?.FirstOrDefault();
+            if (props == null)
+            {
+                return;
+            }
             // UTC time, compared against the agreement validity window.
             var now = DateTime.Now.ToUniversalTime();
 

@@ -181,6 +181,16 @@ namespace Drivers.Tests
         }
 
         [Fact]
+        public void AnUnreachableGatewayShowsThePairedDevicesDisconnected()
+        {
+            Discovered();
+            gateway.Dispose();
+
+            Assert.True(Captured.Within(() => false.Equals(Last("SGShade-001", "Connected"))));
+            Assert.Equal(false, captured.Values(Protocol, "Connected").Last());
+        }
+
+        [Fact]
         public void AShadePresetThatIsNotANumberIsRefused()
         {
             Discovered();

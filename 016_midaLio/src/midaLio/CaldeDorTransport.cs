@@ -73,7 +73,11 @@ namespace midaLio
 		{
 			try
 			{
-				if (response == null) return;
+				if (response == null)
+				{
+					m_responseMachine.SetConnectionState(false);
+					return;
+				}
 
 				if(response.Code == 200)
 				{

@@ -192,7 +192,9 @@ namespace midaLio
 
 					if (_response.status != null)
 					{
-						CaldeDorShadeDevice _shade = m_Shades[_DeviceId(_response.status.id)] as CaldeDorShadeDevice;
+						ACaldeDorPairedDevice _device;
+						m_Shades.TryGetValue(_DeviceId(_response.status.id), out _device);
+						CaldeDorShadeDevice _shade = _device as CaldeDorShadeDevice;
 						if (_shade != null)
 						{
 							_shade.Update(_response.status.status, _response.status.position);

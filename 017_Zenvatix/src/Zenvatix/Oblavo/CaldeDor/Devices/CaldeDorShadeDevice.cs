@@ -37,6 +37,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
         ObjectList PresetList;
         Dictionary<int, ObjectValue> PresetObjects;
         string shadeState = string.Empty;
+        ushort shadePosition;
         /// <summary>
         /// Set only by an "open" or "closed" status update and flipped by "toggle"; the other
         /// states leave it as it was.
@@ -275,11 +276,11 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
             
             driverProperties.SafeSetProperty("IconProperty", icon);
             driverProperties.SafeSetProperty("StatusProperty", label);
-            // Commit runs only when the state string changes, so a position change with the same
-            // state is not committed here.
-            if (shadeState != state)
+            // Commit runs only when the state string or the position changes.
+            if (shadeState != state || shadePosition != (ushort)position)
             {
                 shadeState = state;
+                shadePosition = (ushort)position;
                 Commit();
             }
 
@@ -404,6 +405,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                 // The round trip through object assumes the slider value arrives as a ushort; any
                 // other type throws an InvalidCastException here.
                 ushort pos = (ushort)(object)value;
+                shadePosition = pos;
                 ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
                 CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                 args.Cmd = CaldeDorDeviceEventArgs.Command.Position;

@@ -1,5 +1,6 @@
 // Stand-in for an AudioSim Moon receiver over TCP: CR-terminated commands, each answered with a status frame
-// "#LLA3VVVV00II00SS" + CR (LL the hex length after it, VVVV the volume x 8, II the input, SS bit 0 power, bit 1 mute).
+// "#LLA3VVVV00II00SS" + CR (LL the hex length after it, CR included; VVVV the volume x 8, II the input, SS bit 0
+// power, bit 1 mute).
 using System;
 using System.Globalization;
 using System.Net.Sockets;
@@ -49,7 +50,7 @@ namespace Devices
             else if (words[0] == "SRC" && value != null && value.Length == 2) Input = value;
             else if (command != "STATUS") return null;
             string body = string.Format("A3{0:X4}00{1}00{2:X2}", Volume * 8, Input, (Power ? 1 : 0) | (Mute ? 2 : 0));
-            return string.Format("#{0:X2}{1}", body.Length, body);
+            return string.Format("#{0:X2}{1}", body.Length + 1, body);
         }
     }
 }

@@ -123,11 +123,24 @@ namespace Drivers.Tests
         }
 
         [Fact]
+        public void AStatusFrameShowsOnlyWhenItsLengthMatchesItsHeader()
+        {
+            Start("LicKey=x");
+            var transport = ((AudioSimMoonIP)host.Device).ConnectionTransport;
+            transport.DataHandler("#0EA3014000030001\r");
+            transport.DataHandler("#0FA300A000020002\r");
+
+            Assert.Equal(new object[] { false }, Values("Power"));
+            Assert.Equal(new object[] { true }, Values("Mute"));
+            Assert.Equal(new object[] { "Input2" }, Values("Input"));
+        }
+
+        [Fact]
         public void AFrameTheParserCannotUseIsIgnoredAndTheNextOneCounts()
         {
             Start("LicKey=x");
             var transport = ((AudioSimMoonIP)host.Device).ConnectionTransport;
-            transport.DataHandler("#0EA4014000030003\r");
+            transport.DataHandler("#0FA4014000030003\r");
             transport.DataHandler("OK\r");
             Send("PowerOn");
 

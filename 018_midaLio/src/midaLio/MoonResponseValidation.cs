@@ -33,7 +33,13 @@ namespace midaLio
         {
             if(rx.Contains('\r'))
             {
-                Dictionary<StatusField, string> ret = ParseAsUnsolicited(rx);
+                Dictionary<StatusField, string> ret = null;
+                try
+                {
+                    ret = ParseAsUnsolicited(rx);
+                }
+                catch (FormatException) { }
+                catch (ArgumentOutOfRangeException) { }
                 if(ret != null)
                 {
                     if(ret.ContainsKey(StatusField.Power))
@@ -64,7 +70,7 @@ namespace midaLio
             Dictionary<StatusField, string> ret = new Dictionary<StatusField, string>();
             if (rx[0] != '#' || rx.Length < 3) return null; // If it doesn't start with #, it isn't valid.
             int len = int.Parse(rx.Substring(1, 2), System.Globalization.NumberStyles.HexNumber); // Get length character
-            if (rx.Length != (len + 3))
+            if (rx.Length == (len + 3))
             {
                 MoonResponseCode cmdType = (MoonResponseCode)int.Parse(rx.Substring(3, 2), System.Globalization.NumberStyles.HexNumber);
                 switch (cmdType)

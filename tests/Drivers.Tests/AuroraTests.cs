@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Crestron.SimplSharp;
 using Host;
 using midaLio;
 using Xunit;
@@ -126,6 +127,21 @@ namespace Drivers.Tests
 
             Assert.True(captured.Logged("RouteAudio 1 to 2"));
             Assert.Equal(new[] { Probe }, Requests());
+        }
+
+        [Fact]
+        public void ASendThatOutlastsTheSecondEndsWithoutAnException()
+        {
+            DriverHost host = Start("LicKey=x");
+            Closed();
+            // The processor takes a second over the line logged after the send, so the timer lets the client go first.
+            Action<string> slow = line => { if (line.Contains("sent to '2' at 127.0.0.2")) Thread.Sleep(1200); };
+            Processor.Output += slow;
+            host.Run("RouteVideoInput 1 2");
+            Processor.Output -= slow;
+
+            Assert.True(captured.Logged("successful switch for: '1' to '2'"));
+            Assert.False(captured.Logged("Transport: exception"));
         }
 
         [Fact]

@@ -135,16 +135,19 @@ namespace midaLio
                     Command = methodName
                 };
 
-                // The second argument is the client's buffer size.
-                client = new TCPClient(remote, 100);
+                // The second argument is the client's buffer size. The send path below uses its own
+                // reference, since the timer may let the field go while a send or read still runs.
+                var tcpClient = client = new TCPClient(remote, 100);
 
                 // Started before connecting, so the client is cleaned up even if the send path
-                // stalls.
+                // stalls. The flag is reset first, so a connect that outlasts the timer is not
+                // logged as a success.
+                msgOK = false;
                 catchAllTimer = new CTimer(TimerCallback, mjp, 1000);
 
                 JalriNex.OblavoLog(Log, "Aurora", "Transport", "connecting to {0} at {1}", txIndex, ipAdd.ToString());
 
-                var err = client.ConnectToServer();
+                var err = tcpClient.ConnectToServer();
                 if (err != SocketErrorCodes.SOCKET_OK && err != SocketErrorCodes.SOCKET_ALREADY_CONNECTED)
                 {
                     // Both are released here, so the timer callback never runs against a client
@@ -157,10 +160,10 @@ namespace midaLio
 
                 // Sends the command synchronously right after connecting rather than through a
                 // socket callback.
-                Client_ReceiveCallBack(client, mjp);
+                Client_ReceiveCallBack(tcpClient, mjp);
 
-                client.ReceiveData();
-                var hcVal = Encoding.UTF8.GetString(client.IncomingDataBuffer);
+                tcpClient.ReceiveData();
+                var hcVal = Encoding.UTF8.GetString(tcpClient.IncomingDataBuffer);
                 JalriNex.OblavoLog(Log, "Aurora", "Transport", "Sent to data Handler = {0}", hcVal);
             }
             catch (Exception e)

@@ -64,6 +64,7 @@ namespace midaLio
 
         public override void RouteVideoInput(string inputId, string outputId)
         {
+            if (!this._checkCollision(inputId, outputId)) return;
             this._routeInput("Video", inputId, outputId);
         }
 
@@ -81,7 +82,7 @@ namespace midaLio
         /// <returns></returns>
         private bool _checkCollision(string inputId, string outputId)
         {
-            //check if this an audio and video combination from Multiroom - if so ignore the RouteAudioInput as the video seems to be sent AFTER the audio in Multiroom...
+            //check if this an audio and video combination from Multiroom - if so ignore the later route, which sends the same channel (the RouteVideoInput, as the video seems to be sent AFTER the audio in Multiroom)...
             long now = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
             if (now - this.messageTime > 250)
@@ -235,9 +236,6 @@ namespace midaLio
         private IPAddress destIP;
         private int port;
         private long baseADDR;
-        private CTimer _reopenTimer;
-        private TCPClient _tcpClient;
-        private bool connected = false;
         private CCriticalSection _criticalSection;
 
         // default constructor needed by Crestron
@@ -267,7 +265,7 @@ namespace midaLio
             RouteRequest info = state as RouteRequest;
 
             // let the main thread know that the connection needs to be restablished
-            if (!this.connected)
+            if (!info.Connected)
             {
                 this.Log("JustAddPower: Transport timeout switching '" + info.Input + "' to '" + info.Output + "' at " + info.Address.ToString());
                 // don't dispose until RS/AMP return control to the main calling thread properly...
@@ -277,32 +275,32 @@ namespace midaLio
                 this.Log("JustAddPower: Transport successful switch for: '" + info.Input + "' to '" + info.Output + "' at " + info.Address.ToString());
             }
 
-            this.disposeOfTCPClient();
-            this.disposeOfTimer();
+            this.disposeOfTCPClient(info);
+            this.disposeOfTimer(info);
         }
 
         /// <summary>
         /// Force dispose
         /// </summary>
-        private void disposeOfTCPClient()
+        private void disposeOfTCPClient(RouteRequest info)
         {
-            if (this._tcpClient != null)
+            if (info.Client != null)
             {
-                this._tcpClient.DisconnectFromServer();
-                this._tcpClient.Dispose();
-                this._tcpClient = null;
+                info.Client.DisconnectFromServer();
+                info.Client.Dispose();
+                info.Client = null;
             }
         }
 
         /// <summary>
         /// Dispose of Timer
         /// </summary>
-        private void disposeOfTimer()
+        private void disposeOfTimer(RouteRequest info)
         {
-            if (this._reopenTimer != null)
+            if (info.Timer != null)
             {
-                this._reopenTimer.Dispose();
-                this._reopenTimer = null;
+                info.Timer.Dispose();
+                info.Timer = null;
             }
         }
 
@@ -326,15 +324,15 @@ namespace midaLio
                     IPEndPoint remoteEndpoint = new IPEndPoint(address, this.port);
 
                     RouteRequest info = new RouteRequest() { Input = instance, Output = destIp, Address = address };
-                    this._tcpClient = new TCPClient(remoteEndpoint, 100);
+                    info.Client = new TCPClient(remoteEndpoint, 100);
 
-                    this._reopenTimer = new CTimer(this._retryTimerCallback, info, 1000);
-                    SocketErrorCodes error = this._tcpClient.ConnectToServerAsync(new TCPClientConnectCallbackEx(this.onClientConnect), info); // sends Simple Route command once connected
+                    info.Timer = new CTimer(this._retryTimerCallback, info, 1000);
+                    SocketErrorCodes error = info.Client.ConnectToServerAsync(new TCPClientConnectCallbackEx(this.onClientConnect), info); // sends Simple Route command once connected
                     if (error != SocketErrorCodes.SOCKET_OK && error != SocketErrorCodes.SOCKET_ALREADY_CONNECTED)
                     {
                         // close connection and reopen timer if failed
-                        this.disposeOfTCPClient();
-                        this.disposeOfTimer();
+                        this.disposeOfTCPClient(info);
+                        this.disposeOfTimer(info);
 
                         CrestronConsole.PrintLine("JustAddPower: Transport cannot connect to receiver '" + destIp + "' at " + address.ToString() + ": " + error);
 
@@ -366,7 +364,7 @@ namespace midaLio
             this.ConnectionChanged(this.IsConnected);
 
             RouteRequest info = o as RouteRequest;
-            this.connected = false;
+            info.Connected = false;
             client.SocketSendOrReceiveTimeOutInMs = 1000;
             SocketErrorCodes error;
             byte[] data;
@@ -383,7 +381,7 @@ namespace midaLio
                 return;
             }
 
-            this.connected = true;
+            info.Connected = true;
         }
 
         public override void Start()
@@ -417,6 +415,9 @@ namespace midaLio
             public int Input;
             public int Output;
             public IPAddress Address;
+            public TCPClient Client;
+            public CTimer Timer;
+            public bool Connected;
         }
 
     }

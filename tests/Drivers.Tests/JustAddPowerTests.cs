@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Host;
 using midaLio;
 using Xunit;
@@ -25,10 +26,7 @@ namespace Drivers.Tests
             jap.Dispose();
         }
 
-        /// <summary>
-        /// Starts the driver and waits until its connect route is over: the transport keeps one client and one timer,
-        /// so a route sent within the second after another is cut off by the first one's timer.
-        /// </summary>
+        /// <summary>Starts the driver and waits until its connect route is over.</summary>
         DriverHost Start(params string[] attributes)
         {
             DriverHost host = DriverHost.Start("JustAddPower", "127.0.0.1", jap.Port, attributes);
@@ -101,6 +99,18 @@ namespace Drivers.Tests
             Assert.True(Captured.Within(() => Requests(3).Length > 0 && Requests(4).Length > 0));
             Assert.Equal(new[] { "channel 2" }, Requests(4));
             Assert.Equal(new[] { 2, 2 }, new[] { jap.Channel[2], jap.Channel[3] });
+        }
+
+        [Fact]
+        public void TwoRoutesWithinASecondEachEndTheirOwnConnection()
+        {
+            DriverHost host = Start("LicKey=x");
+            host.Run("RouteAudioInput input3 output2");
+            Thread.Sleep(100); // the first route's timer is due first
+            host.Run("RouteVideoInput input4 output3");
+
+            Assert.True(Captured.Within(() => captured.Logged("Transport successful switch for: '4' to '3'")));
+            Assert.True(captured.Logged("Transport successful switch for: '3' to '2'"));
         }
 
         [Fact]

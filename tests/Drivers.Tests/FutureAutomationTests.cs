@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Crestron.RAD.Common.Interfaces;
+using Crestron.SimplSharp;
 using Host;
 using Xunit;
 
@@ -83,6 +85,21 @@ namespace Drivers.Tests
             Built("fa_in", "icDrapesClose");
 
             Assert.False(Heard(" -> "));
+        }
+
+        [Fact]
+        public void AMoveDuringAToggleWaitsForItSoTheTileShowsTheMove()
+        {
+            Start("LicKey=x", "toggle=out,in");
+            // The processor takes half a second over the toggle's line, while the toggle holds the state.
+            Action<string> slow = line => { if (line.Contains("FA Tx: 'fa_out'")) Thread.Sleep(500); };
+            Processor.Output += slow;
+            host.Run("SetDriverPropertyValue faStateProperty true");
+            Assert.True(Captured.Within(() => captured.Logged("FA Tx: 'fa_out'")));
+            host.Run("DoMove In");
+            Processor.Output -= slow;
+
+            Assert.Equal(new object[] { "icDrapesClose", "icDrapesOpen", "icDrapesClose" }, Values("faIconProperty"));
         }
 
         [Fact]

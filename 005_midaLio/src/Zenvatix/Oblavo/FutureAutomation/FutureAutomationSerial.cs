@@ -29,8 +29,8 @@ namespace Zenvatix.Oblavo.FutureAutomation
         private bool _state = false;
 
         /// <summary>
-        /// Held while a command thread reads or changes _state, so quick toggles go out one after
-        /// another.
+        /// Held while a command thread or an operation reads or changes _state, so quick toggles and
+        /// moves go out one after another.
         /// </summary>
         private readonly object _stateLock = new object();
 
@@ -97,35 +97,47 @@ namespace Zenvatix.Oblavo.FutureAutomation
         [ProgrammableOperation("^Memory")]
         public void RecallMemory([DisplayAttribute("^MemoryValue")][AvailableValues("A", "B", "C", "D", "E", "F")][Default("A")]string memId)
         {
-            // Memory "A" goes out as "fa_a". Every memory is treated as open.
-            fireCommand(string.Format("fa_{0}", memId.ToLower()));
-            _state = true;
-            enableUnitAtState();
+            lock (_stateLock)
+            {
+                // Memory "A" goes out as "fa_a". Every memory is treated as open.
+                fireCommand(string.Format("fa_{0}", memId.ToLower()));
+                _state = true;
+                enableUnitAtState();
+            }
         }
 
         [ProgrammableOperation("^Move")]
         public void DoMove([AvailableValues("Out", "Stop", "In", "Left", "Right")][Default("Out")][DisplayAttribute("^MoveValue")]string moveId)
         {
-            fireCommand(string.Format("fa_{0}", moveId.ToLower()));
-            // Only "In" counts as closed; Stop, Left and Right also set the state to open.
-            _state = moveId != "In";
-            enableUnitAtState();
+            lock (_stateLock)
+            {
+                fireCommand(string.Format("fa_{0}", moveId.ToLower()));
+                // Only "In" counts as closed; Stop, Left and Right also set the state to open.
+                _state = moveId != "In";
+                enableUnitAtState();
+            }
         }
 
         [ProgrammableOperation("^Preset")]
         public void RecallPreset()
         {
-            fireCommand("fa_preset");
-            _state = true;
-            enableUnitAtState();
+            lock (_stateLock)
+            {
+                fireCommand("fa_preset");
+                _state = true;
+                enableUnitAtState();
+            }
         }
 
         [ProgrammableOperation("^Home")]
         public void RecallHome()
         {
-            fireCommand("fa_home");
-            _state = false;
-            enableUnitAtState();
+            lock (_stateLock)
+            {
+                fireCommand("fa_home");
+                _state = false;
+                enableUnitAtState();
+            }
         }
         #endregion
 

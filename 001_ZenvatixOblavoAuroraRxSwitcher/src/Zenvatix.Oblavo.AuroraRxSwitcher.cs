@@ -43,7 +43,7 @@ namespace Zenvatix.SimplSharp.Logging {
   /// <summary>
   /// Zenvatix Debug Log (SimplSharp).
   /// </summary>
-  public static class JalriNex
+  public static class DebugLog
   {
     #region Public methods
 
@@ -176,7 +176,7 @@ namespace midaLio {
         result = base.PrepareStringThenSend(commandSet);
       } 
 	  else {
-        JalriNex.OblavoLog(Log, "Aurora", "Licence", string.Format("Cannot send Command, licence has expired"));
+        DebugLog.OblavoLog(Log, "Aurora", "Licence", string.Format("Cannot send Command, licence has expired"));
         result = true;
       }
       return result;
@@ -209,11 +209,11 @@ namespace midaLio {
         string text;
         
         text = (string.IsNullOrEmpty(attributeValue) ? "" : attributeValue);
-        JalriNex.OblavoLog(Log, "Aurora", "Init", "Validating licence key: '{0}'", text);
+        DebugLog.OblavoLog(Log, "Aurora", "Init", "Validating licence key: '{0}'", text);
         _isLicensed = LicenceVerifier.ValidateLicence("Aurora", "borealis", text, false);
         if (!_isLicensed) {
           // Fall back to trial mode, which ends when the timer elapses
-          JalriNex.Error("Aurora", "Init", "Licence verification failed [{0}] - Falling back to trial mode", text);
+          DebugLog.Error("Aurora", "Init", "Licence verification failed [{0}] - Falling back to trial mode", text);
           _isLicensed = true; // Trial mode
           this._trialTimer = new CTimer(new CTimerCallbackFunction(this.OnTrialTimerElapsed), 3600000L);
           return;

@@ -47,14 +47,14 @@ namespace midaLio
             }
             else
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Licence", "Cannot send Command, licence has expired");
+                DebugLog.OblavoLog(Log, "Aurora", "Licence", "Cannot send Command, licence has expired");
                 return true;
             }
         }
 
         public override void RouteVideoInput(string input, string output)
         {
-            JalriNex.OblavoLog(Log, "Aurora", "Protocol", "RouteVideoInput with input={0}, output={1}", input, output);
+            DebugLog.OblavoLog(Log, "Aurora", "Protocol", "RouteVideoInput with input={0}, output={1}", input, output);
             // An empty input or the literal "NONE" means the output is cleared, so a leave is sent
             // instead of a join.
             if (!string.IsNullOrEmpty(input) && input != "NONE")
@@ -98,14 +98,14 @@ namespace midaLio
                 Parameters = new object[2] {rxUnit, txUnit}
             };
 
-            JalriNex.OblavoLog(Log, "Aurora", "Protocol", "Join {0} to {1}", input, output);
+            DebugLog.OblavoLog(Log, "Aurora", "Protocol", "Join {0} to {1}", input, output);
 
             PrepareStringThenSend(joinCmd);
         }
 
         public override void RouteAudioInput(string input, string output)
         {
-            JalriNex.OblavoLog(Log, "Aurora", "Protocol", "RouteAudio {0} to {1}", input, output);
+            DebugLog.OblavoLog(Log, "Aurora", "Protocol", "RouteAudio {0} to {1}", input, output);
         }
 
         private CTimer GetLicenceTimer()
@@ -149,12 +149,12 @@ namespace midaLio
                 // get a string.
                 var useLic = string.IsNullOrEmpty(value) ? "" : value;
 
-                JalriNex.OblavoLog(Log, "Aurora", "Init", "Validating licence key: '{0}'", useLic);
+                DebugLog.OblavoLog(Log, "Aurora", "Init", "Validating licence key: '{0}'", useLic);
 
                 this.licenceOK = LicenceVerifier.VerifyLicence("Aurora", "LICENCE_SALT_PLACEHOLDER", useLic, false);
                 if (!this.licenceOK)
                 {
-                    JalriNex.Error("Aurora", "Init", "Licence verification failed [{0}] - Falling back to trial mode", useLic);
+                    DebugLog.Error("Aurora", "Init", "Licence verification failed [{0}] - Falling back to trial mode", useLic);
                     // A failed key still allows sending for a trial period of 3600000 ms (one
                     // hour), after which the timer clears the licence.
                     this.licenceOK = true;
@@ -187,12 +187,12 @@ namespace midaLio
                 if (value)
                 {
                     SetHostType(HostType.Vpx);
-                    JalriNex.OblavoLog(Log, "Aurora", "Protocol", "Hostname set to vpx");
+                    DebugLog.OblavoLog(Log, "Aurora", "Protocol", "Hostname set to vpx");
                 }
                 else
                 {
                     SetHostType(HostType.Vlx);
-                    JalriNex.OblavoLog(Log, "Aurora", "Protocol", "Hostname set to vlx");
+                    DebugLog.OblavoLog(Log, "Aurora", "Protocol", "Hostname set to vlx");
                 }
             }
         }

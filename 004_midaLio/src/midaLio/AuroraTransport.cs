@@ -59,7 +59,7 @@ namespace midaLio
             // by adding an offset.
             ipStart = ((long)ipbytes[0] << 24) + ((long)ipbytes[1] << 16) + ((long)ipbytes[2] << 8) + ipbytes[3];
 
-            JalriNex.OblavoLog(Log, "Aurora", "Transport", "Initialize - base IP = {0}, port = {1}", baseIpAdd, tcpPort);
+            DebugLog.OblavoLog(Log, "Aurora", "Transport", "Initialize - base IP = {0}, port = {1}", baseIpAdd, tcpPort);
         }
 
         /// <summary>
@@ -72,11 +72,11 @@ namespace midaLio
 
             if (msgOK == false)
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "timeout switching:" + mjp.TxIndex.ToString() + "' to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "timeout switching:" + mjp.TxIndex.ToString() + "' to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
             }
             else
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "successful switch for: '" + mjp.TxIndex.ToString() + "' to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "successful switch for: '" + mjp.TxIndex.ToString() + "' to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
             }
 
             DisconnectClient();
@@ -114,13 +114,13 @@ namespace midaLio
                 var rxIndex = (int) methodParams[0];
                 var txIndex = (int) methodParams[1];
 
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "Routing info, unit {0} to {1}", txIndex, rxIndex);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Routing info, unit {0} to {1}", txIndex, rxIndex);
 
                 // Only one connection can be in flight at a time. A command that arrives before
                 // the timer has cleaned up is dropped.
                 if (client != null)
                 {
-                    JalriNex.OblavoLog(Log, "Aurora", "Transport", "! Cannot send command to unit {0}", txIndex);
+                    DebugLog.OblavoLog(Log, "Aurora", "Transport", "! Cannot send command to unit {0}", txIndex);
                     return;
                 }
 
@@ -145,7 +145,7 @@ namespace midaLio
                 msgOK = false;
                 catchAllTimer = new CTimer(TimerCallback, mjp, 1000);
 
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "connecting to {0} at {1}", txIndex, ipAdd.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "connecting to {0} at {1}", txIndex, ipAdd.ToString());
 
                 var err = tcpClient.ConnectToServer();
                 if (err != SocketErrorCodes.SOCKET_OK && err != SocketErrorCodes.SOCKET_ALREADY_CONNECTED)
@@ -154,7 +154,7 @@ namespace midaLio
                     // that failed to connect.
                     DisconnectClient();
                     DisposeTimer();
-                    JalriNex.OblavoLog(Log, "Aurora", "Transport", "cannot connect to receiver '" + txIndex.ToString() + "' at " + ipAdd.ToString() + ": " + err.ToString());
+                    DebugLog.OblavoLog(Log, "Aurora", "Transport", "cannot connect to receiver '" + txIndex.ToString() + "' at " + ipAdd.ToString() + ": " + err.ToString());
                     return;
                 }
 
@@ -164,11 +164,11 @@ namespace midaLio
 
                 tcpClient.ReceiveData();
                 var hcVal = Encoding.UTF8.GetString(tcpClient.IncomingDataBuffer);
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "Sent to data Handler = {0}", hcVal);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Sent to data Handler = {0}", hcVal);
             }
             catch (Exception e)
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "exception: " + e.Message);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "exception: " + e.Message);
             }
         }
 
@@ -177,7 +177,7 @@ namespace midaLio
             var mjp = userSpecific as RouteRequest;
             var command = mjp.Command;
 
-            JalriNex.OblavoLog(Log, "Aurora", "Transport", "connected to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString() + " & Command = " + command);
+            DebugLog.OblavoLog(Log, "Aurora", "Transport", "connected to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString() + " & Command = " + command);
             // Reset for each send and read by the timer callback to choose the success or timeout
             // log message.
             msgOK = false;
@@ -185,7 +185,7 @@ namespace midaLio
 
             var bytes = Encoding.ASCII.GetBytes(command);
             var err = myTCPClient.SendData(bytes, bytes.Length);
-            JalriNex.OblavoLog(Log, "Aurora", "Transport", "sending '" + command + "'");
+            DebugLog.OblavoLog(Log, "Aurora", "Transport", "sending '" + command + "'");
 
             if (err != SocketErrorCodes.SOCKET_OK)
             {
@@ -193,14 +193,14 @@ namespace midaLio
                 // connected.
                 IsConnected = false;
                 ConnectionChanged(IsConnected);
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "cannot send to receiver " + mjp.RxIndex.ToString() + " at " + mjp.RxAddress.ToString() + ": " + err.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "cannot send to receiver " + mjp.RxIndex.ToString() + " at " + mjp.RxAddress.ToString() + ": " + err.ToString());
             }
             else
             {
                 IsConnected = true;
                 ConnectionChanged(IsConnected);
                 msgOK = true;
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", command + "' sent to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", command + "' sent to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
             }
         }
 
@@ -217,7 +217,7 @@ namespace midaLio
             }
             catch (Exception e)
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "Exception during start up: " + e.Message);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Exception during start up: " + e.Message);
             }
         }
 
@@ -230,7 +230,7 @@ namespace midaLio
             }
             catch (Exception e)
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "Exception during shutdown: " + e.Message);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Exception during shutdown: " + e.Message);
             }
             
         }

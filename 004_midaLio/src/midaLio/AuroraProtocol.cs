@@ -70,12 +70,12 @@ namespace midaLio
         private void UnitLeave(string input, string output)
         {
             // int.Parse throws on non-numeric output names, and nothing here catches that.
-            var txUnit = int.Parse(output);
+            var rxUnit = int.Parse(output);
 
             // The first parameter 0 fills the slot that a join uses for the input number; the
             // transport still reads both slots as ints.
             var leaveCmd = new CommandSet( "leaveCommand", "leave HDMI") {
-                Parameters = new object[2] {0, txUnit}
+                Parameters = new object[2] {0, rxUnit}
             };
 
             PrepareStringThenSend(leaveCmd);
@@ -83,19 +83,19 @@ namespace midaLio
 
         private void UnitJoin(string input, string output)
         {
-            var rxUnit = int.Parse(input);
-            var txUnit = int.Parse(output);
+            var txUnit = int.Parse(input);
+            var rxUnit = int.Parse(output);
 
             // Encoder number = HostId + input - 1; for example, HostId 100 and input 5 give
             // encoder 104.
-            var txDevice = deviceIndex + rxUnit - 1;
+            var txDevice = deviceIndex + txUnit - 1;
 
             // For example, the Vpx host type and encoder 104 give "join HDMI vpx-series-enc-0104
             // display". {2:0000} pads to at least four digits.
             var cmd = string.Format("{0} {1}-series-enc-{2:0000} display", "join HDMI", GetHostType().ToString().ToLowerInvariant(), txDevice);
 
             var joinCmd = new CommandSet( "joinCommand", cmd) {
-                Parameters = new object[2] {rxUnit, txUnit}
+                Parameters = new object[2] {txUnit, rxUnit}
             };
 
             DebugLog.OblavoLog(Log, "Aurora", "Protocol", "Join {0} to {1}", input, output);

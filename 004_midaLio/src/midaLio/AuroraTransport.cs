@@ -104,33 +104,33 @@ namespace midaLio
         }
 
         /// <summary>
-        /// methodParams must hold two ints: [0] is read as rxIndex and [1] as txIndex. Anything
+        /// methodParams must hold two ints: [0] is read as txIndex and [1] as rxIndex. Anything
         /// else throws, and the catch below only logs it.
         /// </summary>
         public override void SendMethod(string methodName, params object[] methodParams)
         {
             try
             {
-                var rxIndex = (int) methodParams[0];
-                var txIndex = (int) methodParams[1];
+                var txIndex = (int) methodParams[0];
+                var rxIndex = (int) methodParams[1];
 
-                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Routing info, unit {0} to {1}", txIndex, rxIndex);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Routing info, unit {0} to {1}", rxIndex, txIndex);
 
                 // Only one connection can be in flight at a time. A command that arrives before
                 // the timer has cleaned up is dropped.
                 if (client != null)
                 {
-                    DebugLog.OblavoLog(Log, "Aurora", "Transport", "! Cannot send command to unit {0}", txIndex);
+                    DebugLog.OblavoLog(Log, "Aurora", "Transport", "! Cannot send command to unit {0}", rxIndex);
                     return;
                 }
 
-                var ipOct = ipStart + (txIndex - 1);
+                var ipOct = ipStart + (rxIndex - 1);
                 var ipAdd = new IPAddress(new[] { (byte)(ipOct >> 24), (byte)(ipOct >> 16), (byte)(ipOct >> 8), (byte)ipOct });
                 var remote = new IPEndPoint(ipAdd, tcpPort);
 
                 var mjp = new RouteRequest() {
-                    RxIndex = txIndex,
-                    TxIndex = rxIndex,
+                    RxIndex = rxIndex,
+                    TxIndex = txIndex,
                     RxAddress = ipAdd,
                     Command = methodName
                 };
@@ -145,7 +145,7 @@ namespace midaLio
                 msgOK = false;
                 catchAllTimer = new CTimer(TimerCallback, mjp, 1000);
 
-                DebugLog.OblavoLog(Log, "Aurora", "Transport", "connecting to {0} at {1}", txIndex, ipAdd.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "connecting to {0} at {1}", rxIndex, ipAdd.ToString());
 
                 var err = tcpClient.ConnectToServer();
                 if (err != SocketErrorCodes.SOCKET_OK && err != SocketErrorCodes.SOCKET_ALREADY_CONNECTED)
@@ -154,7 +154,7 @@ namespace midaLio
                     // that failed to connect.
                     DisconnectClient();
                     DisposeTimer();
-                    DebugLog.OblavoLog(Log, "Aurora", "Transport", "cannot connect to receiver '" + txIndex.ToString() + "' at " + ipAdd.ToString() + ": " + err.ToString());
+                    DebugLog.OblavoLog(Log, "Aurora", "Transport", "cannot connect to receiver '" + rxIndex.ToString() + "' at " + ipAdd.ToString() + ": " + err.ToString());
                     return;
                 }
 

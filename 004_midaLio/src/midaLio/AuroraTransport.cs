@@ -68,15 +68,15 @@ namespace midaLio
         /// </summary>
         private void TimerCallback(object userSpecific)
         {
-            var mjp = userSpecific as RouteRequest;
+            var request = userSpecific as RouteRequest;
 
             if (msgOK == false)
             {
-                DebugLog.OblavoLog(Log, "Aurora", "Transport", "timeout switching:" + mjp.TxIndex.ToString() + "' to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "timeout switching:" + request.TxIndex.ToString() + "' to '" + request.RxIndex.ToString() + "' at " + request.RxAddress.ToString());
             }
             else
             {
-                DebugLog.OblavoLog(Log, "Aurora", "Transport", "successful switch for: '" + mjp.TxIndex.ToString() + "' to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "successful switch for: '" + request.TxIndex.ToString() + "' to '" + request.RxIndex.ToString() + "' at " + request.RxAddress.ToString());
             }
 
             DisconnectClient();
@@ -128,7 +128,7 @@ namespace midaLio
                 var ipAdd = new IPAddress(new[] { (byte)(ipOct >> 24), (byte)(ipOct >> 16), (byte)(ipOct >> 8), (byte)ipOct });
                 var remote = new IPEndPoint(ipAdd, tcpPort);
 
-                var mjp = new RouteRequest() {
+                var request = new RouteRequest() {
                     RxIndex = rxIndex,
                     TxIndex = txIndex,
                     RxAddress = ipAdd,
@@ -143,7 +143,7 @@ namespace midaLio
                 // stalls. The flag is reset first, so a connect that outlasts the timer is not
                 // logged as a success.
                 msgOK = false;
-                catchAllTimer = new CTimer(TimerCallback, mjp, 1000);
+                catchAllTimer = new CTimer(TimerCallback, request, 1000);
 
                 DebugLog.OblavoLog(Log, "Aurora", "Transport", "connecting to {0} at {1}", rxIndex, ipAdd.ToString());
 
@@ -160,11 +160,11 @@ namespace midaLio
 
                 // Sends the command synchronously right after connecting rather than through a
                 // socket callback.
-                Client_ReceiveCallBack(tcpClient, mjp);
+                SendRequest(tcpClient, request);
 
                 tcpClient.ReceiveData();
-                var hcVal = Encoding.UTF8.GetString(tcpClient.IncomingDataBuffer);
-                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Sent to data Handler = {0}", hcVal);
+                var reply = Encoding.UTF8.GetString(tcpClient.IncomingDataBuffer);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Sent to data Handler = {0}", reply);
             }
             catch (Exception e)
             {
@@ -172,12 +172,12 @@ namespace midaLio
             }
         }
 
-        private void Client_ReceiveCallBack(TCPClient myTCPClient, object userSpecific)
+        private void SendRequest(TCPClient myTCPClient, object userSpecific)
         {
-            var mjp = userSpecific as RouteRequest;
-            var command = mjp.Command;
+            var request = userSpecific as RouteRequest;
+            var command = request.Command;
 
-            DebugLog.OblavoLog(Log, "Aurora", "Transport", "connected to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString() + " & Command = " + command);
+            DebugLog.OblavoLog(Log, "Aurora", "Transport", "connected to '" + request.RxIndex.ToString() + "' at " + request.RxAddress.ToString() + " & Command = " + command);
             // Reset for each send and read by the timer callback to choose the success or timeout
             // log message.
             msgOK = false;
@@ -193,14 +193,14 @@ namespace midaLio
                 // connected.
                 IsConnected = false;
                 ConnectionChanged(IsConnected);
-                DebugLog.OblavoLog(Log, "Aurora", "Transport", "cannot send to receiver " + mjp.RxIndex.ToString() + " at " + mjp.RxAddress.ToString() + ": " + err.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "cannot send to receiver " + request.RxIndex.ToString() + " at " + request.RxAddress.ToString() + ": " + err.ToString());
             }
             else
             {
                 IsConnected = true;
                 ConnectionChanged(IsConnected);
                 msgOK = true;
-                DebugLog.OblavoLog(Log, "Aurora", "Transport", command + "' sent to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", command + "' sent to '" + request.RxIndex.ToString() + "' at " + request.RxAddress.ToString());
             }
         }
 

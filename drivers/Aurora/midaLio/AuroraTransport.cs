@@ -59,7 +59,7 @@ namespace midaLio
             // by adding an offset.
             ipStart = ((long)ipbytes[0] << 24) + ((long)ipbytes[1] << 16) + ((long)ipbytes[2] << 8) + ipbytes[3];
 
-            JalriNex.OblavoLog(Log, "Aurora", "Transport", "Initialize - base IP = {0}, port = {1}", baseIpAdd, tcpPort);
+            DebugLog.OblavoLog(Log, "Aurora", "Transport", "Initialize - base IP = {0}, port = {1}", baseIpAdd, tcpPort);
         }
 
         /// <summary>
@@ -68,15 +68,15 @@ namespace midaLio
         /// </summary>
         private void TimerCallback(object userSpecific)
         {
-            var mjp = userSpecific as RouteRequest;
+            var request = userSpecific as RouteRequest;
 
             if (msgOK == false)
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "timeout switching:" + mjp.TxIndex.ToString() + "' to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "timeout switching:" + request.TxIndex.ToString() + "' to '" + request.RxIndex.ToString() + "' at " + request.RxAddress.ToString());
             }
             else
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "successful switch for: '" + mjp.TxIndex.ToString() + "' to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "successful switch for: '" + request.TxIndex.ToString() + "' to '" + request.RxIndex.ToString() + "' at " + request.RxAddress.ToString());
             }
 
             DisconnectClient();
@@ -104,33 +104,33 @@ namespace midaLio
         }
 
         /// <summary>
-        /// methodParams must hold two ints: [0] is read as rxIndex and [1] as txIndex. Anything
+        /// methodParams must hold two ints: [0] is read as txIndex and [1] as rxIndex. Anything
         /// else throws, and the catch below only logs it.
         /// </summary>
         public override void SendMethod(string methodName, params object[] methodParams)
         {
             try
             {
-                var rxIndex = (int) methodParams[0];
-                var txIndex = (int) methodParams[1];
+                var txIndex = (int) methodParams[0];
+                var rxIndex = (int) methodParams[1];
 
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "Routing info, unit {0} to {1}", txIndex, rxIndex);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Routing info, unit {0} to {1}", rxIndex, txIndex);
 
                 // Only one connection can be in flight at a time. A command that arrives before
                 // the timer has cleaned up is dropped.
                 if (client != null)
                 {
-                    JalriNex.OblavoLog(Log, "Aurora", "Transport", "! Cannot send command to unit {0}", txIndex);
+                    DebugLog.OblavoLog(Log, "Aurora", "Transport", "! Cannot send command to unit {0}", rxIndex);
                     return;
                 }
 
-                var ipOct = ipStart + (txIndex - 1);
+                var ipOct = ipStart + (rxIndex - 1);
                 var ipAdd = new IPAddress(new[] { (byte)(ipOct >> 24), (byte)(ipOct >> 16), (byte)(ipOct >> 8), (byte)ipOct });
                 var remote = new IPEndPoint(ipAdd, tcpPort);
 
-                var mjp = new RouteRequest() {
-                    RxIndex = txIndex,
-                    TxIndex = rxIndex,
+                var request = new RouteRequest() {
+                    RxIndex = rxIndex,
+                    TxIndex = txIndex,
                     RxAddress = ipAdd,
                     Command = methodName
                 };
@@ -143,9 +143,9 @@ namespace midaLio
                 // stalls. The flag is reset first, so a connect that outlasts the timer is not
                 // logged as a success.
                 msgOK = false;
-                catchAllTimer = new CTimer(TimerCallback, mjp, 1000);
+                catchAllTimer = new CTimer(TimerCallback, request, 1000);
 
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "connecting to {0} at {1}", txIndex, ipAdd.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "connecting to {0} at {1}", rxIndex, ipAdd.ToString());
 
                 var err = tcpClient.ConnectToServer();
                 if (err != SocketErrorCodes.SOCKET_OK && err != SocketErrorCodes.SOCKET_ALREADY_CONNECTED)
@@ -154,30 +154,30 @@ namespace midaLio
                     // that failed to connect.
                     DisconnectClient();
                     DisposeTimer();
-                    JalriNex.OblavoLog(Log, "Aurora", "Transport", "cannot connect to receiver '" + txIndex.ToString() + "' at " + ipAdd.ToString() + ": " + err.ToString());
+                    DebugLog.OblavoLog(Log, "Aurora", "Transport", "cannot connect to receiver '" + rxIndex.ToString() + "' at " + ipAdd.ToString() + ": " + err.ToString());
                     return;
                 }
 
                 // Sends the command synchronously right after connecting rather than through a
                 // socket callback.
-                Client_ReceiveCallBack(tcpClient, mjp);
+                SendRequest(tcpClient, request);
 
                 tcpClient.ReceiveData();
-                var hcVal = Encoding.UTF8.GetString(tcpClient.IncomingDataBuffer);
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "Sent to data Handler = {0}", hcVal);
+                var reply = Encoding.UTF8.GetString(tcpClient.IncomingDataBuffer);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Sent to data Handler = {0}", reply);
             }
             catch (Exception e)
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "exception: " + e.Message);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "exception: " + e.Message);
             }
         }
 
-        private void Client_ReceiveCallBack(TCPClient myTCPClient, object userSpecific)
+        private void SendRequest(TCPClient myTCPClient, object userSpecific)
         {
-            var mjp = userSpecific as RouteRequest;
-            var command = mjp.Command;
+            var request = userSpecific as RouteRequest;
+            var command = request.Command;
 
-            JalriNex.OblavoLog(Log, "Aurora", "Transport", "connected to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString() + " & Command = " + command);
+            DebugLog.OblavoLog(Log, "Aurora", "Transport", "connected to '" + request.RxIndex.ToString() + "' at " + request.RxAddress.ToString() + " & Command = " + command);
             // Reset for each send and read by the timer callback to choose the success or timeout
             // log message.
             msgOK = false;
@@ -185,7 +185,7 @@ namespace midaLio
 
             var bytes = Encoding.ASCII.GetBytes(command);
             var err = myTCPClient.SendData(bytes, bytes.Length);
-            JalriNex.OblavoLog(Log, "Aurora", "Transport", "sending '" + command + "'");
+            DebugLog.OblavoLog(Log, "Aurora", "Transport", "sending '" + command + "'");
 
             if (err != SocketErrorCodes.SOCKET_OK)
             {
@@ -193,14 +193,14 @@ namespace midaLio
                 // connected.
                 IsConnected = false;
                 ConnectionChanged(IsConnected);
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "cannot send to receiver " + mjp.RxIndex.ToString() + " at " + mjp.RxAddress.ToString() + ": " + err.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "cannot send to receiver " + request.RxIndex.ToString() + " at " + request.RxAddress.ToString() + ": " + err.ToString());
             }
             else
             {
                 IsConnected = true;
                 ConnectionChanged(IsConnected);
                 msgOK = true;
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", command + "' sent to '" + mjp.RxIndex.ToString() + "' at " + mjp.RxAddress.ToString());
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", command + "' sent to '" + request.RxIndex.ToString() + "' at " + request.RxAddress.ToString());
             }
         }
 
@@ -217,7 +217,7 @@ namespace midaLio
             }
             catch (Exception e)
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "Exception during start up: " + e.Message);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Exception during start up: " + e.Message);
             }
         }
 
@@ -230,7 +230,7 @@ namespace midaLio
             }
             catch (Exception e)
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Transport", "Exception during shutdown: " + e.Message);
+                DebugLog.OblavoLog(Log, "Aurora", "Transport", "Exception during shutdown: " + e.Message);
             }
             
         }

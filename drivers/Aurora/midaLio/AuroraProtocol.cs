@@ -47,14 +47,14 @@ namespace midaLio
             }
             else
             {
-                JalriNex.OblavoLog(Log, "Aurora", "Licence", "Cannot send Command, licence has expired");
+                DebugLog.OblavoLog(Log, "Aurora", "Licence", "Cannot send Command, licence has expired");
                 return true;
             }
         }
 
         public override void RouteVideoInput(string input, string output)
         {
-            JalriNex.OblavoLog(Log, "Aurora", "Protocol", "RouteVideoInput with input={0}, output={1}", input, output);
+            DebugLog.OblavoLog(Log, "Aurora", "Protocol", "RouteVideoInput with input={0}, output={1}", input, output);
             // An empty input or the literal "NONE" means the output is cleared, so a leave is sent
             // instead of a join.
             if (!string.IsNullOrEmpty(input) && input != "NONE")
@@ -70,12 +70,12 @@ namespace midaLio
         private void UnitLeave(string input, string output)
         {
             // int.Parse throws on non-numeric output names, and nothing here catches that.
-            var txUnit = int.Parse(output);
+            var rxUnit = int.Parse(output);
 
             // The first parameter 0 fills the slot that a join uses for the input number; the
             // transport still reads both slots as ints.
             var leaveCmd = new CommandSet( "leaveCommand", "leave HDMI") {
-                Parameters = new object[2] {0, txUnit}
+                Parameters = new object[2] {0, rxUnit}
             };
 
             PrepareStringThenSend(leaveCmd);
@@ -83,29 +83,29 @@ namespace midaLio
 
         private void UnitJoin(string input, string output)
         {
-            var rxUnit = int.Parse(input);
-            var txUnit = int.Parse(output);
+            var txUnit = int.Parse(input);
+            var rxUnit = int.Parse(output);
 
             // Encoder number = HostId + input - 1; for example, HostId 100 and input 5 give
             // encoder 104.
-            var txDevice = deviceIndex + rxUnit - 1;
+            var txDevice = deviceIndex + txUnit - 1;
 
             // For example, the Vpx host type and encoder 104 give "join HDMI vpx-series-enc-0104
             // display". {2:0000} pads to at least four digits.
             var cmd = string.Format("{0} {1}-series-enc-{2:0000} display", "join HDMI", GetHostType().ToString().ToLowerInvariant(), txDevice);
 
             var joinCmd = new CommandSet( "joinCommand", cmd) {
-                Parameters = new object[2] {rxUnit, txUnit}
+                Parameters = new object[2] {txUnit, rxUnit}
             };
 
-            JalriNex.OblavoLog(Log, "Aurora", "Protocol", "Join {0} to {1}", input, output);
+            DebugLog.OblavoLog(Log, "Aurora", "Protocol", "Join {0} to {1}", input, output);
 
             PrepareStringThenSend(joinCmd);
         }
 
         public override void RouteAudioInput(string input, string output)
         {
-            JalriNex.OblavoLog(Log, "Aurora", "Protocol", "RouteAudio {0} to {1}", input, output);
+            DebugLog.OblavoLog(Log, "Aurora", "Protocol", "RouteAudio {0} to {1}", input, output);
         }
 
         private CTimer GetLicenceTimer()
@@ -149,12 +149,12 @@ namespace midaLio
                 // get a string.
                 var useLic = string.IsNullOrEmpty(value) ? "" : value;
 
-                JalriNex.OblavoLog(Log, "Aurora", "Init", "Validating licence key: '{0}'", useLic);
+                DebugLog.OblavoLog(Log, "Aurora", "Init", "Validating licence key: '{0}'", useLic);
 
                 this.licenceOK = LicenceVerifier.VerifyLicence("Aurora", "LICENCE_SALT_PLACEHOLDER", useLic, false);
                 if (!this.licenceOK)
                 {
-                    JalriNex.Error("Aurora", "Init", "Licence verification failed [{0}] - Falling back to trial mode", useLic);
+                    DebugLog.Error("Aurora", "Init", "Licence verification failed [{0}] - Falling back to trial mode", useLic);
                     // A failed key still allows sending for a trial period of 3600000 ms (one
                     // hour), after which the timer clears the licence.
                     this.licenceOK = true;
@@ -187,12 +187,12 @@ namespace midaLio
                 if (value)
                 {
                     SetHostType(HostType.Vpx);
-                    JalriNex.OblavoLog(Log, "Aurora", "Protocol", "Hostname set to vpx");
+                    DebugLog.OblavoLog(Log, "Aurora", "Protocol", "Hostname set to vpx");
                 }
                 else
                 {
                     SetHostType(HostType.Vlx);
-                    JalriNex.OblavoLog(Log, "Aurora", "Protocol", "Hostname set to vlx");
+                    DebugLog.OblavoLog(Log, "Aurora", "Protocol", "Hostname set to vlx");
                 }
             }
         }

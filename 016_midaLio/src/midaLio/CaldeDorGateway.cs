@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Zenvatix.Oblavo.CaldeDor;
 using Zenvatix.Oblavo.CaldeDor.API;
 using Zenvatix.Oblavo.CaldeDor.Devices;
-using RADCommon.Devices.Gateway.Interfaces;
 
 namespace midaLio
 {

@@ -23,19 +23,19 @@ namespace midaLio
 
 		private int m_CurrentQueue;
 		private List<QueueEntry> m_Queue;
-		private Dictionary<string, ACaldeDorPairedDevice> m_Shades;
+		private Dictionary<string, ACaldeDorPairedDevice> m_PairedDevices;
 
 		string m_Path;
 
 		private bool m_bLicenceOK;
 		private CTimer m_TrialLicence;
 
-		public CaldeDorGateway(BridaTo inPlugin, ISerialTransport intX, byte pauseTime):base(intX, pauseTime)
+		public CaldeDorGateway(BridaTo inPlugin, ISerialTransport transport, byte id):base(transport, id)
 		{
 			this.m_Plugin = inPlugin;
 			this.ValidateResponse = this._AnalyzeResponse;
 
-			this.m_Shades = new Dictionary<string, ACaldeDorPairedDevice>();
+			this.m_PairedDevices = new Dictionary<string, ACaldeDorPairedDevice>();
 			this.m_Queue = new List<QueueEntry>();
 
 			this.m_DeferredCmd = new CTimer(_DeferredCmdTime, 2000);
@@ -181,7 +181,7 @@ namespace midaLio
 							string name = string.Format("Shade: {0}@{1} [{2}]", _response.device.SafeName, _response.device.SafeRoom, _response.device.SafeModel);
 							_ShadeAdd(_response.device.id, name);
 
-							CaldeDorShadeDevice _shade = m_Shades[_DeviceId(_response.device.id)] as CaldeDorShadeDevice;
+							CaldeDorShadeDevice _shade = m_PairedDevices[_DeviceId(_response.device.id)] as CaldeDorShadeDevice;
 							if (_shade != null)
 							{
 								_shade.UpdatePresets(_response.device.presets);
@@ -192,7 +192,7 @@ namespace midaLio
 					if (_response.status != null)
 					{
 						ACaldeDorPairedDevice _device;
-						m_Shades.TryGetValue(_DeviceId(_response.status.id), out _device);
+						m_PairedDevices.TryGetValue(_DeviceId(_response.status.id), out _device);
 						CaldeDorShadeDevice _shade = _device as CaldeDorShadeDevice;
 						if (_shade != null)
 						{
@@ -225,7 +225,7 @@ namespace midaLio
 
 					if (_response.groupstatus != null)
 					{
-						CaldeDorGroupDevice _group = m_Shades[_GroupId(_response.groupstatus.id)] as CaldeDorGroupDevice;
+						CaldeDorGroupDevice _group = m_PairedDevices[_GroupId(_response.groupstatus.id)] as CaldeDorGroupDevice;
 						if (_group != null)
 						{
 							_group.Update(_response.groupstatus.status);
@@ -252,7 +252,7 @@ namespace midaLio
 			if (IsConnected != status) IsConnected = status;
 
 			// update all paired devices
-			foreach (ACaldeDorPairedDevice device in m_Shades.Values)
+			foreach (ACaldeDorPairedDevice device in m_PairedDevices.Values)
 			{
 				device.UpdateConnectionStatus(status);
 			}
@@ -280,37 +280,37 @@ namespace midaLio
 		{
 			return !(Devices.FirstOrDefault(item => item.Id == device_id) == null);
 		}
-		private bool _ShadeExists(int stuff)
+		private bool _ShadeExists(int id)
 		{
-			return this._DeviceExists(_DeviceId(stuff));
+			return this._DeviceExists(_DeviceId(id));
 		}
-		private bool _GroupExists(int stuff)
+		private bool _GroupExists(int id)
 		{
-			return this._DeviceExists(_GroupId(stuff));
+			return this._DeviceExists(_GroupId(id));
 		}
 
 		private void _ValidateGateway(string serial)
 		{
 			if (!_DeviceExists(_HubId(serial)))
 				_HubAdd(serial);
-			_ShadeAdd(QueueEntry.enumDiscovery.Devices, 0);
-			_ShadeAdd(QueueEntry.enumDiscovery.Groups, 0);
+			_QueueAdd(QueueEntry.enumDiscovery.Devices, 0);
+			_QueueAdd(QueueEntry.enumDiscovery.Groups, 0);
 		}
 
-		private void _ShadeAdd(int stuff, string name)
+		private void _ShadeAdd(int id, string name)
 		{
-			CaldeDorShadeDevice device = new CaldeDorShadeDevice(stuff);
+			CaldeDorShadeDevice device = new CaldeDorShadeDevice(id);
 
-			var pairedDevice = new GatewayPairedDeviceInformation(_DeviceId(stuff), name, device.Description, device.Manufacturer, device.BaseModel, device.SgType, device.SgSubType);
+			var pairedDevice = new GatewayPairedDeviceInformation(_DeviceId(id), name, device.Description, device.Manufacturer, device.BaseModel, device.SgType, device.SgSubType);
 
 			this.AddPairedDevice(pairedDevice, device);
-			m_Shades.Add(_DeviceId(stuff), device);
+			m_PairedDevices.Add(_DeviceId(id), device);
 
 			// event thingy
 			device.Command += this._cmdDevice;
 			device.UpdateConnectionStatus(IsConnected);
 
-			_ShadeAdd(QueueEntry.enumDiscovery.Shade, stuff);
+			_QueueAdd(QueueEntry.enumDiscovery.Shade, id);
 		}
 	
 		private void _HubAdd(string serial)
@@ -320,42 +320,42 @@ namespace midaLio
 			var pairedDevice = new GatewayPairedDeviceInformation(_HubId(serial), "Hub: " + serial, device.Description, device.Manufacturer, device.BaseModel, device.SgType, device.SgSubType);
 
 			this.AddPairedDevice(pairedDevice, device);
-			m_Shades.Add(_HubId(serial), device);
+			m_PairedDevices.Add(_HubId(serial), device);
 
 			device.Command += this._cmdDevice;
 			device.UpdateConnectionStatus(IsConnected);
 		}
 
-		private void _ShadeRemove(int stuff)
+		private void _ShadeRemove(int id)
 		{
-			_ShadeRemove(QueueEntry.enumDiscovery.Shade, stuff);
+			_QueueRemove(QueueEntry.enumDiscovery.Shade, id);
 
-			this.RemovePairedDevice(_DeviceId(stuff));
-			m_Shades.Remove(_DeviceId(stuff));
+			this.RemovePairedDevice(_DeviceId(id));
+			m_PairedDevices.Remove(_DeviceId(id));
 		}
 
-		private void _GroupAdd(int stuff, string name)
+		private void _GroupAdd(int id, string name)
 		{
-			CaldeDorGroupDevice device = new CaldeDorGroupDevice(stuff);
+			CaldeDorGroupDevice device = new CaldeDorGroupDevice(id);
 
-			var pairedDevice = new GatewayPairedDeviceInformation(_GroupId(stuff), name, device.Description, device.Manufacturer, device.BaseModel, device.SgType, device.SgSubType);
+			var pairedDevice = new GatewayPairedDeviceInformation(_GroupId(id), name, device.Description, device.Manufacturer, device.BaseModel, device.SgType, device.SgSubType);
 
 			this.AddPairedDevice(pairedDevice, device);
-			m_Shades.Add(_GroupId(stuff), device);
+			m_PairedDevices.Add(_GroupId(id), device);
 
 			// event thingy
 			device.Command += this._cmdDevice;
 			device.UpdateConnectionStatus(IsConnected);
 
-			_ShadeAdd(QueueEntry.enumDiscovery.Group, stuff);
+			_QueueAdd(QueueEntry.enumDiscovery.Group, id);
 		}
 
-		private void _GroupRemove(int stuff)
+		private void _GroupRemove(int id)
 		{
-			_ShadeRemove(QueueEntry.enumDiscovery.Group, stuff);
+			_QueueRemove(QueueEntry.enumDiscovery.Group, id);
 
-			this.RemovePairedDevice(_GroupId(stuff));
-			m_Shades.Remove(_GroupId(stuff));
+			this.RemovePairedDevice(_GroupId(id));
+			m_PairedDevices.Remove(_GroupId(id));
 		}
 
 		public void StartPolling()
@@ -364,17 +364,17 @@ namespace midaLio
 			m_SendTimer = new CTimer(_SendTimerCallback, null, 1000, 1000);
 		}
 
-		private void _ShadeAdd(QueueEntry.enumDiscovery action, int index)
+		private void _QueueAdd(QueueEntry.enumDiscovery action, int id)
 		{
 			try
 			{
 				m_Semaphore.Enter();
-				QueueEntry item = m_Queue.FirstOrDefault(e => (e.GetKind() == action) && (e.GetId() == index));
+				QueueEntry item = m_Queue.FirstOrDefault(e => (e.GetKind() == action) && (e.GetId() == id));
 				if (item == null)
 				{
 					QueueEntry entry = new QueueEntry();
 					entry.SetKind(action);
-					entry.SetId(index);
+					entry.SetId(id);
 					m_Queue.Add(entry);
 				}
 			}
@@ -384,13 +384,13 @@ namespace midaLio
 			}
 		}
 
-		private void _ShadeRemove(QueueEntry.enumDiscovery action, int index)
+		private void _QueueRemove(QueueEntry.enumDiscovery action, int id)
 		{
 			try
 			{
 				m_Semaphore.Enter();
 
-				QueueEntry item = m_Queue.FirstOrDefault(e => (e.GetKind() == action) && (e.GetId() == index));
+				QueueEntry item = m_Queue.FirstOrDefault(e => (e.GetKind() == action) && (e.GetId() == id));
 				if (item != null)
 				{
 					m_Queue.Remove(item);

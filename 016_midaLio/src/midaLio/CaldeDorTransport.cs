@@ -10,8 +10,8 @@ namespace midaLio
 {
 	sealed class CaldeDorTransport : ATransportDriver, IDisposable
 	{
-		private CaldeDorGateway m_responseMachine;
-		private IPAddress m_Source;
+		private CaldeDorGateway m_Gateway;
+		private IPAddress m_Address;
 		private int m_Port;
 		private string m_Url;
 
@@ -21,10 +21,10 @@ namespace midaLio
 		{
 		}
 
-		public void Configure(CaldeDorGateway _resp, IPAddress _src, int _port, string _url)
+		public void Configure(CaldeDorGateway _gateway, IPAddress _address, int _port, string _url)
 		{
-			m_responseMachine = _resp;
-			m_Source = _src;
+			m_Gateway = _gateway;
+			m_Address = _address;
 			m_Port = _port;
 			m_Url = _url;
 
@@ -48,7 +48,7 @@ namespace midaLio
 			{
 				HttpClientRequest req = new HttpClientRequest()
 				{
-					Url = new UrlParser(string.Format("http://{0}:{1}{2}{3}", m_Source.ToString(),m_Port,m_Url,cmd)),
+					Url = new UrlParser(string.Format("http://{0}:{1}{2}{3}", m_Address.ToString(),m_Port,m_Url,cmd)),
 				};
 
 				if (args == null)
@@ -75,19 +75,19 @@ namespace midaLio
 			{
 				if (response == null)
 				{
-					m_responseMachine.SetConnectionState(false);
+					m_Gateway.SetConnectionState(false);
 					return;
 				}
 
 				if(response.Code == 200)
 				{
-					m_responseMachine.SetConnectionState(true);
+					m_Gateway.SetConnectionState(true);
 					this.DataHandler(response.ContentString);
 				}
 				else
 				{
 					ErrorLog.Warn("CaldeDor: Failed request: Async Request, {0}", response.Code);
-					m_responseMachine.SetConnectionState(false);
+					m_Gateway.SetConnectionState(false);
 				}
 			}
 			catch (Exception ex)
@@ -99,13 +99,13 @@ namespace midaLio
 		public override void Start()
 		{
 			this.IsConnected = true;
-			m_responseMachine.StartPolling();
+			m_Gateway.StartPolling();
 		}
 
 		public override void Stop()
 		{
 			this.IsConnected = false;
-			m_responseMachine.StopPolling();
+			m_Gateway.StopPolling();
 		}
 	}
 }

@@ -95,14 +95,14 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
         {
             // Each command is built into event args and handed to a new Thread as its callback
             // argument, so the Command event is raised off the caller's thread.
-            ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+            ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
             CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
             args.Cmd = CaldeDorDeviceEventArgs.Command.Position;
             // Every command from this device uses the Shade target and this device's SgDeviceId.
             args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
             args.DeviceId = SgDeviceId;
             args.Position = position;
-            Thread shadeMove = new Thread(thread, args);
+            new Thread(callback, args);
         }
 
         /// <summary>
@@ -111,12 +111,12 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
         [ProgrammableOperation("^labelShadeStop")]
         public void SetStopped()
         {
-            ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+            ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
             CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
             args.Cmd = CaldeDorDeviceEventArgs.Command.Stop;
             args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
             args.DeviceId = SgDeviceId;
-            Thread shadeMove = new Thread(thread, args);
+            new Thread(callback, args);
         }
 
 
@@ -126,12 +126,12 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
         [ProgrammableOperation("^labelShadeClose")]
         public void SetClosed()
         {
-            ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+            ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
             CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
             args.Cmd = CaldeDorDeviceEventArgs.Command.Close;
             args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
             args.DeviceId = SgDeviceId;
-            Thread shadeMove = new Thread(thread, args);
+            new Thread(callback, args);
         }
 
         /// <summary>
@@ -140,12 +140,12 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
         [ProgrammableOperation("^labelShadeOpen")]
         public void SetOpened()
         {
-            ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+            ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
             CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
             args.Cmd = CaldeDorDeviceEventArgs.Command.Open;
             args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
             args.DeviceId = SgDeviceId;
-            Thread shadeMove = new Thread(thread, args);
+            new Thread(callback, args);
         }
 
         #endregion
@@ -301,7 +301,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                 // that state right away without waiting for a status update.
                 case "toggle":
                     {
-                        ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+                        ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
                         CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                         if (!shadeOpen)
                         {
@@ -313,38 +313,38 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                         }
                         args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
-                        Thread shadeMove = new Thread(thread, args);
+                        new Thread(callback, args);
                     }
                     shadeOpen = !shadeOpen;
                     break;
                 case "close":
                     {
-                        ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+                        ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
                         CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                         args.Cmd = CaldeDorDeviceEventArgs.Command.Close;
                         args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
-                        Thread shadeMove = new Thread(thread, args);
+                        new Thread(callback, args);
                     }
                     break;
                 case "stop":
                     {
-                        ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+                        ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
                         CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                         args.Cmd = CaldeDorDeviceEventArgs.Command.Stop;
                         args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
-                        Thread shadeMove = new Thread(thread, args);
+                        new Thread(callback, args);
                     }
                     break;
                 case "open":
                     {
-                        ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+                        ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
                         CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                         args.Cmd = CaldeDorDeviceEventArgs.Command.Open;
                         args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
-                        Thread shadeMove = new Thread(thread, args);
+                        new Thread(callback, args);
                     }
                     break;
                 case "preset":
@@ -353,14 +353,14 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                     // throw.
                     if (parameters != null && parameters.Length > 0)
                     {
-                        int position = Int32.Parse(parameters[0]);
-                        ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+                        int presetIndex = Int32.Parse(parameters[0]);
+                        ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
                         CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                         args.Cmd = CaldeDorDeviceEventArgs.Command.Preset;
                         args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                         args.DeviceId = SgDeviceId;
-                        args.Index = position;
-                        Thread shadeMove = new Thread(thread, args);
+                        args.Index = presetIndex;
+                        new Thread(callback, args);
                     }
                     else
                     {
@@ -406,13 +406,13 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
                 // other type throws an InvalidCastException here.
                 ushort pos = (ushort)(object)value;
                 shadePosition = pos;
-                ThreadCallbackFunction thread = new ThreadCallbackFunction(RaiseCommand);
+                ThreadCallbackFunction callback = new ThreadCallbackFunction(RaiseCommand);
                 CaldeDorDeviceEventArgs args = new CaldeDorDeviceEventArgs();
                 args.Cmd = CaldeDorDeviceEventArgs.Command.Position;
                 args.CmdTarget = CaldeDorDeviceEventArgs.Target.Shade;
                 args.DeviceId = SgDeviceId;
                 args.Position = pos;
-                Thread shadeMove = new Thread(thread, args);
+                new Thread(callback, args);
                 return new OperationResult(OperationResultCode.Success);
             }
             return new OperationResult(OperationResultCode.Error, "The property does not exist.");

@@ -111,7 +111,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
 			data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 			data.DeviceId = this.SgDeviceId;
 			// The position is passed as a percentage from 0 to 100.
-			data.Position = (double )position;
+			data.Position = position;
 			
 			// Creates the thread to process device update
 			new Crestron.SimplSharpPro.CrestronThread.Thread(cb, data);
@@ -424,7 +424,7 @@ namespace Zenvatix.Oblavo.CaldeDor.Devices
 				data.Cmd = CaldeDorDeviceEventArgs.Command.Position;
 				data.CmdTarget = CaldeDorDeviceEventArgs.Target.Group;
 				data.DeviceId = this.SgDeviceId;
-				data.Position = (double)position;
+				data.Position = position;
 				
 				// Creates the thread to process device update
 				new Crestron.SimplSharpPro.CrestronThread.Thread(cb, data);

@@ -1,36 +1,5 @@
-using Newtonsoft.Json;
-
 namespace midaLio
 {
-    // Parsed status from Audioflow
-    internal sealed class ZoneList
-    {
-        /// <summary>
-        /// Maps the JSON "zones" array.
-        /// </summary>
-        [JsonProperty("zones")]
-        public ZoneInfo[] Zones { get; set; }
-    }
-
-    // A single zone
-    internal sealed class ZoneInfo
-    {
-        [JsonProperty("id")]
-        public int Id { get; set; }
-
-        [JsonProperty("name")]
-        public string Name { get; set; }
-
-        /// <summary>
-        /// Kept as an int rather than bool, matching the numeric JSON value.
-        /// </summary>
-        [JsonProperty("enabled")]
-        public int Enabled { get; set; }
-
-        [JsonProperty("state")]
-        public string State { get; set; }
-    }
-
     internal static class DebugLog
     {
         /// <summary>

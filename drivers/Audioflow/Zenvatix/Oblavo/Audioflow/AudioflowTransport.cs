@@ -40,7 +40,7 @@ namespace Zenvatix.Oblavo.Audioflow
             }
             catch (Exception ex)
             {
-                midaLio.DebugLog.LogError("Audioflow", "Start", "Exception during start up: " + ex.Message, new object[0]);
+                midaLio.DebugLog.LogError("Audioflow", "Start", "Exception during start up: " + ex.Message);
             }
         }
 
@@ -53,7 +53,7 @@ namespace Zenvatix.Oblavo.Audioflow
             }
             catch (Exception ex)
             {
-                midaLio.DebugLog.LogError("Audioflow", "Stop", "Exception during shutdown: " + ex.Message, new object[0]);
+                midaLio.DebugLog.LogError("Audioflow", "Stop", "Exception during shutdown: " + ex.Message);
             }
         }
 
@@ -82,19 +82,18 @@ namespace Zenvatix.Oblavo.Audioflow
 
                     // The body is read and passed on even for error statuses, so DataHandler also
                     // sees error replies.
-                    string string_result = await response.Content.ReadAsStringAsync();
+                    string responseBody = await response.Content.ReadAsStringAsync();
 
                     if (!response.IsSuccessStatusCode)
                     {
-                        midaLio.DebugLog.LogError("Audioflow", "SendRequest", "Request to {0} unsuccessful - status {1}", new object[] { path, response.StatusCode });
+                        midaLio.DebugLog.LogError("Audioflow", "SendRequest", "Request to {0} unsuccessful - status {1}", path, response.StatusCode);
                     }
-                    DataHandler(string_result);
+                    DataHandler(responseBody);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     midaLio.DebugLog.LogError("Audioflow", "SendRequest", "Error whilst sending to " + path);
-                    string message = ex2.Message;
-                    midaLio.DebugLog.LogError("Audioflow", "SendRequest", message, new object[0]);
+                    midaLio.DebugLog.LogError("Audioflow", "SendRequest", ex.Message);
                 }
             }
         }

@@ -43,7 +43,7 @@ namespace Drivers.Tests
         public void WhenTheTrialEndsNothingGoesOut()
         {
             DriverHost host = Start("LicKey=");
-            ((ZapittiTcpProtocol)((ZappitiTcp)host.Device).Protocol).OnTrialExpired(null);
+            ((ZappitiTcpProtocol)((ZappitiTcp)host.Device).Protocol).OnTrialExpired(null);
 
             host.Run("PlayPause");
 

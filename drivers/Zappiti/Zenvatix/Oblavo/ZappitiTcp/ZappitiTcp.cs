@@ -65,7 +65,7 @@ namespace Zenvatix.Oblavo.ZappitiTcp
 			transport.Initialise(ipAddress, port);
 			ConnectionTransport = transport;
 
-			Protocol = new ZapittiTcpProtocol(ConnectionTransport, Id)
+			Protocol = new ZappitiTcpProtocol(ConnectionTransport, Id)
 			{
 				EnableLogging = InternalEnableLogging,
 				CustomLogger = InternalCustomLogger

@@ -11,12 +11,12 @@ using midaLio;
 
 namespace Zenvatix.Oblavo.ZappitiTcp
 {
-	public class ZapittiTcpProtocol : AVideoServerProtocol
+	public class ZappitiTcpProtocol : AVideoServerProtocol
 	{
 		bool sendingEnabled;
 		CTimer trialTimer;
 
-		public ZapittiTcpProtocol(ISerialTransport transport, byte id)
+		public ZappitiTcpProtocol(ISerialTransport transport, byte id)
 			: base(transport, id)
 		{
 		}
@@ -83,5 +83,5 @@ namespace Zenvatix.Oblavo.ZappitiTcp
 			TrialTimer = null;
 
 		}
-	}   //class ZapittiTcpProtocol
+	}   //class ZappitiTcpProtocol
 }

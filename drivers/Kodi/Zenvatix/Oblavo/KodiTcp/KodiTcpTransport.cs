@@ -55,8 +55,8 @@ namespace Zenvatix.Oblavo.KodiTcp
         /// Sends the method.
         /// </summary>
         /// <param name="message">The message.</param>
-        /// <param name="paramaters">The paramaters.</param>
-        public override void SendMethod(string message, object[] paramaters)
+        /// <param name="parameters">The parameters.</param>
+        public override void SendMethod(string message, object[] parameters)
         {
             try
             {

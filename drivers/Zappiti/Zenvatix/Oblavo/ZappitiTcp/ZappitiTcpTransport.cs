@@ -31,7 +31,7 @@ namespace Zenvatix.Oblavo.ZappitiTcp
 		/// This overrides the base transport's SendMethod, to implement the "http"
 		/// protocol in this transport
 		/// </summary>
-		public override void SendMethod(string message, object[] paramaters)
+		public override void SendMethod(string message, object[] parameters)
 		{
 			try
 			{

@@ -56,12 +56,12 @@ namespace midaLio
         /// <summary>
         /// FaValidateResponse
         /// </summary>
-        /// <param name="cmd"></param>
-        /// <param name="fromQ"></param>
+        /// <param name="response"></param>
+        /// <param name="commandGroup"></param>
         /// <returns></returns>
-        private ValidatedRxData FaValidateResponse(string cmd, CommonCommandGroupType fromQ)
+        private ValidatedRxData FaValidateResponse(string response, CommonCommandGroupType commandGroup)
         {
-            DriverLog.Msg("FutureAutomationProtocol", "FaValidateResponse", "'{0}'", cmd);
+            DriverLog.Msg("FutureAutomationProtocol", "FaValidateResponse", "'{0}'", response);
             var result = new ValidatedRxData(true, "");
             // Ignore tells the base not to route this as a response to a queued command.
             result.Ignore = true;

@@ -7,7 +7,7 @@ namespace midaLio
     internal sealed class CommandRequest
     {
         private string cmd;
-        private string[] prmtr;
+        private string[] parameters;
 
         public CommandRequest(string command, string[] parameter)
         {
@@ -27,12 +27,12 @@ namespace midaLio
 
         public string[] Parameters()
         {
-            return prmtr;
+            return parameters;
         }
 
         public void Parameters(string[] parameter)
         {
-            prmtr = parameter;
+            parameters = parameter;
         }
     }
 }

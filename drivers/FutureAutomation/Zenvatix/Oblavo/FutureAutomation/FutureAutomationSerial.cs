@@ -282,9 +282,9 @@ namespace Zenvatix.Oblavo.FutureAutomation
         private object TriggerCommand(object commandObject)
         {
             // commandObject is always a CommandRequest in this class; any other object would throw
-            // when x is used.
-            CommandRequest x = commandObject as CommandRequest;
-            string command = x.Command();
+            // when request is used.
+            CommandRequest request = commandObject as CommandRequest;
+            string command = request.Command();
 
             lock (_stateLock)
             {

@@ -58,8 +58,7 @@ namespace midaLio
                     {
                         this.protocol.UpdateStateSource(ret[StatusField.Input]);
                     }
-                    ValidatedRxData result = new ValidatedRxData(true, "") { Ignore = true };
-                    return result;
+                    return new ValidatedRxData(true, "") { Ignore = true };
                 }
             }
             return base.ValidateResponse(rx, commandGroup); // Otherwise let the base class see if it knows how to handle the response

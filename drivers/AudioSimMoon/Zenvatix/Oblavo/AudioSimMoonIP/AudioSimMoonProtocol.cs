@@ -70,8 +70,7 @@ namespace Zenvatix.Oblavo.AudioSimMoonIP
         public override void SetVolume(uint volume)
         {
             CommandSet command = BuildCommand((StandardCommandsEnum)customCommandsEnum.VolumeSet, CommonCommandGroupType.Volume, CommandPriority.Normal);
-            int maxVol = (int)volume * 8;
-            string finalVol = maxVol.ToString("X4");
+            string finalVol = (volume * 8).ToString("X4");
             command.Command = command.Command.Replace("[vol]", finalVol);
             SendCommand(command);
             UpdateStateVolume(finalVol);

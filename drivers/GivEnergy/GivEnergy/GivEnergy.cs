@@ -70,15 +70,13 @@ namespace GivEnergy
         /// </summary>
         public void Initialize()
         {
-            GivEnergyTransport rs232 = new GivEnergyTransport()
+            ConnectionTransport = new GivEnergyTransport()
             {
                 EnableLogging = InternalEnableLogging,
                 CustomLogger = InternalCustomLogger,
                 EnableRxDebug = InternalEnableRxDebug,
                 EnableTxDebug = InternalEnableTxDebug
             };
-
-            ConnectionTransport = rs232;
 
             DeviceProtocol = new GivEnergyDriver(this, ConnectionTransport, Id);
 
@@ -157,37 +155,37 @@ namespace GivEnergy
         }
 
         //Refresh All data back from device
-        public void UpdateInverter(InverterData obj)
+        public void UpdateInverter(InverterData inverterData)
         {
-            UpdateGenerating(obj);
-            UpdateConsuming(obj);
-            UpdateBattery(obj);
-            UpdateGrid(obj);
+            UpdateGenerating(inverterData);
+            UpdateConsuming(inverterData);
+            UpdateBattery(inverterData);
+            UpdateGrid(inverterData);
             // Without this Commit, none of the values set by the four updates above would be
             // published.
             Commit();
         }
 
-        public void UpdateMeter(LatestMeterData obj)
+        public void UpdateMeter(LatestMeterData meterData)
         {
-            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryChargeToday", string.Format("{0} kWh", obj.Data.Today.Battery.Charge.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryDischargeToday", string.Format("{0} kWh", obj.Data.Today.Battery.Discharge.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryChargeTotal", string.Format("{0} kWh", obj.Data.Total.Battery.Charge.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryDischargeTotal", string.Format("{0} kWh", obj.Data.Total.Battery.Discharge.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "SolarMeterToday", string.Format("{0} kWh", obj.Data.Today.Solar.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "SolarMeterTotal", string.Format("{0} kWh", obj.Data.Total.Solar.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "ConsumingToday", string.Format("{0} kWh", obj.Data.Today.Consumption.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "ConsumingTotal", string.Format("{0} kWh", obj.Data.Total.Consumption.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "GridExportToday", string.Format("{0} kWh", obj.Data.Today.Grid.Export.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "GridExportTotal", string.Format("{0} kWh", obj.Data.Total.Grid.Export.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "GridImportToday", string.Format("{0} kWh", obj.Data.Today.Grid.Import.ToString()));
-            PropertyHelper.SafeSetProperty<string>(_properties, "GridImportTotal", string.Format("{0} kWh", obj.Data.Total.Grid.Import.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryChargeToday", string.Format("{0} kWh", meterData.Data.Today.Battery.Charge.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryDischargeToday", string.Format("{0} kWh", meterData.Data.Today.Battery.Discharge.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryChargeTotal", string.Format("{0} kWh", meterData.Data.Total.Battery.Charge.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "BatteryDischargeTotal", string.Format("{0} kWh", meterData.Data.Total.Battery.Discharge.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "SolarMeterToday", string.Format("{0} kWh", meterData.Data.Today.Solar.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "SolarMeterTotal", string.Format("{0} kWh", meterData.Data.Total.Solar.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "ConsumingToday", string.Format("{0} kWh", meterData.Data.Today.Consumption.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "ConsumingTotal", string.Format("{0} kWh", meterData.Data.Total.Consumption.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridExportToday", string.Format("{0} kWh", meterData.Data.Today.Grid.Export.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridExportTotal", string.Format("{0} kWh", meterData.Data.Total.Grid.Export.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridImportToday", string.Format("{0} kWh", meterData.Data.Today.Grid.Import.ToString()));
+            PropertyHelper.SafeSetProperty<string>(_properties, "GridImportTotal", string.Format("{0} kWh", meterData.Data.Total.Grid.Import.ToString()));
             Commit();
         }
 
-        public void UpdateEnergyFlow(EnergyFlow obj)
+        public void UpdateEnergyFlow(EnergyFlow energyFlow)
         {
-            var values = obj.Data.Body.Values;
+            var values = energyFlow.Data.Body.Values;
 
             PropertyHelper.SafeSetProperty<string>(_properties, "SolarToBattery", string.Format("{0} kWh", values.GenerationToBattery.ToString("0.##")));
             PropertyHelper.SafeSetProperty<string>(_properties, "SolarToGrid", string.Format("{0} kWh", values.GenerationToGrid.ToString("0.##")));
@@ -200,9 +198,9 @@ namespace GivEnergy
         }
 
         //Refresh on given Data e.g. "Generating" from Inverter Data
-        public void UpdateGenerating(InverterData obj)
+        public void UpdateGenerating(InverterData inverterData)
         {
-            int Power = obj.Data.Solar.Power;
+            int Power = inverterData.Data.Solar.Power;
             string SolarPowerLabel = FormatWattage(Power);
 
             // The cap applies only to the radial value. The label above is built first and keeps
@@ -239,17 +237,14 @@ namespace GivEnergy
             // The counter i follows the foreach order and is used to index Arrays again. Both must
             // walk the same list in the same order. Array properties are created on first sight,
             // so the dictionary only ever grows.
-            foreach (Grid input in obj.Data.Solar.Arrays)
+            foreach (Grid solarArray in inverterData.Data.Solar.Arrays)
             {
                 CurrentVarName = string.Format("SolarArrayCurrent{0}", i + 1);
                 VoltageVarName = string.Format("SolarArrayVoltage{0}", i + 1);
                 VisibleVarName = string.Format("SolarArrayVisible{0}", i + 1);
 
-                // Each array's Voltage is read into CurrentVal and its Current into VoltageVal,
-                // and the two are then written under the "V" and "A" labels below. Any change to
-                // these reads has to keep the names, values and units matching up.
-                double CurrentVal = obj.Data.Solar.Arrays[i].Voltage;
-                double VoltageVal = obj.Data.Solar.Arrays[i].Current;
+                double VoltageVal = inverterData.Data.Solar.Arrays[i].Voltage;
+                double CurrentVal = inverterData.Data.Solar.Arrays[i].Current;
 
                 if (!_properties.ContainsKey(VoltageVarName))
                 {
@@ -261,8 +256,8 @@ namespace GivEnergy
                     _properties.Add(CurrentVarName, CreateProperty<string>(new PropertyDefinition(CurrentVarName, CurrentVarName, DevicePropertyType.String)));
                 }
 
-                PropertyHelper.SafeSetProperty<string>(_properties, VoltageVarName, string.Format("{0} V", CurrentVal.ToString()));
-                PropertyHelper.SafeSetProperty<string>(_properties, CurrentVarName, string.Format("{0} A", VoltageVal.ToString()));
+                PropertyHelper.SafeSetProperty<string>(_properties, VoltageVarName, string.Format("{0} V", VoltageVal.ToString()));
+                PropertyHelper.SafeSetProperty<string>(_properties, CurrentVarName, string.Format("{0} A", CurrentVal.ToString()));
                 PropertyHelper.SafeSetProperty<bool>(_properties, VisibleVarName, true);
 
                 i++;
@@ -283,28 +278,28 @@ namespace GivEnergy
             }
             else
             {
-                double DisplayWatts = Wattage / 1000.0;
-                string DisplayString = string.Format("{0:0.##} kW", DisplayWatts);
+                double DisplayKilowatts = Wattage / 1000.0;
+                string DisplayString = string.Format("{0:0.##} kW", DisplayKilowatts);
 
                 // Strings over seven characters are shortened: one decimal below 100 kW, otherwise
                 // a rounded whole number. For example, 123456 W becomes "123.46 kW", which is too
                 // long, so it becomes "123 kW".
-                if (DisplayString.Length > 7 && DisplayWatts < 100)
+                if (DisplayString.Length > 7 && DisplayKilowatts < 100)
                 {
-                    DisplayString = string.Format("{0:0.#} kW", DisplayWatts);
+                    DisplayString = string.Format("{0:0.#} kW", DisplayKilowatts);
                 }
                 else if (DisplayString.Length > 7)
                 {
-                    DisplayString = string.Format("{0} kW", Convert.ToInt32(DisplayWatts));
+                    DisplayString = string.Format("{0} kW", Convert.ToInt32(DisplayKilowatts));
                 }
 
                 return DisplayString;
             }
         }
 
-        public void UpdateConsuming(InverterData obj)
+        public void UpdateConsuming(InverterData inverterData)
         {
-            int Power = obj.Data.Consumption;
+            int Power = inverterData.Data.Consumption;
             midaLio.Log.LogDebug(Log, "GivEnergy", "UpdateConsuming", "Consuming Power = {0:0.##}", new object[] { Power });
             string ConsumingPowerLabel = FormatWattage(Power);
 
@@ -316,15 +311,14 @@ namespace GivEnergy
             PropertyHelper.SafeSetProperty<string>(_properties, "ConsumingPowerLabel", ConsumingPowerLabel);
         }
 
-        public void UpdateGrid(InverterData obj)
+        public void UpdateGrid(InverterData inverterData)
         {
             string GridLabel = string.Empty;
             string GridPowerLabel = string.Empty;
-            GridLabel = string.Empty;
 
-            int Power = obj.Data.Grid.Power;
-            double current = obj.Data.Grid.Current;
-            double voltage = obj.Data.Grid.Voltage;
+            int Power = inverterData.Data.Grid.Power;
+            double current = inverterData.Data.Grid.Current;
+            double voltage = inverterData.Data.Grid.Voltage;
 
             // A negative grid power is read as import, and zero or positive as export. The sign is
             // dropped afterwards, so GridLabel is the only place the direction survives.
@@ -365,12 +359,12 @@ namespace GivEnergy
             PropertyHelper.SafeSetProperty<string>(_properties, "GridStatus", string.Format("{0}, {1}", gridCurrent, gridVoltage));
         }
 
-        public void UpdateBattery(InverterData obj)
+        public void UpdateBattery(InverterData inverterData)
         {
 
-            int BatteryPercentage = obj.Data.Battery.Percent;
-            int BatteryPower = obj.Data.Battery.Power;
-            int Temp = obj.Data.Battery.Temperature;
+            int BatteryPercentage = inverterData.Data.Battery.Percent;
+            int BatteryPower = inverterData.Data.Battery.Power;
+            int Temp = inverterData.Data.Battery.Temperature;
             string ChargingStatus = string.Empty;
             string BatteryChargingString = string.Empty;
 
@@ -425,10 +419,10 @@ namespace GivEnergy
         }
 
 
-        public void UpdateSettings(InverterSettings obj)
+        public void UpdateSettings(InverterSettings settings)
         {
             int i = 0;
-            foreach (var setting in obj.Data)
+            foreach (var setting in settings.Data)
             {
                 if (setting.ValidationRules[0] == "boolean")
                 {

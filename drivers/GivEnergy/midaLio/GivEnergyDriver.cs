@@ -98,10 +98,10 @@ namespace midaLio
         /// <summary>
         /// Called when the device initializes
         /// </summary>
-        /// <param name="id">The ID of the device you setup</param>
-        public override void Initialize(object id)
+        /// <param name="driverData">The driver data of the device you setup</param>
+        public override void Initialize(object driverData)
         {
-            base.Initialize(id);
+            base.Initialize(driverData);
         }
 
         public void StartPolling()
@@ -156,8 +156,8 @@ namespace midaLio
             {
                 _state = PollStage.InverterData;
                 // Builds a relative path such as inverter/<serial>/system-data/latest.
-                var data = $"{"inverter"}/{_serial}/{"system-data/latest"}";
-                PrepareStringThenSend(new CommandSet("GetInverterData", data, CommonCommandGroupType.DeviceProperties, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
+                var path = $"inverter/{_serial}/system-data/latest";
+                PrepareStringThenSend(new CommandSet("GetInverterData", path, CommonCommandGroupType.DeviceProperties, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
                     Parameters = new object[] {
                         $"Bearer {_apiKey}",
                         RequestType.Get
@@ -171,9 +171,9 @@ namespace midaLio
             if (!string.IsNullOrEmpty(_serial))
             {
                 _state = PollStage.InverterSettings;
-                var data = $"{"inverter"}/{_serial}/{"settings"}";
-                midaLio.Log.LogDebug(Log, "GivEnergy", "GetInverterSettings", "Sending = {0}", data);
-                PrepareStringThenSend(new CommandSet("GetInverterSettings", data, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag3) {
+                var path = $"inverter/{_serial}/settings";
+                midaLio.Log.LogDebug(Log, "GivEnergy", "GetInverterSettings", "Sending = {0}", path);
+                PrepareStringThenSend(new CommandSet("GetInverterSettings", path, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag3) {
                     Parameters = new object[] {
                         $"Bearer {_apiKey}",
                         RequestType.Get
@@ -190,17 +190,17 @@ namespace midaLio
         {
             if (!string.IsNullOrEmpty(_serial))
             {
-                var data = $"{"inverter"}/{_serial}/{"settings"}/{id}/{"read"}";
+                var path = $"inverter/{_serial}/settings/{id}/read";
 
                 // Setting the stage here overwrites whichever stage a poll chain had reached, so a
                 // reply to an in-flight poll request would not be routed to its handler.
                 _state = PollStage.InverterSettingsValue;
-                var jobject = new JObject {{"value", string.Empty}};
-                PrepareStringThenSend(new CommandSet("PostInverterSettingsValue", data, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
+                var body = new JObject {{"value", string.Empty}};
+                PrepareStringThenSend(new CommandSet("PostInverterSettingsValue", path, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
                     Parameters = new object[] {
                         $"Bearer {_apiKey}",
                         RequestType.Post,
-                        jobject
+                        body
                     }
                 });
             }
@@ -211,8 +211,8 @@ namespace midaLio
             if (!string.IsNullOrEmpty(_serial))
             {
                 _state = PollStage.InverterPresets;
-                var data = $"{"inverter"}/{_serial}/{"presets"}";
-                PrepareStringThenSend(new CommandSet("GetInverterPresets", data, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
+                var path = $"inverter/{_serial}/presets";
+                PrepareStringThenSend(new CommandSet("GetInverterPresets", path, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
                     Parameters = new object[] {
                         $"Bearer {_apiKey}",
                         RequestType.Get
@@ -226,9 +226,9 @@ namespace midaLio
             if (!string.IsNullOrEmpty(_serial))
             {
                 _state = PollStage.MeterData;
-                var data = $"{"inverter"}/{_serial}/{"meter-data/latest"}";
-                midaLio.Log.LogDebug(Log, "GivEnergy", "GetMeterData", "Sending = {0}", data);
-                PrepareStringThenSend(new CommandSet("GetMeterData", data, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
+                var path = $"inverter/{_serial}/meter-data/latest";
+                midaLio.Log.LogDebug(Log, "GivEnergy", "GetMeterData", "Sending = {0}", path);
+                PrepareStringThenSend(new CommandSet("GetMeterData", path, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
                     Parameters = new object[] {
                         $"Bearer {_apiKey}",
                         RequestType.Get
@@ -247,18 +247,18 @@ namespace midaLio
                 var todayDate = DateTime.Today;
                 var startTime = todayDate.ToString("yyyy-MM-dd");
                 var endTime = todayDate.AddDays(1).ToString("yyyy-MM-dd");
-                JObject json = new JObject();
-                json["start_time"] = startTime;
-                json["end_time"] = endTime;
+                JObject body = new JObject();
+                body["start_time"] = startTime;
+                body["end_time"] = endTime;
                 // Grouping 4 is passed to the service unchanged.
-                json["grouping"] = 4;
+                body["grouping"] = 4;
 
-                var data = $"{"inverter"}/{_serial}/{"energy-flows"}";
-                PrepareStringThenSend(new CommandSet("GetEnergyFlowData", data, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
+                var path = $"inverter/{_serial}/energy-flows";
+                PrepareStringThenSend(new CommandSet("GetEnergyFlowData", path, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
                     Parameters = new object[] {
                         $"Bearer {_apiKey}",
                         RequestType.Post,
-                        json
+                        body
                     }
                 });
             }
@@ -266,9 +266,9 @@ namespace midaLio
         public void RequestEvData()
         {
             _state = PollStage.EvChargerData;
-            const string data = "ev-charger";
-            midaLio.Log.LogDebug(Log, "GivEnergy", "GetEvData", "Sending = {0}", data);
-            PrepareStringThenSend(new CommandSet("GetEvData", data, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
+            const string path = "ev-charger";
+            midaLio.Log.LogDebug(Log, "GivEnergy", "GetEvData", "Sending = {0}", path);
+            PrepareStringThenSend(new CommandSet("GetEvData", path, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
                 Parameters = new object[] {
                     $"Bearer {_apiKey}",
                     RequestType.Get
@@ -278,9 +278,9 @@ namespace midaLio
         public void RequestSmartDeviceData()
         {
             _state = PollStage.SmartDeviceData;
-            const string data = "smart-device";
-            midaLio.Log.LogDebug(Log, "GivEnergy", "GetSmartDeviceData", "Sending = {0}", data);
-            PrepareStringThenSend(new CommandSet("GetSmartDeviceData", data, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
+            const string path = "smart-device";
+            midaLio.Log.LogDebug(Log, "GivEnergy", "GetSmartDeviceData", "Sending = {0}", path);
+            PrepareStringThenSend(new CommandSet("GetSmartDeviceData", path, CommonCommandGroupType.JsonInTCP, null, false, CommandPriority.High, StandardCommandsEnum.CustomTag1) {
                 Parameters = new object[] {
                     $"Bearer {_apiKey}",
                     RequestType.Get
@@ -353,9 +353,9 @@ namespace midaLio
                 LatestCommunicationDevice = JsonConvert.DeserializeObject<CommunicationDevice>(str);
                 // With several devices, each iteration overwrites _serial and starts a new request
                 // chain, so the last device's serial is the one left in _serial.
-                foreach (var data in LatestCommunicationDevice.Data)
+                foreach (var communicationDevice in LatestCommunicationDevice.Data)
                 {
-                    _serial = data.Inverter.Serial;
+                    _serial = communicationDevice.Inverter.Serial;
                     midaLio.Log.LogDebug(Log, "GivEnergy", "HandleCommunicationDevice", _serial);
                     // Iterate
                     RequestInverterData();

@@ -10,9 +10,9 @@ namespace midaLio
 
     internal sealed class JustAddPowerSwitcherProtocol : AAudioVideoSwitcherProtocol
     {
-        private string audioMessage;
-        private string videoMessage;
-        private long messageTime;
+        private string lastInputId;
+        private string lastOutputId;
+        private long lastRouteTime;
         private bool trialModeValid = false;
         private Crestron.SimplSharp.CTimer _trialTimer;
 
@@ -24,13 +24,13 @@ namespace midaLio
 
         public override void RouteVideoInput(string inputId, string outputId)
         {
-            if (!this._checkCollision(inputId, outputId)) return;
+            if (!this._isNewRoute(inputId, outputId)) return;
             this._routeInput("Video", inputId, outputId);
         }
 
         public override void RouteAudioInput(string inputId, string outputId)
         {
-            if (!this._checkCollision(inputId, outputId)) return;
+            if (!this._isNewRoute(inputId, outputId)) return;
             this._routeInput("Audio", inputId, outputId);
         }
 
@@ -40,29 +40,29 @@ namespace midaLio
         /// <param name="inputId"></param>
         /// <param name="outputId"></param>
         /// <returns></returns>
-        private bool _checkCollision(string inputId, string outputId)
+        private bool _isNewRoute(string inputId, string outputId)
         {
             //check if this an audio and video combination from Multiroom - if so ignore the later route, which sends the same channel (the RouteVideoInput, as the video seems to be sent AFTER the audio in Multiroom)...
             long now = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
-            if (now - this.messageTime > 250)
+            if (now - this.lastRouteTime > 250)
             {
                 //message has expired - clear buffers
-                this.audioMessage = null;
-                this.videoMessage = null;
+                this.lastInputId = null;
+                this.lastOutputId = null;
             }
 
-            this.messageTime = now;
+            this.lastRouteTime = now;
 
-            bool collision = false;
-            if (this.audioMessage != inputId || this.videoMessage != outputId)
+            bool isNewRoute = false;
+            if (this.lastInputId != inputId || this.lastOutputId != outputId)
             {
-                collision = true;
-                this.audioMessage = inputId;
-                this.videoMessage = outputId;
+                isNewRoute = true;
+                this.lastInputId = inputId;
+                this.lastOutputId = outputId;
             }
 
-            return collision;
+            return isNewRoute;
         }
 
         /// <summary>
@@ -96,11 +96,11 @@ namespace midaLio
                 return;
             }
 
-            int instanceId = int.Parse(output.Replace("output", string.Empty));
-            int destIp = int.Parse(input.Replace("input", string.Empty));
+            int outputNumber = int.Parse(output.Replace("output", string.Empty));
+            int inputNumber = int.Parse(input.Replace("input", string.Empty));
             CommandSet command = new CommandSet("MulticastSimpleRoute", "simpleroute", CommonCommandGroupType.SetBased, null, true, CommandPriority.Low, StandardCommandsEnum.Custom1)
             {
-                Parameters = new object[] { destIp, instanceId }
+                Parameters = new object[] { inputNumber, outputNumber }
             };
 
             CrestronConsole.PrintLine("Sent {0} routing command to transport", entity);

@@ -12,9 +12,9 @@ namespace midaLio
     internal sealed class JustAddPowerTransport : ATransportDriver
     {
 
-        private IPAddress destIP;
+        private IPAddress baseIpAddress;
         private int port;
-        private long baseADDR;
+        private long baseAddress;
         private CCriticalSection _criticalSection;
 
         // default constructor needed by Crestron
@@ -24,12 +24,12 @@ namespace midaLio
 
         public void Configure(IPAddress ipAddress, int port)
         {
-            this.destIP = ipAddress;
+            this.baseIpAddress = ipAddress;
             this.port = port;
 
             // calculate baseline INA
-            var ip = this.destIP.GetAddressBytes();
-            this.baseADDR = ((long)ip[0] << 24) + ((long)ip[1] << 16) + ((long)ip[2] << 8) + ip[3];
+            var ip = this.baseIpAddress.GetAddressBytes();
+            this.baseAddress = ((long)ip[0] << 24) + ((long)ip[1] << 16) + ((long)ip[2] << 8) + ip[3];
 
             this._criticalSection = new CCriticalSection();    // provides us with inter-driver sync
         }
@@ -38,7 +38,7 @@ namespace midaLio
         /// Reopens a socket using callback method to get around CloseSocket issue
         /// </summary>
         /// <param name="state"></param>
-        private void _retryTimerCallback(object state)
+        private void _disconnectTimerCallback(object state)
         {
 
             RouteRequest info = state as RouteRequest;
@@ -89,23 +89,23 @@ namespace midaLio
         {
             if (method == "simpleroute")
             {
-                int instance = (int)parameters[0];
-                int destIp = (int)parameters[1];
+                int inputNumber = (int)parameters[0];
+                int outputNumber = (int)parameters[1];
 
                 try
                 {
                     // get critical session
                     this._criticalSection.Enter();
 
-                    long thisADDR = this.baseADDR + destIp - 1;
-                    byte[] ip = new byte[4] { (byte)(thisADDR >> 24), (byte)(thisADDR >> 16), (byte)(thisADDR >> 8), (byte)thisADDR };
+                    long receiverAddress = this.baseAddress + outputNumber - 1;
+                    byte[] ip = new byte[4] { (byte)(receiverAddress >> 24), (byte)(receiverAddress >> 16), (byte)(receiverAddress >> 8), (byte)receiverAddress };
                     IPAddress address = new IPAddress(ip);
                     IPEndPoint remoteEndpoint = new IPEndPoint(address, this.port);
 
-                    RouteRequest info = new RouteRequest() { Input = instance, Output = destIp, Address = address };
+                    RouteRequest info = new RouteRequest() { Input = inputNumber, Output = outputNumber, Address = address };
                     info.Client = new TCPClient(remoteEndpoint, 100);
 
-                    info.Timer = new CTimer(this._retryTimerCallback, info, 1000);
+                    info.Timer = new CTimer(this._disconnectTimerCallback, info, 1000);
                     SocketErrorCodes error = info.Client.ConnectToServerAsync(new TCPClientConnectCallbackEx(this.onClientConnect), info); // sends Simple Route command once connected
                     if (error != SocketErrorCodes.SOCKET_OK && error != SocketErrorCodes.SOCKET_ALREADY_CONNECTED)
                     {
@@ -113,7 +113,7 @@ namespace midaLio
                         this.disposeOfTCPClient(info);
                         this.disposeOfTimer(info);
 
-                        CrestronConsole.PrintLine("JustAddPower: Transport cannot connect to receiver '" + destIp + "' at " + address.ToString() + ": " + error);
+                        CrestronConsole.PrintLine("JustAddPower: Transport cannot connect to receiver '" + outputNumber + "' at " + address.ToString() + ": " + error);
 
                     }
 
@@ -136,13 +136,13 @@ namespace midaLio
         /// Send route command to client
         /// </summary>
         /// <param name="client"></param>
-        /// <param name="o"></param>
-        private void onClientConnect(TCPClient client, object o)
+        /// <param name="userObject"></param>
+        private void onClientConnect(TCPClient client, object userObject)
         {
             this.IsConnected = true;
             this.ConnectionChanged(this.IsConnected);
 
-            RouteRequest info = o as RouteRequest;
+            RouteRequest info = userObject as RouteRequest;
             info.Connected = false;
             client.SocketSendOrReceiveTimeOutInMs = 1000;
             SocketErrorCodes error;

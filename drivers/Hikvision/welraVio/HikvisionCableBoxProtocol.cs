@@ -13,7 +13,7 @@ namespace welraVio
 		private string _hikvisionUsername;
 		private string _hikvisionPassword;
 		private CTimer _keypadTimer;
-		private NvrTransport _jhdpSerialDriver;
+		private NvrTransport _nvrTransport;
 		private bool _validated;
 		private List<int> _gridPresets = new List<int>();
 		private string _pressedNumbers = string.Empty;
@@ -22,7 +22,7 @@ namespace welraVio
 
 		public HikvisionCableBoxProtocol(NvrTransport driver, byte id) : base((ISerialTransport)driver, id)
 		{
-			_jhdpSerialDriver = driver;
+			_nvrTransport = driver;
 			base.ResponseValidation = new HikvisionResponseValidation(this.ValidatedData);
 			_keypadTimer = new CTimer(_keypadTimerCallback, -1);
 		}
@@ -168,7 +168,7 @@ namespace welraVio
 						_hikvisionUsername = string.IsNullOrEmpty(Value) ? "" : Value;
 
 						if (!string.IsNullOrEmpty(_hikvisionUsername) && !string.IsNullOrEmpty(_hikvisionPassword))
-							_jhdpSerialDriver.Initialize(_hikvisionUsername, _hikvisionPassword);
+							_nvrTransport.Initialize(_hikvisionUsername, _hikvisionPassword);
 
 						break;
 
@@ -176,12 +176,12 @@ namespace welraVio
 						_hikvisionPassword = string.IsNullOrEmpty(Value) ? "" : Value;
 
 						if (!string.IsNullOrEmpty(_hikvisionUsername) && !string.IsNullOrEmpty(_hikvisionPassword))
-							_jhdpSerialDriver.Initialize(_hikvisionUsername, _hikvisionPassword);
+							_nvrTransport.Initialize(_hikvisionUsername, _hikvisionPassword);
 
 						break;
 
 					case "Output":
-						_jhdpSerialDriver.SelectOutput(Value);
+						_nvrTransport.SelectOutput(Value);
 						break;
 
 					case "GridList":

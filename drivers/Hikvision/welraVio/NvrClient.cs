@@ -9,10 +9,10 @@ namespace welraVio
 {
 	sealed partial class NvrClient
 	{
-		private string _pniAddy;
-		private ushort _pniPort;
-		private string _pniUsername;
-		private string _pniPassword;
+		private string _address;
+		private ushort _port;
+		private string _username;
+		private string _password;
 		private int _statusCode;
 		private int _totalCams;
 		private int _minGroup;
@@ -28,13 +28,13 @@ namespace welraVio
 
 		public NvrClient(string connectionAddress, ushort port, string user, string pass)
 		{
-			_pniAddy = connectionAddress;
+			_address = connectionAddress;
 			if (port == 0)
-				_pniPort = 80;
+				_port = 80;
 			else
-				_pniPort = port;
-			_pniUsername = user;
-			_pniPassword = pass;
+				_port = port;
+			_username = user;
+			_password = pass;
 		}
 
 		private static string _ptzPath = "ContentMgmt/PTZCtrlProxy";
@@ -122,10 +122,10 @@ namespace welraVio
 					{
 						client.UserAgent = "ZenvatixMSM/1.0";
 
-						if (!string.IsNullOrEmpty(_pniUsername) && !string.IsNullOrEmpty(_pniPassword))
+						if (!string.IsNullOrEmpty(_username) && !string.IsNullOrEmpty(_password))
 						{
-							client.UserName = _pniUsername;
-							client.Password = _pniPassword;
+							client.UserName = _username;
+							client.Password = _password;
 						}
 						return client.Dispatch(request);
 					}
@@ -398,16 +398,16 @@ namespace welraVio
 
 		private string SetUrl(string relativePath)
 		{
-			return string.Format("http://{0}:{1}/ISAPI/{2}", _pniAddy, _pniPort, relativePath);
+			return string.Format("http://{0}:{1}/ISAPI/{2}", _address, _port, relativePath);
 		}
 
 		private string SetUrl(string group, string relativePath, string extra)
 		{
 			if (string.IsNullOrEmpty(extra))
 			{
-				return string.Format("http://{0}:{1}/ISAPI/{2}/{3}", _pniAddy, _pniPort, group, relativePath);
+				return string.Format("http://{0}:{1}/ISAPI/{2}/{3}", _address, _port, group, relativePath);
 			}
-			return string.Format("http://{0}:{1}/ISAPI/{2}/{3}/{4}", _pniAddy, _pniPort, group, relativePath, extra);
+			return string.Format("http://{0}:{1}/ISAPI/{2}/{3}/{4}", _address, _port, group, relativePath, extra);
 		}
 	}
 }

@@ -167,7 +167,7 @@ namespace welraVio
 			HttpClientResponse response;
 			HttpClientRequest request = new HttpClientRequest();
 			request.RequestType = RequestType.Get;
-			request.Url = new UrlParser(SetUrl("System/Video/outputs", "PreviewSwitch", "capabilities"));
+			request.Url = new UrlParser(BuildUrl("System/Video/outputs", "PreviewSwitch", "capabilities"));
 			response = MakeRequest(request);
 			if (response != null)
 			{
@@ -245,7 +245,7 @@ namespace welraVio
 
 			HttpClientRequest request = new HttpClientRequest();
 			request.RequestType = RequestType.Put;
-			request.Url = new UrlParser(SetUrl(string.Format("System/Video/outputs/PreviewSwitch?groupID={0}&videoOutType={1}&previewFrameNo={2}",
+			request.Url = new UrlParser(BuildUrl(string.Format("System/Video/outputs/PreviewSwitch?groupID={0}&videoOutType={1}&previewFrameNo={2}",
 				_minGroup,
 				HttpUtility.UrlEncode(NormaliseOutput(output)),
 				frameNo)));
@@ -308,11 +308,11 @@ namespace welraVio
 			request.RequestType = RequestType.Put;
 			if (action == PtzAction.CSET)
 			{
-				request.Url = new UrlParser(SetUrl(_ptzPath, "channels", string.Format("{0}/presets/{1}", cameraNo, presetNo)));
+				request.Url = new UrlParser(BuildUrl(_ptzPath, "channels", string.Format("{0}/presets/{1}", cameraNo, presetNo)));
 			}
 			else
 			{
-				request.Url = new UrlParser(SetUrl(_ptzPath, "channels", string.Format("{0}/presets/{1}/goto", cameraNo, presetNo)));
+				request.Url = new UrlParser(BuildUrl(_ptzPath, "channels", string.Format("{0}/presets/{1}/goto", cameraNo, presetNo)));
 			}
 
 
@@ -374,7 +374,7 @@ namespace welraVio
 
 			request = new HttpClientRequest();
 			request.RequestType = RequestType.Put;
-			request.Url = new UrlParser(SetUrl(_ptzPath, "channels", string.Format("{0}/continuous", cameraNo)));
+			request.Url = new UrlParser(BuildUrl(_ptzPath, "channels", string.Format("{0}/continuous", cameraNo)));
 
 
 			//ptzpanzoom payload
@@ -396,12 +396,12 @@ namespace welraVio
 			return false;
 		}
 
-		private string SetUrl(string relativePath)
+		private string BuildUrl(string relativePath)
 		{
 			return string.Format("http://{0}:{1}/ISAPI/{2}", _address, _port, relativePath);
 		}
 
-		private string SetUrl(string group, string relativePath, string extra)
+		private string BuildUrl(string group, string relativePath, string extra)
 		{
 			if (string.IsNullOrEmpty(extra))
 			{

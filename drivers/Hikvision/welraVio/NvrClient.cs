@@ -20,7 +20,7 @@ namespace welraVio
 		private int _panValue;
 		private int _tiltValue;
 		private int _zoomValue;
-		private string _currentOutput;
+		private string _lastError;
 		private CCriticalSection _lock = new CCriticalSection();
 		private List<string> _availableOutputs = new List<string>();
 		private List<int> _availableGridPages = new List<int>();
@@ -45,14 +45,14 @@ namespace welraVio
 			return _totalCams;
 		}
 
-		public string GetCurrentOutput()
+		public string GetLastError()
 		{
-			return _currentOutput;
+			return _lastError;
 		}
 
-		public void SetCurrentOutput(string output)
+		public void SetLastError(string error)
         {
-			_currentOutput = output;
+			_lastError = error;
         }
 
 		public List<string> GetOutputTypes()
@@ -225,7 +225,7 @@ namespace welraVio
 
 		public void SwitchPreview(string output, int frameNo, int switchTime, int[] dwChannel)
 		{
-			SetCurrentOutput(string.Empty);
+			SetLastError(string.Empty);
 
 			StringBuilder sb;
 
@@ -239,7 +239,7 @@ namespace welraVio
 
 			if (string.IsNullOrEmpty(output))
 			{
-				SetCurrentOutput("Output must be set before switching");
+				SetLastError("Output must be set before switching");
 				return;
 			}
 
@@ -265,7 +265,7 @@ namespace welraVio
 					{
 						if (usedChannels.Contains(theChannel))
 						{
-							SetCurrentOutput("Duplicate channels detected - you can only use a channel ONCE");
+							SetLastError("Duplicate channels detected - you can only use a channel ONCE");
 							theChannel = 0;
 						}
 						else

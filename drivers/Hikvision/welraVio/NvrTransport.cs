@@ -121,37 +121,37 @@ namespace welraVio
 			}
 			else if (methodName.StartsWith("stop:"))
 			{
-				CONT_Go(methodName, NvrClient.PtzAction.STOP);
-				CONT_Go(methodName, NvrClient.PtzAction.CSTOP);
-				CONT_Go(methodName, NvrClient.PtzAction.ZSTOP);
+				ContinuousMove(methodName, NvrClient.PtzAction.STOP);
+				ContinuousMove(methodName, NvrClient.PtzAction.CSTOP);
+				ContinuousMove(methodName, NvrClient.PtzAction.ZSTOP);
 			}
 			else if (methodName.StartsWith("tiltup:"))
 			{
-				CONT_Go(methodName, NvrClient.PtzAction.UP);
+				ContinuousMove(methodName, NvrClient.PtzAction.UP);
 			}
 			else if (methodName.StartsWith("tiltdown:"))
 			{
-				CONT_Go(methodName, NvrClient.PtzAction.DOWN);
+				ContinuousMove(methodName, NvrClient.PtzAction.DOWN);
 			}
 			else if (methodName.StartsWith("panleft:"))
 			{
-				CONT_Go(methodName, NvrClient.PtzAction.CLEFT);
+				ContinuousMove(methodName, NvrClient.PtzAction.CLEFT);
 			}
 			else if (methodName.StartsWith("panright:"))
 			{
-				CONT_Go(methodName, NvrClient.PtzAction.CRIGHT);
+				ContinuousMove(methodName, NvrClient.PtzAction.CRIGHT);
 			}
 			else if (methodName.StartsWith("zoomin:"))
 			{
-				CONT_Go(methodName, NvrClient.PtzAction.ZIN);
+				ContinuousMove(methodName, NvrClient.PtzAction.ZIN);
 			}
 			else if (methodName.StartsWith("zoomout:"))
 			{
-				CONT_Go(methodName, NvrClient.PtzAction.ZOUT);
+				ContinuousMove(methodName, NvrClient.PtzAction.ZOUT);
 			}
 		}
 
-		private void CONT_Go(string methodName, NvrClient.PtzAction command)
+		private void ContinuousMove(string methodName, NvrClient.PtzAction command)
 		{
 			string[] split = methodName.Split(':');
 			if (split.Length > 1)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Crestron.SimplSharp;
 using Crestron.RAD.Common.Enums;
-using Crestron.RAD.Common.Transports;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.DeviceTypes.CableBox;
 
@@ -20,7 +19,7 @@ namespace welraVio
 		private int _viewingChannel = 1;
 		private int _maxChannel = 8;
 
-		public HikvisionCableBoxProtocol(NvrTransport driver, byte id) : base((ISerialTransport)driver, id)
+		public HikvisionCableBoxProtocol(NvrTransport driver, byte id) : base(driver, id)
 		{
 			_nvrTransport = driver;
 			base.ResponseValidation = new HikvisionResponseValidation(this.ValidatedData);
@@ -243,7 +242,7 @@ namespace welraVio
 				switch (AttributeName)
 				{
 					case "CamCount":
-						_maxChannel = (int)Value;
+						_maxChannel = Value;
 						break;
 
 				}

@@ -15,14 +15,14 @@ namespace midaLio
     /// </summary>
     internal sealed class TurtleAvProtocol : AAudioVideoSwitcherProtocol
     {
-        private LicenceManager turtleAvAPI;
+        private LicenceManager licenceManager;
         private bool debugMode = false;
 
         public TurtleAvProtocol(ISerialTransport transport, byte id) : base(transport, id)
         {
             // The licence manager must exist before any send, because PrepareStringThenSend calls
             // it.
-            SetupTurtleAvAPI();
+            SetupLicenceManager();
         }
 
         public override void DataHandler(string data)
@@ -135,7 +135,7 @@ namespace midaLio
         protected override bool PrepareStringThenSend(CommandSet cs)
         {
             // Licensing should check that the TurtleAv can run correctly. If true then we can send a command
-            if(turtleAvAPI.IsLicensed())
+            if(licenceManager.IsLicensed())
             {
                 // CRLF is appended here, once per send, so command builders must not add their own
                 // line ending.
@@ -148,7 +148,7 @@ namespace midaLio
             return true;
         }
 
-        private void SetupTurtleAvAPI()
+        private void SetupLicenceManager()
         {
             var ultaLicenceSettings = new LicenseConfig();
 
@@ -159,7 +159,7 @@ namespace midaLio
             ultaLicenceSettings.SetAlternate(true);
 
             // Built once per protocol instance, from the settings above.
-            turtleAvAPI = new LicenceManager(ultaLicenceSettings);
+            licenceManager = new LicenceManager(ultaLicenceSettings);
         }
 
         public override void SetUserAttribute(string attribute, string value)
@@ -167,7 +167,7 @@ namespace midaLio
             if(attribute == "LicKey")
             {
                 // Only the "LicKey" attribute is handled; other string attributes are ignored.
-                turtleAvAPI.ApplyOfflineKey(value);
+                licenceManager.ApplyOfflineKey(value);
             }
         }
 

@@ -91,17 +91,17 @@ namespace midaLio
 
         #region Audio Video Routing.
 
-        public override void RouteAudioInput(string audioOutput, string audioInput)
+        public override void RouteAudioInput(string audioInput, string audioOutput)
         {
-            if(String.IsNullOrWhiteSpace(audioInput))
+            if(String.IsNullOrWhiteSpace(audioOutput))
             {
                 return;
             }
 
             // An empty first argument becomes "000" in the command.
-            string input = String.IsNullOrWhiteSpace(audioOutput) ? "000" : GetExtenderById(audioOutput).ApiIdentifier;
+            string input = String.IsNullOrWhiteSpace(audioInput) ? "000" : GetExtenderById(audioInput).ApiIdentifier;
             // GetExtenderById must find the id, or reading ApiIdentifier throws.
-            string output = GetExtenderById(audioInput).ApiIdentifier;
+            string output = GetExtenderById(audioOutput).ApiIdentifier;
 
             // Example: identifiers 012 and 003 give "SET DEC 012 SWITCH 003 AUDIO".
             string cmd = "SET DEC " + output + " SWITCH " + input + " AUDIO";
@@ -112,15 +112,15 @@ namespace midaLio
             PrepareStringThenSend(commandSet);
         }
 
-        public override void RouteVideoInput(string videoOutput, string videoInput)
+        public override void RouteVideoInput(string videoInput, string videoOutput)
         {
-            if (String.IsNullOrWhiteSpace(videoInput))
+            if (String.IsNullOrWhiteSpace(videoOutput))
             {
                 return;
             }
 
-            string input = String.IsNullOrWhiteSpace(videoOutput) ? "000" : GetExtenderById(videoOutput).ApiIdentifier;
-            string output = GetExtenderById(videoInput).ApiIdentifier;
+            string input = String.IsNullOrWhiteSpace(videoInput) ? "000" : GetExtenderById(videoInput).ApiIdentifier;
+            string output = GetExtenderById(videoOutput).ApiIdentifier;
 
             string cmd = "SET DEC " + output + " SWITCH " + input + " VIDEO";
 

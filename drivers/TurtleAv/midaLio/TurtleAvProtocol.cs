@@ -56,16 +56,16 @@ namespace midaLio
                     }
 
                     // Check string packaging
-                    string[] str = result.Split(' ');
+                    string[] words = result.Split(' ');
 
                     // If correct response
-                    if (str.Length == 7 || (str.Length > 7 && str.Contains("success")))
+                    if (words.Length == 7 || (words.Length > 7 && words.Contains("success")))
                     {
                         // Get the extender id
-                        Extender.AudioVideoExtender extender = GetExtenderByApiIdentifier(str[2]);
+                        Extender.AudioVideoExtender extender = GetExtenderByApiIdentifier(words[2]);
 
                         // Get whichever source we're routing
-                        Extender.AudioVideoExtender source = GetExtenderByApiIdentifier(str[6].Substring(0, 3).ToString());
+                        Extender.AudioVideoExtender source = GetExtenderByApiIdentifier(words[6].Substring(0, 3).ToString());
 
                         // Lines naming unknown extenders are dropped without changing state.
                         if (source != null && extender != null)

@@ -8,7 +8,7 @@ namespace midaLio
         /// Arguments are formatted only when given, so text with literal braces and no arguments
         /// passes unchanged.
         /// </summary>
-        private static string FormatError(string messageString, object[] messageArguments)
+        private static string FormatMessage(string messageString, object[] messageArguments)
         {
             if (messageArguments.Length == 0)
             {
@@ -26,7 +26,7 @@ namespace midaLio
 
         public static void LogToAction(Action<string> action, string className, string methodName, string messageString, params object[] messageArguments)
         {
-            string message = FormatError(messageString, messageArguments);
+            string message = FormatMessage(messageString, messageArguments);
             // The prefix matches LogDebug so that both outputs read the same.
             action($"Zenvatix Debug:{className} - {methodName}: {message}");
         }
@@ -36,7 +36,7 @@ namespace midaLio
             // Formatting is skipped when debug is off, so a disabled call costs only the check.
             if (isDebug)
             {
-                string message = FormatError(messageString, messageArguments);
+                string message = FormatMessage(messageString, messageArguments);
                 Crestron.SimplSharp.ErrorLog.Notice($"Zenvatix Debug:{className} - {methodName}: {message}");
             }
         }
@@ -46,7 +46,7 @@ namespace midaLio
 
         public static void LogError(string sourceCodeFile, string methodName, string messageString, params object[] messageArguments)
         {
-            string message = FormatError(messageString, messageArguments);
+            string message = FormatMessage(messageString, messageArguments);
             Crestron.SimplSharp.ErrorLog.Error($"Zenvatix:{sourceCodeFile} - {methodName}: {message}");
         }
 
@@ -55,7 +55,7 @@ namespace midaLio
 
         public static void LogWarning(string sourceCodeFile, string methodName, string messageString, params object[] messageArguments)
         {
-            string message = FormatError(messageString, messageArguments);
+            string message = FormatMessage(messageString, messageArguments);
             Crestron.SimplSharp.ErrorLog.Warn($"Zenvatix:{sourceCodeFile} - {methodName}: {message}");
         }
 
@@ -64,7 +64,7 @@ namespace midaLio
 
         public static void LogNotice(string sourceCodeFile, string methodName, string messageString, params object[] messageArguments)
         {
-            string message = FormatError(messageString, messageArguments);
+            string message = FormatMessage(messageString, messageArguments);
             Crestron.SimplSharp.ErrorLog.Notice($"Zenvatix:{sourceCodeFile} - {methodName}: {message}");
         }
 

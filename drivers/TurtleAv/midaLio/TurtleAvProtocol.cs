@@ -65,7 +65,7 @@ namespace midaLio
                         Extender.AudioVideoExtender extender = GetExtenderByApiIdentifier(words[2]);
 
                         // Get whichever source we're routing
-                        Extender.AudioVideoExtender source = GetExtenderByApiIdentifier(words[6].Substring(0, 3).ToString());
+                        Extender.AudioVideoExtender source = GetExtenderByApiIdentifier(words[6].Substring(0, 3));
 
                         // Lines naming unknown extenders are dropped without changing state.
                         if (source != null && extender != null)

@@ -71,7 +71,7 @@ namespace Zenvatix.SimplSharp
 
             else if (type.IsSubclassOf(typeof(AStorableObject)))
             {
-                return (T)(object)GetObject<T>(key);
+                return GetObject<T>(key);
             }
 
             else
@@ -314,8 +314,6 @@ namespace Zenvatix.SimplSharp
         /// <param name="value"></param>
         public void Set(AStorableObject value)
         {
-            Type type = value.GetType();
-
             // Serializes the whole object, StoreKey included, and stores it under its own
             // StoreKey.
             SetObject(value.StoreKey, value);

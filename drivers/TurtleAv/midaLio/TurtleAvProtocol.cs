@@ -15,14 +15,14 @@ namespace midaLio
     /// </summary>
     internal sealed class TurtleAvProtocol : AAudioVideoSwitcherProtocol
     {
-        private LicenceManager turtleAvAPI;
+        private LicenceManager licenceManager;
         private bool debugMode = false;
 
         public TurtleAvProtocol(ISerialTransport transport, byte id) : base(transport, id)
         {
             // The licence manager must exist before any send, because PrepareStringThenSend calls
             // it.
-            SetupTurtleAvAPI();
+            SetupLicenceManager();
         }
 
         public override void DataHandler(string data)
@@ -56,16 +56,16 @@ namespace midaLio
                     }
 
                     // Check string packaging
-                    string[] str = result.Split(' ');
+                    string[] words = result.Split(' ');
 
                     // If correct response
-                    if (str.Length == 7 || (str.Length > 7 && str.Contains("success")))
+                    if (words.Length == 7 || (words.Length > 7 && words.Contains("success")))
                     {
                         // Get the extender id
-                        Extender.AudioVideoExtender extender = GetExtenderByApiIdentifier(str[2]);
+                        Extender.AudioVideoExtender extender = GetExtenderByApiIdentifier(words[2]);
 
                         // Get whichever source we're routing
-                        Extender.AudioVideoExtender source = GetExtenderByApiIdentifier(str[6].Substring(0, 3).ToString());
+                        Extender.AudioVideoExtender source = GetExtenderByApiIdentifier(words[6].Substring(0, 3));
 
                         // Lines naming unknown extenders are dropped without changing state.
                         if (source != null && extender != null)
@@ -91,17 +91,17 @@ namespace midaLio
 
         #region Audio Video Routing.
 
-        public override void RouteAudioInput(string audioOutput, string audioInput)
+        public override void RouteAudioInput(string audioInput, string audioOutput)
         {
-            if(String.IsNullOrWhiteSpace(audioInput))
+            if(String.IsNullOrWhiteSpace(audioOutput))
             {
                 return;
             }
 
             // An empty first argument becomes "000" in the command.
-            string input = String.IsNullOrWhiteSpace(audioOutput) ? "000" : GetExtenderById(audioOutput).ApiIdentifier;
+            string input = String.IsNullOrWhiteSpace(audioInput) ? "000" : GetExtenderById(audioInput).ApiIdentifier;
             // GetExtenderById must find the id, or reading ApiIdentifier throws.
-            string output = GetExtenderById(audioInput).ApiIdentifier;
+            string output = GetExtenderById(audioOutput).ApiIdentifier;
 
             // Example: identifiers 012 and 003 give "SET DEC 012 SWITCH 003 AUDIO".
             string cmd = "SET DEC " + output + " SWITCH " + input + " AUDIO";
@@ -112,15 +112,15 @@ namespace midaLio
             PrepareStringThenSend(commandSet);
         }
 
-        public override void RouteVideoInput(string videoOutput, string videoInput)
+        public override void RouteVideoInput(string videoInput, string videoOutput)
         {
-            if (String.IsNullOrWhiteSpace(videoInput))
+            if (String.IsNullOrWhiteSpace(videoOutput))
             {
                 return;
             }
 
-            string input = String.IsNullOrWhiteSpace(videoOutput) ? "000" : GetExtenderById(videoOutput).ApiIdentifier;
-            string output = GetExtenderById(videoInput).ApiIdentifier;
+            string input = String.IsNullOrWhiteSpace(videoInput) ? "000" : GetExtenderById(videoInput).ApiIdentifier;
+            string output = GetExtenderById(videoOutput).ApiIdentifier;
 
             string cmd = "SET DEC " + output + " SWITCH " + input + " VIDEO";
 
@@ -135,7 +135,7 @@ namespace midaLio
         protected override bool PrepareStringThenSend(CommandSet cs)
         {
             // Licensing should check that the TurtleAv can run correctly. If true then we can send a command
-            if(turtleAvAPI.IsLicensed())
+            if(licenceManager.IsLicensed())
             {
                 // CRLF is appended here, once per send, so command builders must not add their own
                 // line ending.
@@ -148,7 +148,7 @@ namespace midaLio
             return true;
         }
 
-        private void SetupTurtleAvAPI()
+        private void SetupLicenceManager()
         {
             var ultaLicenceSettings = new LicenseConfig();
 
@@ -159,7 +159,7 @@ namespace midaLio
             ultaLicenceSettings.SetAlternate(true);
 
             // Built once per protocol instance, from the settings above.
-            turtleAvAPI = new LicenceManager(ultaLicenceSettings);
+            licenceManager = new LicenceManager(ultaLicenceSettings);
         }
 
         public override void SetUserAttribute(string attribute, string value)
@@ -167,7 +167,7 @@ namespace midaLio
             if(attribute == "LicKey")
             {
                 // Only the "LicKey" attribute is handled; other string attributes are ignored.
-                turtleAvAPI.ApplyOfflineKey(value);
+                licenceManager.ApplyOfflineKey(value);
             }
         }
 

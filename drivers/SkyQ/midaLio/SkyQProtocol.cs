@@ -24,7 +24,7 @@ namespace midaLio
         /// <summary>
         /// Base encoding for Serial communications
         /// </summary>
-        private static readonly Encoding Us = Encoding.GetEncoding("iso-8859-1");
+        private static readonly Encoding Encoding = Encoding.GetEncoding("iso-8859-1");
 
         /// <summary>
         /// Thread safety semaphore
@@ -138,7 +138,7 @@ namespace midaLio
                         // The command holds the numeric infrared code.
                         var whichChar = int.Parse(commandSet.Command);
                         var msg = PrepareInfraredCommand(whichChar);
-                        commandSet.Command = Us.GetString(msg, 0, msg.Length);
+                        commandSet.Command = Encoding.GetString(msg, 0, msg.Length);
                     }
                     catch (FormatException e)
                     {
@@ -328,13 +328,13 @@ namespace midaLio
             // digits follow after a 500 ms pause.
             if (_backToPvr)
             {
-                var parasolCommand = BuildCommand(StandardCommandsEnum.BtnPvrTvBack, CommonCommandGroupType.Source, CommandPriority.Medium);
+                var backCommand = BuildCommand(StandardCommandsEnum.BtnPvrTvBack, CommonCommandGroupType.Source, CommandPriority.Medium);
 
-                if (parasolCommand != null)
+                if (backCommand != null)
                 {
                     try
                     {
-                        SendCommand(parasolCommand);
+                        SendCommand(backCommand);
                         // Allow the command to be sent and acknowledged.
                         CrestronEnvironment.Sleep(500);
                         // Allow the startup channel command to do its thing below.
@@ -419,7 +419,7 @@ namespace midaLio
                             // back.
                             Transport.SendMethod("OFFLINE", new object[0]);
                             ConnectionChanged(false);
-                            //Shutdown MiTrans on unrecoverable error condition
+                            //Shutdown the transport on unrecoverable error condition
                             Transport.Stop();
                             Log("Device is unreachable at '{0}' on port '{1}'", _address, 9006);
                         }
@@ -486,14 +486,14 @@ namespace midaLio
         {
             // Splits the code into a high and a low part: code 20 gives byte 6 = 224 + 1 = 225 and
             // byte 7 = 4. Codes of 512 or more overflow byte 6 and wrap in the unchecked cast.
-            var whole = (byte)(224 + (code/16));
-            var function = (byte)(code%16);
+            var high = (byte)(224 + (code/16));
+            var low = (byte)(code%16);
             // Bytes 2 to 5 stay zero; only the header and the last two bytes are set.
             var msg = new byte[8];
             msg[0] = 0x04;
             msg[1] = 0x01;
-            msg[6] = whole;
-            msg[7] = function;
+            msg[6] = high;
+            msg[7] = low;
             return msg;
         }
 

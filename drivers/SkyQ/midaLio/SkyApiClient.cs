@@ -86,14 +86,11 @@ namespace midaLio
                 return null;
             }
 
-            var response = new SkyApiResponse();
-
             try
             {
                 // Fields missing from the JSON keep their defaults from SkyApiResponse; a body of
                 // "null" yields a null result, which is returned as is.
-                response = JsonConvert.DeserializeObject<SkyApiResponse>(content);
-                return response;
+                return JsonConvert.DeserializeObject<SkyApiResponse>(content);
             }
             catch (Exception e)
             {

@@ -136,8 +136,7 @@ namespace midaLio
                     try
                     {
                         // The command holds the numeric infrared code.
-                        var whichChar = int.Parse(commandSet.Command);
-                        var msg = PrepareInfraredCommand(whichChar);
+                        var msg = PrepareInfraredCommand(int.Parse(commandSet.Command));
                         commandSet.Command = Encoding.GetString(msg, 0, msg.Length);
                     }
                     catch (FormatException e)
@@ -430,8 +429,7 @@ namespace midaLio
                             // An unreachable box is reported as off so that the controller does
                             // not show it as on.
                             PowerIsOn = false;
-                            var ps = new Power { PowerIsOn = false };
-                            FireEvent(CableBoxStateObjects.Power, ps);
+                            FireEvent(CableBoxStateObjects.Power, new Power { PowerIsOn = false });
                         }
                         break;
                     default:
@@ -449,8 +447,7 @@ namespace midaLio
                         if (PowerIsOn == response.activeStandby)
                         {
                             PowerIsOn = !response.activeStandby;
-                            var ps = new Power { PowerIsOn = PowerIsOn };
-                            FireEvent(CableBoxStateObjects.Power, ps);
+                            FireEvent(CableBoxStateObjects.Power, new Power { PowerIsOn = PowerIsOn });
                         }
                         break;
                 }

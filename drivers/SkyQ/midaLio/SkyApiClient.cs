@@ -44,7 +44,7 @@ namespace midaLio
         /// Gets the raw content of the endpoint
         /// </summary>
         /// <returns>True if the request succeeded</returns>
-        private bool GetResponse(string endpoint, out string serial)
+        private bool GetResponse(string endpoint, out string content)
         {
             try
             {
@@ -56,7 +56,7 @@ namespace midaLio
                 };
                 var url = $"http://{_address}:{_port}/{endpoint}";
 
-                serial = client.Get(url);
+                content = client.Get(url);
                 return true;
             }
             catch (Exception e)
@@ -68,7 +68,7 @@ namespace midaLio
                 }
                 // On failure the out value is null; callers must check the return value before
                 // using it.
-                serial = null!;
+                content = null!;
                 return false;
             }
         }

@@ -433,12 +433,12 @@ namespace midaLio
         /// <summary>
         /// Append the transport name to the debug output
         /// </summary>
-        /// <param name="debug"></param>
-        private void Debug(string debug, params object[] arg0)
+        /// <param name="format"></param>
+        private void Debug(string format, params object[] args)
         {
             // The prefix is concatenated before formatting, so braces in it would be read as
             // format items.
-            Log(string.Format("Zenvatix.Oblavo.SkyQ Transport: " + debug, arg0));
+            Log(string.Format("Zenvatix.Oblavo.SkyQ Transport: " + format, args));
         }
         #endregion // Methods
     }

@@ -14,7 +14,7 @@ namespace midaLio
         /// <param name="msg">format string for sending to error log</param>
         /// <param name="args">parameters for the string if required.</param>
         /// <returns>formated message</returns>
-        private static string WhatShouldWeLog(string msg, object[] args)
+        private static string FormatMessage(string msg, object[] args)
         {
             // Format is skipped when there are no arguments, so a message holding literal braces
             // can be logged without args.
@@ -33,9 +33,7 @@ namespace midaLio
         public static void LogDebug(Action<string> action, string driver, string method, string message, object[] args)
         {
             // The caller supplies the output action, which must not be null.
-            var x = WhatShouldWeLog(message, args);
-
-            action.Invoke($"Zenvatix Debug:{driver} - {method}: {x}");
+            action.Invoke($"Zenvatix Debug:{driver} - {method}: {FormatMessage(message, args)}");
         }
 
         /// <summary>
@@ -55,9 +53,7 @@ namespace midaLio
                 return;
             }
 
-            var x = WhatShouldWeLog(message, args);
-
-            ErrorLog.Notice($"Zenvatix Debug:{driver} - {method}: {x}");
+            ErrorLog.Notice($"Zenvatix Debug:{driver} - {method}: {FormatMessage(message, args)}");
         }
 
         /// <summary>
@@ -69,9 +65,7 @@ namespace midaLio
         /// <param name="args"></param>
         public static void LogError(string driver, string method, string message, object[] args)
         {
-            var o = WhatShouldWeLog(message, args);
-
-            ErrorLog.Error($"Zenvatix:{driver} - {method}: {o}");
+            ErrorLog.Error($"Zenvatix:{driver} - {method}: {FormatMessage(message, args)}");
         }
 
         /// <summary>
@@ -83,9 +77,7 @@ namespace midaLio
         /// <param name="args"></param>
         public static void LogWarning(string driver, string method, string message, object[] args)
         {
-            var o = WhatShouldWeLog(message, args);
-
-            ErrorLog.Warn($"Zenvatix:{driver} - {method}: {o}");
+            ErrorLog.Warn($"Zenvatix:{driver} - {method}: {FormatMessage(message, args)}");
         }
 
         /// <summary>
@@ -97,9 +89,7 @@ namespace midaLio
         /// <param name="args"></param>
         public static void LogNotice(string driver, string method, string message, object[] args)
         {
-            var o = WhatShouldWeLog(message, args);
-
-            ErrorLog.Notice($"Zenvatix:{driver} - {method}: {o}");
+            ErrorLog.Notice($"Zenvatix:{driver} - {method}: {FormatMessage(message, args)}");
         }
 
         /// <summary>

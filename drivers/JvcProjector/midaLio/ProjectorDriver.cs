@@ -91,7 +91,7 @@ namespace midaLio
                 // for the offline key need to verify the key that was sent...
                 if(!String.IsNullOrEmpty(value))
                 {
-                    DriverLog.Write(new Action<string>(Log), "JvcDila", "SetUserAttribute", "Validating offline licence key", new object[0]);
+                    DriverLog.Write(Log, "JvcDila", "SetUserAttribute", "Validating offline licence key", new object[0]);
 
                     licenceManager.ApplyOfflineKey(value);
 

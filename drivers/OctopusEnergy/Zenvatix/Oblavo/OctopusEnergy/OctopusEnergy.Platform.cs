@@ -17,7 +17,7 @@ namespace Zenvatix.Oblavo.OctopusEnergy
         {
             logger = resources.Logger;
             componentLogger = logger;
-            baseUrl = resources.UiDirectory;
+            uiDirectory = resources.UiDirectory;
             ManagedDevices = new Dictionary<string, PlatformManagedDevice>();
             SetMeters(new Dictionary<string, MeterSubDevice>());
             SetConfigController(new DataDrivenConfigurationController(resources.Configuration, ApplyConfiguration));

@@ -43,7 +43,7 @@ namespace Zenvatix.Oblavo.OctopusEnergy
 
         private string licKey;
 
-        private string baseUrl;
+        private string uiDirectory;
 
         private string apiKey;
 
@@ -372,7 +372,7 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     var tariff1 = isElec ? tariffPrice : tariffSC;
                     var gaugeVal = isElec ? licGaugeElec : licGaugeGas;
 
-                    var sub = new MeterSubDevice(id, gaugeVal, tariff1, baseUrl, componentLogger)
+                    var sub = new MeterSubDevice(id, gaugeVal, tariff1, uiDirectory, componentLogger)
                     {
                         Send = transport.SendRequest,
                         DebugLog = OnDebugLog,

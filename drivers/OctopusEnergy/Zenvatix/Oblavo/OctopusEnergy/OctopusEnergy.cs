@@ -48,8 +48,8 @@ namespace Zenvatix.Oblavo.OctopusEnergy
         private string apiKey;
 
         private string accountNum;
-        private double licGaugeElec;
-        private double licGaugeGas;
+        private double elecGaugeRange;
+        private double gasGaugeRange;
         private DriverControllerLogger logger;
         private IComponentLogger componentLogger;
         private ApiTransport transport;
@@ -187,8 +187,8 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     DriverEntityValue? elecGauge = values["elecGaugeRange"]; ;
                     DriverEntityValue? gasGauge = values["gasGaugeRange"];
                     // Negative or non-numeric ranges are rejected. TryParse has already
-                    // overwritten licGaugeElec by the time the error is returned.
-                    if (!double.TryParse(elecGauge.Value.GetValue<string>(), out licGaugeElec) || licGaugeElec < 0)
+                    // overwritten elecGaugeRange by the time the error is returned.
+                    if (!double.TryParse(elecGauge.Value.GetValue<string>(), out elecGaugeRange) || elecGaugeRange < 0)
                     {
                         return new ConfigurationItemErrors(
                            new Dictionary<string, string>
@@ -202,7 +202,7 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     }
                     // Checked only after the electric range passes, so at most one field error is
                     // reported per apply.
-                    if (!double.TryParse(gasGauge.Value.GetValue<string>(), out licGaugeGas) || licGaugeGas < 0)
+                    if (!double.TryParse(gasGauge.Value.GetValue<string>(), out gasGaugeRange) || gasGaugeRange < 0)
                     {
                         return new ConfigurationItemErrors(
                            new Dictionary<string, string>
@@ -233,7 +233,7 @@ namespace Zenvatix.Oblavo.OctopusEnergy
 
             foreach (var kvp in filteredMeter.ToList())
             {
-                kvp.GaugeMax = kvp.IsElec ? licGaugeElec : licGaugeGas;
+                kvp.GaugeMax = kvp.IsElec ? elecGaugeRange : gasGaugeRange;
             }
         }
         private void StartPolling()
@@ -370,7 +370,7 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     // An electric meter takes the E tariff and a gas meter the G tariff. A meter
                     // whose only current code has the other prefix gets an empty tariff.
                     var tariff1 = isElec ? tariffPrice : tariffSC;
-                    var gaugeVal = isElec ? licGaugeElec : licGaugeGas;
+                    var gaugeVal = isElec ? elecGaugeRange : gasGaugeRange;
 
                     var sub = new MeterSubDevice(id, gaugeVal, tariff1, uiDirectory, componentLogger)
                     {

@@ -26,13 +26,13 @@ public override DriverController CreateDriverControllerInstance(
 
         args, typeof(EntryPoint));
 
-    OctopusEnergy controller = new OctopusEnergy(args, resources);
+    OctopusEnergy driverEntity = new OctopusEnergy(args, resources);
 
     // The driver entity is wrapped together with its configuration controller, so configuration
     // changes reach the same OctopusEnergy instance.
     return new DispatchingDeviceController(
 
-        new ConfigurableDriverEntity(controller.ControllerId, controller, controller.GetConfigurationController()), args, null);
+        new ConfigurableDriverEntity(driverEntity.ControllerId, driverEntity, driverEntity.GetConfigurationController()), args, null);
  
 
 }

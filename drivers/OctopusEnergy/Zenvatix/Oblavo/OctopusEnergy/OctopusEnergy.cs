@@ -227,13 +227,13 @@ namespace Zenvatix.Oblavo.OctopusEnergy
         /// </summary>
         private void SetGaugeMaxValues(MeterType meterType)
         {
-            var filteredMeter = from kvp in Meters.Values
-                                where kvp.IsElec == (meterType == MeterType.Electric)
-                                select kvp;
+            var filteredMeter = from meter in Meters.Values
+                                where meter.IsElec == (meterType == MeterType.Electric)
+                                select meter;
 
-            foreach (var kvp in filteredMeter.ToList())
+            foreach (var meter in filteredMeter.ToList())
             {
-                kvp.GaugeMax = kvp.IsElec ? elecGaugeRange : gasGaugeRange;
+                meter.GaugeMax = meter.IsElec ? elecGaugeRange : gasGaugeRange;
             }
         }
         private void StartPolling()
@@ -334,27 +334,27 @@ namespace Zenvatix.Oblavo.OctopusEnergy
 
                 foreach (var meter in entry.Meters)
                 {
-                    var tariffPrice = string.Empty;
-                    var tariffSC = string.Empty;
-                    // The tariff code prefix chooses the slot. An "E…" code goes into tariffPrice
-                    // and a "G…" code into tariffSC; when several are current, the last one wins.
+                    var elecTariff = string.Empty;
+                    var gasTariff = string.Empty;
+                    // The tariff code prefix chooses the slot. An "E…" code goes into elecTariff
+                    // and a "G…" code into gasTariff; when several are current, the last one wins.
                     foreach (var tariff in entry.Agreements)
                     {
                         var validFrom = OctoCommon.ApiStringToDateTime(tariff.ValidFrom);
                         var validTo = OctoCommon.ApiStringToDateTime(tariff.ValidTo);
                         if (OctoCommon.IsBetweenDates(now, validFrom, validTo) && tariff.TariffCode.StartsWith("E"))
                         {
-                            tariffPrice = tariff.TariffCode;
+                            elecTariff = tariff.TariffCode;
                         }
                         else if (OctoCommon.IsBetweenDates(now, validFrom, validTo) && tariff.TariffCode.StartsWith("G"))
                         {
-                            tariffSC = tariff.TariffCode;
+                            gasTariff = tariff.TariffCode;
                         }
                     }
 
                     // Meters with no current tariff are skipped, so only active supplies become
                     // devices.
-                    if (string.IsNullOrEmpty(tariffPrice) && string.IsNullOrEmpty(tariffSC))
+                    if (string.IsNullOrEmpty(elecTariff) && string.IsNullOrEmpty(gasTariff))
                     {
                         continue;
                     }
@@ -369,10 +369,10 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     var pan = isElec ? ((ElectricityMeterPoint)entry).Mpan : ((GasMeterPoint)entry).Mprn;
                     // An electric meter takes the E tariff and a gas meter the G tariff. A meter
                     // whose only current code has the other prefix gets an empty tariff.
-                    var tariff1 = isElec ? tariffPrice : tariffSC;
-                    var gaugeVal = isElec ? elecGaugeRange : gasGaugeRange;
+                    var meterTariff = isElec ? elecTariff : gasTariff;
+                    var gaugeMax = isElec ? elecGaugeRange : gasGaugeRange;
 
-                    var sub = new MeterSubDevice(id, gaugeVal, tariff1, uiDirectory, componentLogger)
+                    var sub = new MeterSubDevice(id, gaugeMax, meterTariff, uiDirectory, componentLogger)
                     {
                         Send = transport.SendRequest,
                         DebugLog = OnDebugLog,

@@ -184,7 +184,7 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     StartPolling();
                     break;
                 case "Ui":
-                    DriverEntityValue? elecGauge = values["elecGaugeRange"]; ;
+                    DriverEntityValue? elecGauge = values["elecGaugeRange"];
                     DriverEntityValue? gasGauge = values["gasGaugeRange"];
                     // Negative or non-numeric ranges are rejected. TryParse has already
                     // overwritten elecGaugeRange by the time the error is returned.

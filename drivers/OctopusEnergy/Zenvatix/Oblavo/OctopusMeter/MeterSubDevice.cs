@@ -43,7 +43,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
         private string _titleIcon;
         private bool _gaugeVisibility;
         private double _currentConsumption;
-        private string _consumptionLabel = "Data Fetched at:";
+        private string _timeDataFetched = "Data Fetched at:";
         private string _labelFrom = "From:";
         private string _labelTo = "To:";
 
@@ -353,8 +353,8 @@ namespace Zenvatix.Oblavo.OctopusMeter
         [EntityPropertyMetadata(Programmable = true, ExtensionUiProperty = true)]
         public string TimeDataFetched
         {
-            get => _consumptionLabel;
-            private set => _consumptionLabel = value;
+            get => _timeDataFetched;
+            private set => _timeDataFetched = value;
         }
 
         [EntityPropertyAttribute("dataDateRangeLine1")]

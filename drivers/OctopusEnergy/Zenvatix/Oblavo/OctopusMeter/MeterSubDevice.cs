@@ -78,8 +78,8 @@ namespace Zenvatix.Oblavo.OctopusMeter
         [EntityPropertyAttribute("currentPriceTimeLabel")]
         [EntityPropertyMetadata(Programmable = true, ExtensionUiProperty = true)]
         public string CurrentPriceTimeLabel;
-        private ConsumptionResponse _consumptionMetadata;
-        private TariffRateResponse _tariffMetadata;
+        private ConsumptionResponse _consumptionResponse;
+        private TariffRateResponse _tariffResponse;
         private double _currentPricing;
         private double _dailyPricing;
         private double _weeklyPricing;
@@ -414,8 +414,8 @@ namespace Zenvatix.Oblavo.OctopusMeter
         public void SetCalorificValue(double value)
         {
             CalorificValue = value;
-            if (Smets2 && _consumptionMetadata != null)
-                _currentConsumption = ConvertUnits(_consumptionMetadata.Results[_consumptionIndex].Consumption);
+            if (Smets2 && _consumptionResponse != null)
+                _currentConsumption = ConvertUnits(_consumptionResponse.Results[_consumptionIndex].Consumption);
             HandlePricing();
         }
 
@@ -515,7 +515,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
                 return;
             }
             TariffRateResponse tariff = JsonConvert.DeserializeObject<TariffRateResponse>(resp.ContentString);
-            _tariffMetadata = tariff;
+            _tariffResponse = tariff;
         }
 
         /// <summary>
@@ -536,7 +536,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
 
         private void OnGetConsumptionResponse(ConsumptionResponse consumption)
         {
-            _consumptionMetadata = consumption;
+            _consumptionResponse = consumption;
             // The index is reused from before the refresh, so it has to stay within the new result
             // length.
             _currentConsumption = Smets2 ? ConvertUnits(consumption.Results[_consumptionIndex].Consumption) : consumption.Results[_consumptionIndex].Consumption;
@@ -552,14 +552,14 @@ namespace Zenvatix.Oblavo.OctopusMeter
         /// </summary>
         private void HandlePricing()
         {
-            if (_consumptionMetadata == null || _tariffMetadata == null || _consumptionMetadata.Count == 0 || _tariffMetadata.Count == 0)
+            if (_consumptionResponse == null || _tariffResponse == null || _consumptionResponse.Count == 0 || _tariffResponse.Count == 0)
             {
                 ErrorLog(nameof(OctopusMeter), nameof(HandlePricing), "Missing feedback!");
                 return;
             }
             GaugeVisibility = true;
-            var periodFromDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(_consumptionMetadata.Results[_consumptionIndex].IntervalStart);
-            var periodToDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(_consumptionMetadata.Results[_consumptionIndex].IntervalEnd);
+            var periodFromDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(_consumptionResponse.Results[_consumptionIndex].IntervalStart);
+            var periodToDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(_consumptionResponse.Results[_consumptionIndex].IntervalEnd);
 
             _dailyPricing = 0;
             _weeklyPricing = 0;
@@ -569,12 +569,12 @@ namespace Zenvatix.Oblavo.OctopusMeter
             _monthlyConsumption = 0;
             // Cost of the selected reading is consumption times its unit rate. A missing rate
             // makes this NaN.
-            _currentPricing = _currentConsumption * GetRatePricing(_consumptionMetadata.Results[_consumptionIndex]);
+            _currentPricing = _currentConsumption * GetRatePricing(_consumptionResponse.Results[_consumptionIndex]);
             DataDateRangeLine1 = $"From: {periodFromDate.ToString(culture)}";
             DataDateRangeLine2 = $"To: {periodToDate.ToString(culture)}";
             DebugLog(nameof(OctopusMeter), nameof(HandlePricing), DataDateRangeLine1);
             DebugLog(nameof(OctopusMeter), nameof(HandlePricing), DataDateRangeLine2);
-            foreach (var res in _consumptionMetadata.Results)
+            foreach (var res in _consumptionResponse.Results)
             {
                 var consumptionDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(res.IntervalStart);
                 var calculatedPricing = GetRatePricing(res);
@@ -619,13 +619,13 @@ namespace Zenvatix.Oblavo.OctopusMeter
         /// </summary>
         private double GetRatePricing(ConsumptionInterval res)
         {
-            if (_tariffMetadata == null || _tariffMetadata.Results == null)
+            if (_tariffResponse == null || _tariffResponse.Results == null)
             {
                 return double.NaN;
             }
             var fromDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(res.IntervalStart);
             var toDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(res.IntervalEnd);
-            foreach (var pricingResult in _tariffMetadata.Results)
+            foreach (var pricingResult in _tariffResponse.Results)
             {
                 // The extra true argument applies only to valid_from.
                 var validFrom = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(pricingResult.valid_from, true);
@@ -645,10 +645,10 @@ namespace Zenvatix.Oblavo.OctopusMeter
         /// </summary>
         private void DoScroll(ScrollDirection action)
         {
-            if (_consumptionMetadata == null || _consumptionMetadata.Results == null)
+            if (_consumptionResponse == null || _consumptionResponse.Results == null)
                 return;
 
-            var maxIndex = _consumptionMetadata.Results.Length - 1;
+            var maxIndex = _consumptionResponse.Results.Length - 1;
             if ((_consumptionIndex == maxIndex && action == ScrollDirection.Left) || (_consumptionIndex == 0 && action == ScrollDirection.Right))
                 return;
 
@@ -661,7 +661,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
             {
                 _consumptionIndex--;
             }
-            _currentConsumption = Smets2 ? ConvertUnits(_consumptionMetadata.Results[_consumptionIndex].Consumption) : _consumptionMetadata.Results[_consumptionIndex].Consumption;
+            _currentConsumption = Smets2 ? ConvertUnits(_consumptionResponse.Results[_consumptionIndex].Consumption) : _consumptionResponse.Results[_consumptionIndex].Consumption;
             HandlePricing();
         }
 

@@ -120,8 +120,8 @@ namespace Zenvatix.Oblavo.OctopusMeter
 
             var cmd = new ExtensionDoCommandExecutor(GetCommand, logger);
             AddCommand(this, "extension:doCommand", cmd);
-            var uidefprop = UiDefinitionProperty.LoadFromDirectoryIfExists(dir, logger);
-            AddProperty(uidefprop, "extension:uiDefinition", uidefprop);
+            var uiDefinition = UiDefinitionProperty.LoadFromDirectoryIfExists(dir, logger);
+            AddProperty(uiDefinition, "extension:uiDefinition", uiDefinition);
             var setPropVal = new ExtensionSetPropertyValueExecutor(GetCommand, logger);
             AddCommand(this, "extension:setPropertyValue", setPropVal);
 
@@ -183,10 +183,10 @@ namespace Zenvatix.Oblavo.OctopusMeter
         /// fetch time. The order matters: consumption and tariff must be fetched before
         /// HandlePricing and GetCurrentPrice can use them.
         /// </summary>
-        void OnPoll(object a)
+        void OnPoll(object state)
         {
             DebugLog(nameof(OctopusMeter), nameof(OnPoll), "Entered.");
-            if (a == null)
+            if (state == null)
             {
                 TimeDataFetched = DateTime.Now.ToString(culture);
             }
@@ -643,21 +643,21 @@ namespace Zenvatix.Oblavo.OctopusMeter
         /// Left moves to older readings (a higher index) and right moves to newer ones. The index
         /// is held between 0 and the last result.
         /// </summary>
-        private void DoScroll(ScrollDirection action)
+        private void DoScroll(ScrollDirection direction)
         {
             if (_consumptionResponse == null || _consumptionResponse.Results == null)
                 return;
 
             var maxIndex = _consumptionResponse.Results.Length - 1;
-            if ((_consumptionIndex == maxIndex && action == ScrollDirection.Left) || (_consumptionIndex == 0 && action == ScrollDirection.Right))
+            if ((_consumptionIndex == maxIndex && direction == ScrollDirection.Left) || (_consumptionIndex == 0 && direction == ScrollDirection.Right))
                 return;
 
 
-            if (action == ScrollDirection.Left)
+            if (direction == ScrollDirection.Left)
             {
                 _consumptionIndex++;
             }
-            else if (action == ScrollDirection.Right)
+            else if (direction == ScrollDirection.Right)
             {
                 _consumptionIndex--;
             }

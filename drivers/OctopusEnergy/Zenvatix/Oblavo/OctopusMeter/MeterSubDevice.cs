@@ -514,8 +514,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
             {
                 return;
             }
-            TariffRateResponse tariff = JsonConvert.DeserializeObject<TariffRateResponse>(resp.ContentString);
-            _tariffResponse = tariff;
+            _tariffResponse = JsonConvert.DeserializeObject<TariffRateResponse>(resp.ContentString);
         }
 
         /// <summary>

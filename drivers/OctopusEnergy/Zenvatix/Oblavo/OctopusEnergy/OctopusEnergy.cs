@@ -43,13 +43,13 @@ namespace Zenvatix.Oblavo.OctopusEnergy
 
         private string licKey;
 
-        private string baseUrl;
+        private string uiDirectory;
 
         private string apiKey;
 
         private string accountNum;
-        private double licGaugeElec;
-        private double licGaugeGas;
+        private double elecGaugeRange;
+        private double gasGaugeRange;
         private DriverControllerLogger logger;
         private IComponentLogger componentLogger;
         private ApiTransport transport;
@@ -184,11 +184,11 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     StartPolling();
                     break;
                 case "Ui":
-                    DriverEntityValue? elecGauge = values["elecGaugeRange"]; ;
+                    DriverEntityValue? elecGauge = values["elecGaugeRange"];
                     DriverEntityValue? gasGauge = values["gasGaugeRange"];
                     // Negative or non-numeric ranges are rejected. TryParse has already
-                    // overwritten licGaugeElec by the time the error is returned.
-                    if (!double.TryParse(elecGauge.Value.GetValue<string>(), out licGaugeElec) || licGaugeElec < 0)
+                    // overwritten elecGaugeRange by the time the error is returned.
+                    if (!double.TryParse(elecGauge.Value.GetValue<string>(), out elecGaugeRange) || elecGaugeRange < 0)
                     {
                         return new ConfigurationItemErrors(
                            new Dictionary<string, string>
@@ -202,7 +202,7 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     }
                     // Checked only after the electric range passes, so at most one field error is
                     // reported per apply.
-                    if (!double.TryParse(gasGauge.Value.GetValue<string>(), out licGaugeGas) || licGaugeGas < 0)
+                    if (!double.TryParse(gasGauge.Value.GetValue<string>(), out gasGaugeRange) || gasGaugeRange < 0)
                     {
                         return new ConfigurationItemErrors(
                            new Dictionary<string, string>
@@ -227,13 +227,13 @@ namespace Zenvatix.Oblavo.OctopusEnergy
         /// </summary>
         private void SetGaugeMaxValues(MeterType meterType)
         {
-            var filteredMeter = from kvp in Meters.Values
-                                where kvp.IsElec == (meterType == MeterType.Electric)
-                                select kvp;
+            var filteredMeter = from meter in Meters.Values
+                                where meter.IsElec == (meterType == MeterType.Electric)
+                                select meter;
 
-            foreach (var kvp in filteredMeter.ToList())
+            foreach (var meter in filteredMeter.ToList())
             {
-                kvp.GaugeMax = kvp.IsElec ? licGaugeElec : licGaugeGas;
+                meter.GaugeMax = meter.IsElec ? elecGaugeRange : gasGaugeRange;
             }
         }
         private void StartPolling()
@@ -334,27 +334,27 @@ namespace Zenvatix.Oblavo.OctopusEnergy
 
                 foreach (var meter in entry.Meters)
                 {
-                    var tariffPrice = string.Empty;
-                    var tariffSC = string.Empty;
-                    // The tariff code prefix chooses the slot. An "E…" code goes into tariffPrice
-                    // and a "G…" code into tariffSC; when several are current, the last one wins.
+                    var elecTariff = string.Empty;
+                    var gasTariff = string.Empty;
+                    // The tariff code prefix chooses the slot. An "E…" code goes into elecTariff
+                    // and a "G…" code into gasTariff; when several are current, the last one wins.
                     foreach (var tariff in entry.Agreements)
                     {
                         var validFrom = OctoCommon.ApiStringToDateTime(tariff.ValidFrom);
                         var validTo = OctoCommon.ApiStringToDateTime(tariff.ValidTo);
                         if (OctoCommon.IsBetweenDates(now, validFrom, validTo) && tariff.TariffCode.StartsWith("E"))
                         {
-                            tariffPrice = tariff.TariffCode;
+                            elecTariff = tariff.TariffCode;
                         }
                         else if (OctoCommon.IsBetweenDates(now, validFrom, validTo) && tariff.TariffCode.StartsWith("G"))
                         {
-                            tariffSC = tariff.TariffCode;
+                            gasTariff = tariff.TariffCode;
                         }
                     }
 
                     // Meters with no current tariff are skipped, so only active supplies become
                     // devices.
-                    if (string.IsNullOrEmpty(tariffPrice) && string.IsNullOrEmpty(tariffSC))
+                    if (string.IsNullOrEmpty(elecTariff) && string.IsNullOrEmpty(gasTariff))
                     {
                         continue;
                     }
@@ -369,10 +369,10 @@ namespace Zenvatix.Oblavo.OctopusEnergy
                     var pan = isElec ? ((ElectricityMeterPoint)entry).Mpan : ((GasMeterPoint)entry).Mprn;
                     // An electric meter takes the E tariff and a gas meter the G tariff. A meter
                     // whose only current code has the other prefix gets an empty tariff.
-                    var tariff1 = isElec ? tariffPrice : tariffSC;
-                    var gaugeVal = isElec ? licGaugeElec : licGaugeGas;
+                    var meterTariff = isElec ? elecTariff : gasTariff;
+                    var gaugeMax = isElec ? elecGaugeRange : gasGaugeRange;
 
-                    var sub = new MeterSubDevice(id, gaugeVal, tariff1, baseUrl, componentLogger)
+                    var sub = new MeterSubDevice(id, gaugeMax, meterTariff, uiDirectory, componentLogger)
                     {
                         Send = transport.SendRequest,
                         DebugLog = OnDebugLog,

@@ -43,7 +43,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
         private string _titleIcon;
         private bool _gaugeVisibility;
         private double _currentConsumption;
-        private string _consumptionLabel = "Data Fetched at:";
+        private string _timeDataFetched = "Data Fetched at:";
         private string _labelFrom = "From:";
         private string _labelTo = "To:";
 
@@ -78,8 +78,8 @@ namespace Zenvatix.Oblavo.OctopusMeter
         [EntityPropertyAttribute("currentPriceTimeLabel")]
         [EntityPropertyMetadata(Programmable = true, ExtensionUiProperty = true)]
         public string CurrentPriceTimeLabel;
-        private ConsumptionResponse _consumptionMetadata;
-        private TariffRateResponse _tariffMetadata;
+        private ConsumptionResponse _consumptionResponse;
+        private TariffRateResponse _tariffResponse;
         private double _currentPricing;
         private double _dailyPricing;
         private double _weeklyPricing;
@@ -120,8 +120,8 @@ namespace Zenvatix.Oblavo.OctopusMeter
 
             var cmd = new ExtensionDoCommandExecutor(GetCommand, logger);
             AddCommand(this, "extension:doCommand", cmd);
-            var uidefprop = UiDefinitionProperty.LoadFromDirectoryIfExists(dir, logger);
-            AddProperty(uidefprop, "extension:uiDefinition", uidefprop);
+            var uiDefinition = UiDefinitionProperty.LoadFromDirectoryIfExists(dir, logger);
+            AddProperty(uiDefinition, "extension:uiDefinition", uiDefinition);
             var setPropVal = new ExtensionSetPropertyValueExecutor(GetCommand, logger);
             AddCommand(this, "extension:setPropertyValue", setPropVal);
 
@@ -183,10 +183,10 @@ namespace Zenvatix.Oblavo.OctopusMeter
         /// fetch time. The order matters: consumption and tariff must be fetched before
         /// HandlePricing and GetCurrentPrice can use them.
         /// </summary>
-        void OnPoll(object a)
+        void OnPoll(object state)
         {
             DebugLog(nameof(OctopusMeter), nameof(OnPoll), "Entered.");
-            if (a == null)
+            if (state == null)
             {
                 TimeDataFetched = DateTime.Now.ToString(culture);
             }
@@ -353,8 +353,8 @@ namespace Zenvatix.Oblavo.OctopusMeter
         [EntityPropertyMetadata(Programmable = true, ExtensionUiProperty = true)]
         public string TimeDataFetched
         {
-            get => _consumptionLabel;
-            private set => _consumptionLabel = value;
+            get => _timeDataFetched;
+            private set => _timeDataFetched = value;
         }
 
         [EntityPropertyAttribute("dataDateRangeLine1")]
@@ -414,8 +414,8 @@ namespace Zenvatix.Oblavo.OctopusMeter
         public void SetCalorificValue(double value)
         {
             CalorificValue = value;
-            if (Smets2 && _consumptionMetadata != null)
-                _currentConsumption = ConvertUnits(_consumptionMetadata.Results[_consumptionIndex].Consumption);
+            if (Smets2 && _consumptionResponse != null)
+                _currentConsumption = ConvertUnits(_consumptionResponse.Results[_consumptionIndex].Consumption);
             HandlePricing();
         }
 
@@ -514,8 +514,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
             {
                 return;
             }
-            TariffRateResponse tariff = JsonConvert.DeserializeObject<TariffRateResponse>(resp.ContentString);
-            _tariffMetadata = tariff;
+            _tariffResponse = JsonConvert.DeserializeObject<TariffRateResponse>(resp.ContentString);
         }
 
         /// <summary>
@@ -536,7 +535,7 @@ namespace Zenvatix.Oblavo.OctopusMeter
 
         private void OnGetConsumptionResponse(ConsumptionResponse consumption)
         {
-            _consumptionMetadata = consumption;
+            _consumptionResponse = consumption;
             // The index is reused from before the refresh, so it has to stay within the new result
             // length.
             _currentConsumption = Smets2 ? ConvertUnits(consumption.Results[_consumptionIndex].Consumption) : consumption.Results[_consumptionIndex].Consumption;
@@ -552,14 +551,14 @@ namespace Zenvatix.Oblavo.OctopusMeter
         /// </summary>
         private void HandlePricing()
         {
-            if (_consumptionMetadata == null || _tariffMetadata == null || _consumptionMetadata.Count == 0 || _tariffMetadata.Count == 0)
+            if (_consumptionResponse == null || _tariffResponse == null || _consumptionResponse.Count == 0 || _tariffResponse.Count == 0)
             {
                 ErrorLog(nameof(OctopusMeter), nameof(HandlePricing), "Missing feedback!");
                 return;
             }
             GaugeVisibility = true;
-            var periodFromDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(_consumptionMetadata.Results[_consumptionIndex].IntervalStart);
-            var periodToDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(_consumptionMetadata.Results[_consumptionIndex].IntervalEnd);
+            var periodFromDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(_consumptionResponse.Results[_consumptionIndex].IntervalStart);
+            var periodToDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(_consumptionResponse.Results[_consumptionIndex].IntervalEnd);
 
             _dailyPricing = 0;
             _weeklyPricing = 0;
@@ -569,12 +568,12 @@ namespace Zenvatix.Oblavo.OctopusMeter
             _monthlyConsumption = 0;
             // Cost of the selected reading is consumption times its unit rate. A missing rate
             // makes this NaN.
-            _currentPricing = _currentConsumption * GetRatePricing(_consumptionMetadata.Results[_consumptionIndex]);
+            _currentPricing = _currentConsumption * GetRatePricing(_consumptionResponse.Results[_consumptionIndex]);
             DataDateRangeLine1 = $"From: {periodFromDate.ToString(culture)}";
             DataDateRangeLine2 = $"To: {periodToDate.ToString(culture)}";
             DebugLog(nameof(OctopusMeter), nameof(HandlePricing), DataDateRangeLine1);
             DebugLog(nameof(OctopusMeter), nameof(HandlePricing), DataDateRangeLine2);
-            foreach (var res in _consumptionMetadata.Results)
+            foreach (var res in _consumptionResponse.Results)
             {
                 var consumptionDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(res.IntervalStart);
                 var calculatedPricing = GetRatePricing(res);
@@ -619,13 +618,13 @@ namespace Zenvatix.Oblavo.OctopusMeter
         /// </summary>
         private double GetRatePricing(ConsumptionInterval res)
         {
-            if (_tariffMetadata == null || _tariffMetadata.Results == null)
+            if (_tariffResponse == null || _tariffResponse.Results == null)
             {
                 return double.NaN;
             }
             var fromDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(res.IntervalStart);
             var toDate = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(res.IntervalEnd);
-            foreach (var pricingResult in _tariffMetadata.Results)
+            foreach (var pricingResult in _tariffResponse.Results)
             {
                 // The extra true argument applies only to valid_from.
                 var validFrom = OctopusEnergy.Common.OctoCommon.ApiStringToDateTime(pricingResult.valid_from, true);
@@ -643,25 +642,25 @@ namespace Zenvatix.Oblavo.OctopusMeter
         /// Left moves to older readings (a higher index) and right moves to newer ones. The index
         /// is held between 0 and the last result.
         /// </summary>
-        private void DoScroll(ScrollDirection action)
+        private void DoScroll(ScrollDirection direction)
         {
-            if (_consumptionMetadata == null || _consumptionMetadata.Results == null)
+            if (_consumptionResponse == null || _consumptionResponse.Results == null)
                 return;
 
-            var maxIndex = _consumptionMetadata.Results.Length - 1;
-            if ((_consumptionIndex == maxIndex && action == ScrollDirection.Left) || (_consumptionIndex == 0 && action == ScrollDirection.Right))
+            var maxIndex = _consumptionResponse.Results.Length - 1;
+            if ((_consumptionIndex == maxIndex && direction == ScrollDirection.Left) || (_consumptionIndex == 0 && direction == ScrollDirection.Right))
                 return;
 
 
-            if (action == ScrollDirection.Left)
+            if (direction == ScrollDirection.Left)
             {
                 _consumptionIndex++;
             }
-            else if (action == ScrollDirection.Right)
+            else if (direction == ScrollDirection.Right)
             {
                 _consumptionIndex--;
             }
-            _currentConsumption = Smets2 ? ConvertUnits(_consumptionMetadata.Results[_consumptionIndex].Consumption) : _consumptionMetadata.Results[_consumptionIndex].Consumption;
+            _currentConsumption = Smets2 ? ConvertUnits(_consumptionResponse.Results[_consumptionIndex].Consumption) : _consumptionResponse.Results[_consumptionIndex].Consumption;
             HandlePricing();
         }
 

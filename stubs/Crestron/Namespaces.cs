@@ -24,4 +24,3 @@ namespace Crestron.RAD.ProgramLibrary.DeviceSupport { public static class Device
 namespace Crestron.SimplSharp.Reflection { public static class ReflectionNamespace { } }
 namespace Crestron.SimplSharp.WebScripting { public static class WebScriptingNamespace { } }
 namespace Crestron.SimplSharpPro { public static class SimplSharpProNamespace { } }
-namespace RADCommon.Devices.Gateway.Interfaces { public static class GatewayInterfacesNamespace { } }

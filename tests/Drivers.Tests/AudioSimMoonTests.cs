@@ -4,7 +4,7 @@ using System.Linq;
 using Host;
 using Xunit;
 using Zenvatix.Oblavo.AudioSimMoonIp;
-using MoonProtocol = Zenvatix.Oblavo.AudioSimMoonIP.AudioSimMoonProtocol;
+using MoonProtocol = Zenvatix.Oblavo.AudioSimMoonIp.AudioSimMoonProtocol;
 
 namespace Drivers.Tests
 {

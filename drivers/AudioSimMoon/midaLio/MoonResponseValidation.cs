@@ -9,8 +9,8 @@ namespace midaLio
 {
     sealed class MoonResponseValidation : ResponseValidation
     {
-        private Zenvatix.Oblavo.AudioSimMoonIP.AudioSimMoonProtocol protocol;
-        public MoonResponseValidation(DataValidation dataValidation, Zenvatix.Oblavo.AudioSimMoonIP.AudioSimMoonProtocol protocol)
+        private Zenvatix.Oblavo.AudioSimMoonIp.AudioSimMoonProtocol protocol;
+        public MoonResponseValidation(DataValidation dataValidation, Zenvatix.Oblavo.AudioSimMoonIp.AudioSimMoonProtocol protocol)
       : base(dataValidation)
         {
             this.DataValidation = dataValidation;

@@ -29,7 +29,7 @@ namespace Zenvatix.Oblavo.AudioSimMoonIp
                 EnableTxDebug = InternalEnableTxDebug
             };
 
-            Protocol = new Zenvatix.Oblavo.AudioSimMoonIP.AudioSimMoonProtocol(ConnectionTransport, Id)
+            Protocol = new Zenvatix.Oblavo.AudioSimMoonIp.AudioSimMoonProtocol(ConnectionTransport, Id)
             {
                 EnableLogging = InternalEnableLogging,
                 CustomLogger = InternalCustomLogger

@@ -8,7 +8,7 @@ using Crestron.RAD.DeviceTypes.RADAVReceiver;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common;
 
-namespace Zenvatix.Oblavo.AudioSimMoonIP
+namespace Zenvatix.Oblavo.AudioSimMoonIp
 {
     public class AudioSimMoonProtocol : AAVReceiverProtocol
     {
